@@ -1,0 +1,25 @@
+using System;
+
+namespace ZalleTor.App.Base.Package {
+
+	/// <summary>
+	/// Enum, určuje způsob instalace balíčku systému.
+	/// </summary>
+	public enum InstallModeSystemEnum {
+
+		/// <summary>
+		/// Instalace se neprovádí.
+		/// </summary>
+		Never,
+
+		/// <summary>
+		/// Při normální instalaci se balíček automaticky zařadí do instalace.
+		/// </summary>
+		Automatically,
+
+		/// <summary>
+		/// Vždy se balíček do spouštěcího procesu zařadí.
+		/// </summary>
+		Allways
+	}
+}
