@@ -44,7 +44,19 @@ namespace ZalleTor.App.CoreAPI.Applications
         /// <summary>
         /// Nejsou splněny závislosti balíčku/aplikace
         /// </summary>
-        UnmetDependencies = 9
+        UnmetDependencies = 9,
+        /// <summary>
+        /// Aplikace se instaluje, spuštění bude následovat po instalaci.
+        /// </summary>
+        Installing = 10,
+        /// <summary>
+        /// Balíček je uživateli přidělen, požadavek byl přijat.
+        /// </summary>
+        Licensed = 11,
+        /// <summary>
+        /// Při zpracování požadavku došlo k chybě.
+        /// </summary>
+        ProcessError = 12
 
     }
 }

@@ -224,7 +224,7 @@ namespace ZalleTor.App.Base.Package
                 // A package is installable only when its version is, and at least one of the
                 // system or user modes does something.
                 if (actualVersion != null && actualVersion.IsInstallable)
-                    retVal = (modeSystem != InstallModeSystemEnum.InPickUp || modeUser != InstallModeUserEnum.Never);
+                    retVal = (modeSystem != InstallModeSystemEnum.Never || modeUser != InstallModeUserEnum.Never);
 
                 return retVal;
             }

@@ -19,7 +19,7 @@ namespace ZalleTor.App.Base.Recurrence.Recurrencing
 			{
 				return DateTime.MinValue;
 			}
-			if (((MonthlyRecurrenceInfo)this.RecurrenceInfo).OccurenceType == MonthlyOccurenceType.OccureOnDay)
+			if (((MonthlyRecurrenceInfo)this.RecurrenceInfo).OccurenceType == OccurenceType.OnSpecificDay)
 			{
 				return this.getNextSpecificDate(currentDate);
 			}
@@ -32,7 +32,7 @@ namespace ZalleTor.App.Base.Recurrence.Recurrencing
 			{
 				return null;
 			}
-			if (((MonthlyRecurrenceInfo)this.RecurrenceInfo).OccurenceType == MonthlyOccurenceType.OccureOnDay)
+			if (((MonthlyRecurrenceInfo)this.RecurrenceInfo).OccurenceType == OccurenceType.OnSpecificDay)
 			{
 				return this.getSpecificDayDates();
 			}

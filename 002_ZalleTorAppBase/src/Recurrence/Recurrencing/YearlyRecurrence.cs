@@ -26,7 +26,7 @@ namespace ZalleTor.App.Base.Recurrence.Recurrencing
 			if (RecurrenceInfo == null)
 				return DateTime.MinValue;
 
-			if (YearlyInfo.OccurenceType == YearlyOccurenceType.SpecificDay)
+			if (YearlyInfo.OccurenceType == OccurenceType.OnSpecificDay)
 			{
 				return getNextSpecificDate(currentDate);
 			}
@@ -44,7 +44,7 @@ namespace ZalleTor.App.Base.Recurrence.Recurrencing
 			if (RecurrenceInfo == null)
 				return null;
 
-			if (this.YearlyInfo.OccurenceType == YearlyOccurenceType.SpecificDay)
+			if (this.YearlyInfo.OccurenceType == OccurenceType.OnSpecificDay)
 			{
 				return getSpecificDayDates();
 			}
