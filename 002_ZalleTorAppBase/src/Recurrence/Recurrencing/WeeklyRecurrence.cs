@@ -14,7 +14,10 @@ namespace ZalleTor.App.Base.Recurrence.Recurrencing
                 return DateTime.MinValue;
 
             // The search starts from StartDate, not from currentDate, so the week cycle stays
-            // aligned with the start; only dates after currentDate are returned.
+            // aligned with the start; only dates after currentDate are returned. The search steps
+            // past StartDate itself, so a selected start day still ahead is returned here.
+            if (RecurrenceInfo.StartDate > currentDate && ((WeeklyRecurrenceInfo)RecurrenceInfo).SelectedDays.Contains(RecurrenceInfo.StartDate.DayOfWeek))
+                return RecurrenceInfo.StartDate;
             return getNextDay(currentDate, false, true);
         }
 

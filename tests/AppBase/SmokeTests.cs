@@ -1,9 +1,0 @@
-using Xunit;
-namespace ZalleTor.Tests.AppBase
-{
-    public class SmokeTests
-    {
-        [Fact]
-        public void Runs() { Assert.True(true); }
-    }
-}
