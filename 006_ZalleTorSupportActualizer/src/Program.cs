@@ -1,5 +1,7 @@
 using ZalleTor.Support.Actualizer.Definition;
 
+[assembly: log4net.Config.XmlConfigurator(Watch = false)]
+
 namespace ZalleTor.Support.Actualizer
 {
 	class Program

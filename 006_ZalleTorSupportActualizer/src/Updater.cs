@@ -190,7 +190,7 @@ namespace ZalleTor.Support.Actualizer
 				}
 				Dictionary<ServiceInfo, ServiceDependenciesList> serviceDependencies;
 				// Dependencies are collected while the services still run, because the start phase
-				// reads dependencies[si] for every listed service.
+				// restarts what was running then.
 				findServiceDependencies(definition, out serviceDependencies);
 				possibleStopServices(definition);
 				report("Přepis souborů...");
@@ -214,8 +214,8 @@ namespace ZalleTor.Support.Actualizer
 		}
 
 		/// <summary>
-		/// Only services whose ListToStop is non-empty get an entry; possibleStartServices indexes
-		/// the dictionary by every service, so a missing entry raises KeyNotFoundException.
+		/// Only services whose ListToStop is non-empty get an entry; a service that was not running
+		/// or is unknown has none, and possibleStartServices does not start it.
 		/// </summary>
 		private void findServiceDependencies(UpdateDefinition definition, out Dictionary<ServiceInfo, ServiceDependenciesList> dependencies)
 		{
@@ -286,7 +286,12 @@ namespace ZalleTor.Support.Actualizer
 				for (int i = definition.Services.Count - 1; i >= 0; i--) //start v opacném poradi nez stop
 				{
 					var si = definition.Services[i];
-					List<string> lstSvr = dependencies[si].ListToStart;
+					ServiceDependenciesList dep;
+					if (!dependencies.TryGetValue(si, out dep))
+					{
+						continue;
+					}
+					List<string> lstSvr = dep.ListToStart;
 					foreach (string item in lstSvr)
 					{
 

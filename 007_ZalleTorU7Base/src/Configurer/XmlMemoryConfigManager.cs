@@ -78,9 +78,9 @@ namespace ZalleTor.U7.Base.Configurer
             writer.Flush();
 
             memoryStream.Seek(0L, SeekOrigin.Begin);
-            // GetBuffer may be longer than the data, so only Length bytes are decoded, using the
-            // same encoding as the writer.
-            string xml = Encoding.Unicode.GetString(memoryStream.GetBuffer(), 0, (int)memoryStream.Length);
+            // Decoded with the writer's encoding; the reader drops the byte-order mark the writer
+            // put first, which LoadXml would not accept.
+            string xml = new StreamReader(memoryStream, Encoding.Unicode).ReadToEnd();
             xml = xml.Trim();
             if (!string.IsNullOrEmpty(xml))
             {

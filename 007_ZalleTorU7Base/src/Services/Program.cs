@@ -4,6 +4,7 @@ namespace ZalleTor.U7.Base.Services
 {
     using System;
     using System.ServiceProcess;
+    using ZalleTor.App.Base.Utility.Services;
 
     class Program
     {
@@ -14,6 +15,9 @@ namespace ZalleTor.U7.Base.Services
         /// </summary>
         static void Main(string[] args)
         {
+            // Logger lies in U7.Base, so log4net would look there for a configurator attribute;
+            // the log4net section of ServiceStarter.exe.config is read here instead.
+            log4net.Config.XmlConfigurator.Configure();
             try
             {
                 // With fewer than three arguments, only the usage line is logged and the exit code

@@ -41,8 +41,8 @@ namespace ZalleTor.U7.Base.Utility.Csv
             // Right aligned in 10 characters: "1.10.1999" is 9 wide and gets 1 leading space.
             formatOptions[3] = new CsvFieldFormatOption(10, true, false);
 
-            // A multi-character separator; it is not among the characters that force quoting, so
-            // fields containing ';' are written unquoted.
+            // A multi-character separator; fields containing ';' or a space are written quoted, so
+            // the text reads back with the separator ';'.
             string csvContent = CsvManager.Write(csvData, formatOptions, "; ");
 
             return csvContent;

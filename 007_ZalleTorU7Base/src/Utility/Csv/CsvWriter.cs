@@ -148,9 +148,10 @@ namespace ZalleTor.U7.Base.Utility.Csv
         private string WriteField(string field)
         {
             string trimmed = field;
-            // Leading or trailing spaces or tabs, a comma, quote, CR or LF force quoting; a custom
-            // separator does not.
-            if (trimmed.Trim(' ', '\t').Length < field.Length || field.IndexOfAny(sepcialChars) > -1)
+            // Leading or trailing spaces or tabs, a comma, quote, CR or LF, or a character of the
+            // separator force quoting.
+            if (trimmed.Trim(' ', '\t').Length < field.Length || field.IndexOfAny(sepcialChars) > -1
+                || (!string.IsNullOrEmpty(Separator) && field.IndexOfAny(Separator.ToCharArray()) > -1))
             {
                 return "\"" + EscapeString(field) + "\"";
             }

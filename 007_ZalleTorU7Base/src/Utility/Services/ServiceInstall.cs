@@ -1,5 +1,7 @@
 using System;
 using System.Runtime.InteropServices;
+using ZalleTor.App.Base.Utility.Services;
+using ZalleTor.U7.Base.Services;
 
 namespace ZalleTor.U7.Base.Utility.Services
 {

@@ -5,6 +5,21 @@ using ZalleTor.U7.Base.Utility.Csv.Parsers;
 namespace ZalleTor.U7.Base.Utility.Csv.Structure
 {
     /// <summary>
+    /// Kind of a CSV parsing error
+    /// </summary>
+    public enum CsvParserErrorType
+    {
+        /// <summary>A quote inside an unquoted field</summary>
+        UnexpectedQuote,
+        /// <summary>A quoted field not closed before the end of the input</summary>
+        MissingClosingQuote,
+        /// <summary>A backslash in a quoted field followed by other than \ " r n t</summary>
+        InvalidEscape,
+        /// <summary>Other than blanks between the closing quote and the separator or line end</summary>
+        TextAfterClosingQuote
+    }
+
+    /// <summary>
     /// Error that encountered during the CSV parsing
     /// </summary>
     public class CsvParserError
