@@ -37,7 +37,7 @@ namespace ZalleTor.App.Core
             // Files renamed with the $delete$ marker during an update are removed before anything
             // else loads, in the service directory and the client directory.
             checkDeleteOldFiles(".");
-            checkDeleteOldFiles(@"..\AppClient\     ");
+            checkDeleteOldFiles(@"..\AppClient\");
 
             Logger.Log.Info("Startuji jádro služby agenta správce aplikací.");
 

@@ -1,5 +1,7 @@
 using log4net;
 
+[assembly: log4net.Config.XmlConfigurator(ConfigFile = "Log4Net.config", Watch = true)]
+
 namespace ZalleTor.App.Core
 {
 	/// <summary>

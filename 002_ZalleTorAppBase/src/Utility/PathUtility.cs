@@ -167,9 +167,10 @@ public static class PathUtility
         if (Path.IsPathRooted(path))
         {
             drive = Path.GetPathRoot(path);
-            // For a UNC root there is no ':', so index is -1 and Remove(0) gives an empty string.
+            // For a UNC root there is no ':', so index is -1 and an empty string is left; on Unix
+            // the root "/" stays "/".
             int index = drive.IndexOf(Path.VolumeSeparatorChar);
-            drive = drive.Remove(index + 1);
+            drive = drive.Substring(0, index + 1);
         }
 
         return drive.ToLower();

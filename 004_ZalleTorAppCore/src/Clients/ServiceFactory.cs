@@ -7,18 +7,12 @@ using System.Security.Permissions;
 using System.ServiceModel;
 using System.ServiceModel.Security;
 using ZalleTor.App.Core.Files.Download;
-using ZalleTor.App.Core.Log;
 using ZalleTor.App.CoreAPI;
 using ZalleTor.App.CoreAPI.Applications;
 using ZalleTor.App.CoreAPI.Packages;
-using ZalleTor.App.CoreAPI.Installer;
 using ZalleTor.App.CoreAPI.Packages.Dependencies;
 using ZalleTor.App.CoreAPI.Packages.Installations;
-using ZalleTor.App.CoreAPI.Process;
-using ZalleTor.App.CoreAPI.ResultAnalyzing;
 using ZalleTor.App.CoreAPI.Runtime;
-using ZalleTor.App.CoreAPI.Version;
-using ZalleTor.App.CoreAPI.Options;
 using ZalleTor.App.CoreAPI.Variables;
 using ZalleTor.App.Base.Package.Query;
 using log4net;
@@ -31,10 +25,7 @@ using ZalleTor.App.Core.Packages.Installations;
 using ZalleTor.App.Core.Runtime;
 using ZalleTor.App.CoreAPI.Log;
 using ZalleTor.App.CoreAPI.Files;
-using ZalleTor.App.CoreAPI.Ping;
 using ZalleTor.App.Core.Registration;
-using ZalleTor.Framework.IO;
-using ZalleTor.Framework.General;
 
 namespace ZalleTor.App.Core.Clients
 {   
@@ -113,7 +104,7 @@ namespace ZalleTor.App.Core.Clients
 
         /// <summary>
         /// Both out parameters are always assigned. When the client cache is missing, both are null
-        /// and the state is ClientUnidentified.
+        /// and the state is UnavailablePackage.
         /// </summary>
         public ApplicationStateEnum GetApplicationLaunchInfo(Guid agentGuiId, Guid packageId, out ApplicationLaunchInfo launchInfo, out PackageDependenciesInfo dependencies)
         {
@@ -125,7 +116,7 @@ namespace ZalleTor.App.Core.Clients
             }
             launchInfo = null;
             dependencies = null;
-            return ApplicationStateEnum.ClientUnidentified;
+            return ApplicationStateEnum.UnavailablePackage;
         }
 
         public Boolean GetApplicationsToRun(Guid agentGuiId, out List<ApplicationLaunchInfo> applications)
@@ -151,7 +142,7 @@ namespace ZalleTor.App.Core.Clients
                 return PackageManager.InstallPackageByUser(packageId, user, reinstall, uninstall, out dependencies);
             }
             dependencies = null;
-            // When the cache is missing, this reports ProcessError, not ClientUnidentified as
+            // When the cache is missing, this reports ProcessError, not UnavailablePackage as
             // GetApplicationLaunchInfo does.
             return ApplicationStateEnum.ProcessError;
         }

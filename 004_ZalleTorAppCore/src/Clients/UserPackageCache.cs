@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using ZalleTor.App.Base.Package.Query;
-using ZalleTor.App.Core.Filesystem;
 using ZalleTor.App.Core.Packages;
 using ZalleTor.App.Core.Packages.Registry;
 using ZalleTor.App.CoreAPI.Packages;
@@ -347,7 +346,7 @@ namespace ZalleTor.App.Core.Clients
                     switch (registryItem.ItemState)
                     {
                         case RegistryItemStateEnum.Installed:
-                            package.State = UserPackageStateEnum.Installed;
+                            package.State = UserPackageStateEnum.IsInstalled;
                             // MinValue means no install date is recorded, and the package keeps
                             // its default date.
                             if (registryItem.InstallationDate != DateTime.MinValue)
@@ -355,19 +354,19 @@ namespace ZalleTor.App.Core.Clients
                             break;
 
                         case RegistryItemStateEnum.InstallationFailed:
-                            package.State = UserPackageStateEnum.InstallationError;
+                            package.State = UserPackageStateEnum.InstallationFailed;
                             break;
 
                         case RegistryItemStateEnum.UninstallationFailed:
-                            package.State = UserPackageStateEnum.UninstallationError;
+                            package.State = UserPackageStateEnum.UninstallationFailed;
                             break;
 
                         case RegistryItemStateEnum.WrongDefinition:
-                            package.State = UserPackageStateEnum.WrongDefinitionError;
+                            package.State = UserPackageStateEnum.ErrorStructure;
                             break;
 
                         case RegistryItemStateEnum.DependencyFailed:
-                            package.State = UserPackageStateEnum.DependencyError;
+                            package.State = UserPackageStateEnum.DependencyFailed;
                             break;
 
                         // Every registry state must be mapped above. A new state value makes
@@ -379,26 +378,26 @@ namespace ZalleTor.App.Core.Clients
                 else
                 {
                     // With no registry item the state comes from the definition alone. An
-                    // installable package is NotInstalled, a launchable one that needs no
-                    // installation is Installed, and any other or incomplete one is
-                    // WrongDefinitionError.
+                    // installable package is Available, a launchable one that needs no
+                    // installation is IsInstalled, and any other or incomplete one is
+                    // ErrorStructure.
                     if (packageState.IsComplete)
                     {
                         if (packageState.IsInstallable)
                         {
-                            package.State = UserPackageStateEnum.NotInstalled;
+                            package.State = UserPackageStateEnum.Available;
                         }
                         else
                         {
                             if (packageState.IsLaunchable)
-                                package.State = UserPackageStateEnum.Installed;
+                                package.State = UserPackageStateEnum.IsInstalled;
                             else
-                                package.State = UserPackageStateEnum.WrongDefinitionError;
+                                package.State = UserPackageStateEnum.ErrorStructure;
                         }
                     }
                     else
                     {
-                        package.State = UserPackageStateEnum.WrongDefinitionError;
+                        package.State = UserPackageStateEnum.ErrorStructure;
                     }
                 }
             }

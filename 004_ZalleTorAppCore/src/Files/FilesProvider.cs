@@ -1,14 +1,11 @@
 using System;
 using System.Collections.Generic;
-using ZalleTor.App.ServerAPI.Ping;
 using ZalleTor.App.CoreAPI.Runtime;
 using ZalleTor.App.CoreAPI;
 using ZalleTor.App.ServerAPI.Registration;
 using ZalleTor.App.Base;
 using ZalleTor.App.Core.Server;
 using ZalleTor.App.Core.Runtime;
-using ZalleTor.App.CoreAPI.ProcessAgent;
-using ZalleTor.App.ActualPackage;
 using ZalleTor.App.ServerAPI.Files;
 
 namespace ZalleTor.App.Core.Files
@@ -35,9 +32,8 @@ namespace ZalleTor.App.Core.Files
         {
             try
             {
-                // Both out values from the factory overwrite the ref arguments, so whatever values
-                // the caller passed in are ignored.
-                var downloadSessionId = factory.StartDownload(ServiceRuntime.Instance.SecurityToken, filePath, out fileSize, out lastWriteTime);
+                // The factory fills both ref arguments with the server file's size and date.
+                var downloadSessionId = factory.StartDownload(ServiceRuntime.Instance.SecurityToken, filePath, ref fileSize, ref lastWriteTime);
                 // Reached only when the call succeeded, so a failed call never marks the
                 // connection as up.
                 ServiceRuntime.IsConnected = true;

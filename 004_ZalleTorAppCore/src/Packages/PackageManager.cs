@@ -165,7 +165,7 @@ namespace ZalleTor.App.Core.Packages {
 						// Launchable package with complete definition.
 						if (serverPackageState.Package.IsHidden) {
 							// Package in hidden state - cannot be launched.
-							state = ApplicationStateEnum.PackageFailure;
+							state = ApplicationStateEnum.NotLaunchable;
 							launchInfo = null;
 						}
 						else if (installedPackageState == null) {
@@ -186,7 +186,7 @@ namespace ZalleTor.App.Core.Packages {
 							if (installedPackageState.Package.IsUninstallable) {
 								// The old version is removed only when its installed definition
 								// allows uninstall. Otherwise the new version is installed on top.
-								ServicePackageInstaller.Instance.UninstallPackage(packageId, owner, UserInfo.System, InstallRecordOperationEnum.BackgroundReinstall, false);
+								ServicePackageInstaller.Instance.UninstallPackage(packageId, owner, UserInfo.System, InstallRecordOperationEnum.ReinstallAutomatic, false);
 							}
 							if (serverPackageState.IsInstallable) {
 								installAndLaunchApplication(serverPackageState, owner, user, out state, out launchInfo, out dependencies);
@@ -213,12 +213,12 @@ namespace ZalleTor.App.Core.Packages {
 					else {
 						// Wrong package definitions.
 						Registrykeeper.Instance.SetPackageState(serverPackageState, owner, RegistryItemStateEnum.WrongDefinition);
-						state = ApplicationStateEnum.PackageFailure;
+						state = ApplicationStateEnum.NotLaunchable;
 						launchInfo = null;
 					}
 				}
 				else {
-					state = ApplicationStateEnum.LaunchDenied;
+					state = ApplicationStateEnum.UnavailablePackage;
 					launchInfo = null;
 				}
 			}
@@ -244,13 +244,13 @@ namespace ZalleTor.App.Core.Packages {
 			ActualPackageState installedPackageState = Registrykeeper.Instance.GetInstalledPackageState(packageId, owner);
 			if (installedPackageState != null && installedPackageState.IsLaunchable) {
 				// There is installed older package with compatible structure - start it anyway.
-				state = ApplicationStateEnum.ObsoleteVersion;
+				state = ApplicationStateEnum.ObsoletePackage;
 				launchInfo = new ApplicationLaunchInfo(packageId, installedPackageState.Package.ActualVersion.RunCommand, installedPackageState.Package.Name);
 			}
 			else {
 				// There is nothing to launch - enqueue the launch request to run it after successful instalation.
 				ApplicationLauncher.Instance.EnqueueApplicationLaunch(packageId, user);
-				ServicePackageInstaller.Instance.InstallPackage(packageId, owner, user, InstallRecordOperationEnum.Startup, false);
+				ServicePackageInstaller.Instance.InstallPackage(packageId, owner, user, InstallRecordOperationEnum.InstallDemand, false);
 				state = ApplicationStateEnum.Installing;
 				launchInfo = null;
 			}
@@ -272,12 +272,12 @@ namespace ZalleTor.App.Core.Packages {
 			if (!testPackageDependencies(packageState, launchUser, true, out state, out dependencies)) {
 				// No dependencies - install the package and launch it afterwards.
 				if (packageState.Package.ActualVersion.RestartRequired) {
-					state = ApplicationStateEnum.Restart;
+					state = ApplicationStateEnum.InstalledWithRestart;
 				} else {
 					state = ApplicationStateEnum.Installing;
 				}
 				ApplicationLauncher.Instance.EnqueueApplicationLaunch(packageState.PackageId, launchUser);
-				ServicePackageInstaller.Instance.InstallPackage(packageState.PackageId, owner, launchUser, InstallRecordOperationEnum.Startup, false);
+				ServicePackageInstaller.Instance.InstallPackage(packageState.PackageId, owner, launchUser, InstallRecordOperationEnum.InstallDemand, false);
 			}
 			launchInfo = null;
 		}
@@ -301,7 +301,7 @@ namespace ZalleTor.App.Core.Packages {
 				else {
 					string launchCommand = PathUtility.ReplaceDefaultPathVariable(actualPackageState.Package.ActualVersion.RunCommand, ServiceRuntime.Instance.DefaultStoragePath);
 					launchInfo = new ApplicationLaunchInfo(actualPackageState.PackageId, launchCommand, actualPackageState.Package.Name);
-					state = ApplicationStateEnum.Launching;
+					state = ApplicationStateEnum.Ready;
 				}
 			}
 			else {
@@ -309,7 +309,7 @@ namespace ZalleTor.App.Core.Packages {
 				if (!isInstallable) {
 					Registrykeeper.Instance.SetPackageState(actualPackageState, owner, RegistryItemStateEnum.WrongDefinition);
 				}
-				state = ApplicationStateEnum.PackageFailure;
+				state = ApplicationStateEnum.NotLaunchable;
 				launchInfo = null;
 			}
 		}
@@ -330,7 +330,7 @@ namespace ZalleTor.App.Core.Packages {
 				ApplicationLauncher.Instance.EnqueueApplicationLaunch(packageId, user);
 				// The final true is passed only here. According to this method's summary, it is
 				// the request to uninstall the previous instance first.
-				ServicePackageInstaller.Instance.InstallPackage(packageId, owner, user, InstallRecordOperationEnum.Startup, true);
+				ServicePackageInstaller.Instance.InstallPackage(packageId, owner, user, InstallRecordOperationEnum.InstallDemand, true);
 			}
 		}
 
@@ -364,13 +364,13 @@ namespace ZalleTor.App.Core.Packages {
 									// Installed and complete package - uninstall it.
 									if (uninstall) {
 										// By user request.
-										ServicePackageInstaller.Instance.UninstallPackage(packageId, owner, user, InstallRecordOperationEnum.UserUnintall, true);
+										ServicePackageInstaller.Instance.UninstallPackage(packageId, owner, user, InstallRecordOperationEnum.UninstallDemand, true);
 										// Attempt of uninstallation without ability to success (maybe by error) should not block this process.
 										state = ApplicationStateEnum.Installing;
 									}
 									else if (reinstall && installedPackageState.Package.IsUninstallable) {
 										// State only like a hint to user to restart application (to prevent reads locked files that has changed during install).
-										ServicePackageInstaller.Instance.UninstallPackage(packageId, owner, user, InstallRecordOperationEnum.BackgroundReinstall, false);
+										ServicePackageInstaller.Instance.UninstallPackage(packageId, owner, user, InstallRecordOperationEnum.ReinstallDemand, false);
 									}
 								}
 							}
@@ -384,9 +384,9 @@ namespace ZalleTor.App.Core.Packages {
 									// Passing doLaunch=false means no launch is queued here,
 									// unlike the startup path.
 									if (!testPackageDependencies(serverPackageState, user, false, out state, out dependencies)) {
-										ServicePackageInstaller.Instance.InstallPackage(packageId, owner, user, InstallRecordOperationEnum.Startup, false);
+										ServicePackageInstaller.Instance.InstallPackage(packageId, owner, user, InstallRecordOperationEnum.InstallDemand, false);
 										if (serverPackageState.Package.ActualVersion.RestartRequired) {
-											state = ApplicationStateEnum.Restart;
+											state = ApplicationStateEnum.InstalledWithRestart;
 										}
 										else {
 											state = ApplicationStateEnum.Installing;
@@ -410,13 +410,13 @@ namespace ZalleTor.App.Core.Packages {
 					}
 				}
 				catch (ObsoleteStructureException) {
-					state = ApplicationStateEnum.ObsoleteVersion;
+					state = ApplicationStateEnum.ObsoletePackage;
 				}
 				// Everything else is done by service installer.
 			}
 			else {
 				// Operation is not permitted for this user.
-				state = ApplicationStateEnum.LaunchDenied;
+				state = ApplicationStateEnum.UnavailablePackage;
 			}
 			if (Logger.Log.IsDebugEnabled) {
 				Logger.Log.DebugFormat("Ukončuji zpracování požadavku na uživatelskou instalaci balíčku ID: \"{0}\", stav balíčku: \"{1}\".", packageId, state);
@@ -544,7 +544,7 @@ namespace ZalleTor.App.Core.Packages {
 					if (dependenciesInfo.AllHidden) {
 						ProcessDependencies(dependenciesInfo, user, doLaunch);
 						if (packageState.Package.ActualVersion.RestartRequired) {
-							state = ApplicationStateEnum.Restart;
+							state = ApplicationStateEnum.InstalledWithRestart;
 						}
 						else {
 							state = ApplicationStateEnum.Installing;
@@ -557,7 +557,7 @@ namespace ZalleTor.App.Core.Packages {
 				}
 				else {
 					// There are no dependencies, just launch.
-					state = ApplicationStateEnum.Launching;
+					state = ApplicationStateEnum.Ready;
 					hasDependencies = false;
 				}
 			}
@@ -567,7 +567,7 @@ namespace ZalleTor.App.Core.Packages {
 				}
 				// Covers both a dependency cycle and a dependency that cannot be installed.
 				// Returning true stops the callers from installing the requested package.
-				state = ApplicationStateEnum.DependenciesCacycled;
+				state = ApplicationStateEnum.DependencyError;
 				hasDependencies = true;
 			}
 			if (Logger.Log.IsDebugEnabled) {
@@ -603,7 +603,7 @@ namespace ZalleTor.App.Core.Packages {
 					// A dependency must exist, be installable and be available to this user. A
 					// package installed at startup in both system and user mode cannot be
 					// installed on request.
-					if (requestedPackageState == null || !requestedPackageState.IsInstallable || !UserPackageCache.Instance.IsUserPackageAvailable(user, requestedPackageState.PackageId) || (requestedPackageState.Package.ModeSystem == InstallModeSystemEnum.AtStartup && requestedPackageState.Package.ModeUser == InstallModeUserEnum.AtStartup)) {
+					if (requestedPackageState == null || !requestedPackageState.IsInstallable || !UserPackageCache.Instance.IsUserPackageAvailable(user, requestedPackageState.PackageId) || (requestedPackageState.Package.ModeSystem == InstallModeSystemEnum.Allways && requestedPackageState.Package.ModeUser == InstallModeUserEnum.Allways)) {
 						throw new DependencyException("Jeden ze závislých balíčků není možné nainstalovat.");
 					}
 					// The key tested is dependency.PackageId, but the key written is
@@ -645,7 +645,7 @@ namespace ZalleTor.App.Core.Packages {
 			// queued last.
 			foreach (PackageSimpleInfo package in definition.Predecessors) {
 				UserInfo owner = GetPackageOwner(package.PackageId, user);
-				ServicePackageInstaller.Instance.InstallPackage(package.PackageId, owner, user, InstallRecordOperationEnum.Startup, false);
+				ServicePackageInstaller.Instance.InstallPackage(package.PackageId, owner, user, InstallRecordOperationEnum.InstallDemand, false);
 			}
 			// The launch is enqueued before the install request, so it can run once the
 			// installation finishes.
@@ -653,7 +653,7 @@ namespace ZalleTor.App.Core.Packages {
 				ApplicationLauncher.Instance.EnqueueApplicationLaunch(definition.PackageId, user);
 			}
 			UserInfo packageOwner = GetPackageOwner(definition.PackageId, user);
-			ServicePackageInstaller.Instance.InstallPackage(definition.PackageId, packageOwner, user, InstallRecordOperationEnum.Startup, false);
+			ServicePackageInstaller.Instance.InstallPackage(definition.PackageId, packageOwner, user, InstallRecordOperationEnum.InstallDemand, false);
 		}
 
 		#endregion

@@ -9,13 +9,10 @@ using System.Threading;
 using System.ServiceModel;
 
 using log4net;
-using ZalleTor.App.CoreAPI.Registration;
 using ZalleTor.App.CoreAPI.Runtime;
-using ZalleTor.App.CoreAPI.WcfCommands;
 using ZalleTor.App.Base.Registration;
 using ZalleTor.App.Base.Runtime;
 using ZalleTor.App.Core.Clients;
-using ZalleTor.App.Core.Configuration;
 using ZalleTor.App.Core.Runtime;
 using ZalleTor.App.Core.Update;
 
@@ -412,16 +409,16 @@ namespace ZalleTor.App.Core.Registration
 				switch (ServiceRuntime.Configuration.Registration.IpVersion)
 				{
 					case "ipv6":
-						ipVer = ComputerInfoUtility.IpVersionEnum.IPv6;
+						ipVer = ComputerInfoUtility.IpVersionEnum.ipv6;
 						break;
 					case "ipv4":
 					default:
-						ipVer = ComputerInfoUtility.IpVersionEnum.IPv4;
+						ipVer = ComputerInfoUtility.IpVersionEnum.ipv4;
 						break;
 				}
 			}
 			else
-				ipVer = ComputerInfoUtility.IpVersionEnum.IPv4;
+				ipVer = ComputerInfoUtility.IpVersionEnum.ipv4;
 			var computerInfo = ComputerInfoUtility.GetComputerInfo(ipVer);
 			if (Logger.Log.IsDebugEnabled)
 			{

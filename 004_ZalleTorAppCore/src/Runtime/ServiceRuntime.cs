@@ -244,7 +244,7 @@ namespace ZalleTor.App.Core.Runtime
             get { return checkCache; }
         }
 
-        private static PackageFileCache checkCache = new PackageFileCache(Constants.CheckScriptDirName, PackageFileTypeEnum.CheckScript);
+        private static PackageFileCache checkCache = new PackageFileCache(Constants.CheckScriptDirName, PackageFileTypeEnum.ControlScript);
 
         /// <summary>
         /// Job pro záznam událostí auditu IS.

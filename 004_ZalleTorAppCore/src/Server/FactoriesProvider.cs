@@ -32,7 +32,7 @@ namespace ZalleTor.App.Core.Server
         /// <returns>Factory pro práci se soubory.</returns>
         internal static IFilesFactory GetFilesFactory()
         {
-            return (IFilesFactory)getRemoteObject(ServerServicesEnum.FilesService);
+            return (IFilesFactory)getRemoteObject(ServerServicesEnum.FilesFactory);
         }
 
         /// <summary>
@@ -41,7 +41,7 @@ namespace ZalleTor.App.Core.Server
         /// <returns>Factory pro práci s balíčky.</returns>
         internal static IPackageFactory GetPackageFactory()
         {
-            return (IPackageFactory)getRemoteObject(ServerServicesEnum.PackageService);
+            return (IPackageFactory)getRemoteObject(ServerServicesEnum.PackageFactory);
         }
 
 	    /// <summary>
@@ -50,7 +50,7 @@ namespace ZalleTor.App.Core.Server
 	    /// <returns>Factory pro práci s registrací stanice.</returns>
 	    internal static IRegistrationFactory GetRegistrationFactory()
 	    {
-            return (IRegistrationFactory)getRemoteObject(ServerServicesEnum.RegistrationService);
+            return (IRegistrationFactory)getRemoteObject(ServerServicesEnum.RegistrationFactory);
 	    }
 
         /// <summary>
@@ -59,7 +59,7 @@ namespace ZalleTor.App.Core.Server
         /// <returns>Factory pro práci s běhovým prostředím.</returns>
         internal static IRuntimeFactory GetRuntimeFactory()
         {
-            return (IRuntimeFactory)getRemoteObject(ServerServicesEnum.RuntimeService);
+            return (IRuntimeFactory)getRemoteObject(ServerServicesEnum.RuntimeFactory);
         }
 
         /// <summary>
@@ -68,7 +68,7 @@ namespace ZalleTor.App.Core.Server
         /// <returns>Factory pro práci s aktualizacemi.</returns>
         internal static IUpdateFactory GetUpdateFactory()
         {
-            return (IUpdateFactory)getRemoteObject(ServerServicesEnum.UpdateService);
+            return (IUpdateFactory)getRemoteObject(ServerServicesEnum.UpdateFactory);
         }
 
         /// <summary>
@@ -76,7 +76,7 @@ namespace ZalleTor.App.Core.Server
         /// </summary>
         internal static IIAuditFactory GetIAuditFactory()
         {
-            return (IIAuditFactory)getRemoteObject(ServerServicesEnum.IAuditService);
+            return (IIAuditFactory)getRemoteObject(ServerServicesEnum.IAuditFactory);
         }
     }
 }

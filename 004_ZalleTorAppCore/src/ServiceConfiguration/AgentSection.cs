@@ -1,7 +1,6 @@
 using System.Configuration;
 using ZalleTor.App.Core.ServiceConfiguration;
 using ZalleTor.App.Core.ServiceConfiguration.Elements;
-using ZalleTor.App.ConsoleExtension;
 
 namespace ZalleTor.App.Core.ServiceConfiguration
 {

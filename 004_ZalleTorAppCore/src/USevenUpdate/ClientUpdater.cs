@@ -231,7 +231,7 @@ namespace ZalleTor.App.Core.USevenUpdate
 		private bool installUpdate()
 		{
 			string updateDefinition = PathUtility.Combine(clientUpdatePath, UPDATE_DEFINITION_FILE);
-			Updater updater = new Updater(updateDefinition, clientUpdatePath, clientPath);
+			ZalleTor.Support.Actualizer.Updater updater = new ZalleTor.Support.Actualizer.Updater(updateDefinition, clientUpdatePath, clientPath);
 			Dictionary<string, string> variables = new Dictionary<string, string>();
 			// Replaces %CLIENT_PATH% in the update definition with the client directory before the
 			// upgrade check reads it.
@@ -243,7 +243,7 @@ namespace ZalleTor.App.Core.USevenUpdate
 			if (updater.CheckUpgradeAvailable())
 			{
 				ExitCodes resultCode = updater.DoUpgrade();
-				return resultCode == ExitCodes.Ok;
+				return resultCode == ExitCodes.InstallOk;
 			}
 			else
 				return true;

@@ -1,6 +1,4 @@
 using System;
-using ZalleTor.App.CoreAPI.Version;
-using ZalleTor.App.ServerAPI.Ping;
 using ZalleTor.App.CoreAPI.Runtime;
 using ZalleTor.App.CoreAPI;
 using ZalleTor.App.ServerAPI.Registration;
@@ -10,7 +8,6 @@ using ZalleTor.App.Base.Package;
 using ZalleTor.App.ServerAPI.Files;
 using ZalleTor.App.Core.Server;
 using ZalleTor.App.Core.Runtime;
-using ZalleTor.App.CoreAPI.ProcessAgent;
 
 namespace ZalleTor.App.Core.Update
 {
@@ -136,7 +133,7 @@ namespace ZalleTor.App.Core.Update
             try
             {
                 // Unlike the FilesProvider version, no security token is sent with this call.
-                var downloadSessionId = factory.StartDownload(filePath, out fileSize, out lastWriteTime);
+                var downloadSessionId = factory.StartDownload(filePath, ref fileSize, ref lastWriteTime);
                 ServiceRuntime.IsConnected = true;
                 return downloadSessionId;
             }

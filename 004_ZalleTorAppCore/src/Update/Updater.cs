@@ -11,9 +11,7 @@ using ZalleTor.App.Base.Package.Query;
 using ZalleTor.App.Base.Utility;
 using ZalleTor.App.Core.Packages;
 using ZalleTor.App.Core.Runtime;
-using ZalleTor.App.Base.Exceptions;
 using ZalleTor.App.Core.Packages.Installations;
-using ZalleTor.App.Core.Clients.Ws;
 
 namespace ZalleTor.App.Core.Update
 {

@@ -1,4 +1,3 @@
-using ZalleTor.App.Base.Ftp;
 
 namespace ZalleTor.App.Core.Files.Download
 {

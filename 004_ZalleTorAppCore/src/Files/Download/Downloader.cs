@@ -443,7 +443,7 @@ namespace ZalleTor.App.Core.Files.Download
 
 							break;
 
-						case FileDownloadStateEnum.BlockTooBig:
+						case FileDownloadStateEnum.FileChanged:
 							throw new DownloadException(string.Format("Zdrojový soubor \"{0}\" byl během stahování změněn.", sourceFilePath),
 								Files.Storage.StorageExceptionTypeEnum.DefinitionNotFits);
 
@@ -451,10 +451,10 @@ namespace ZalleTor.App.Core.Files.Download
 							throw new DownloadException(string.Format("Zdrojový soubor \"{0}\" na serveru neexistuje.", sourceFilePath),
 								Files.Storage.StorageExceptionTypeEnum.DefinitionNotFits);
 
-						case FileDownloadStateEnum.TicketNotFound:
+						case FileDownloadStateEnum.InvalidSession:
 							throw new TimeoutException(string.Format("Požadavek \"{0}\" vypršel, nebo není platný.", sessionId));
 
-						case FileDownloadStateEnum.ServerBusy:
+						case FileDownloadStateEnum.WaitFullQueue:
 							// A busy server pushes the next try back by FULL_QUEUE_DELAY seconds,
 							// which the sleep at the top of the loop then waits out.
 							this.nextDownloadTime = DateTime.UtcNow.AddSeconds(FULL_QUEUE_DELAY);

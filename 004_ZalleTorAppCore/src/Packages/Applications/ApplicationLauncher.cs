@@ -6,7 +6,6 @@ using ZalleTor.App.Base.Package;
 using ZalleTor.App.Base.Package.Query;
 using ZalleTor.App.Base.Utility;
 using ZalleTor.App.Core.Clients;
-using ZalleTor.App.Core.Configuration;
 using ZalleTor.App.Core.Packages.Installations;
 using ZalleTor.App.Core.Runtime;
 using ZalleTor.App.CoreAPI.Applications;

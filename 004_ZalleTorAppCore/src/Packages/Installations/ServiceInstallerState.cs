@@ -39,7 +39,7 @@ namespace ZalleTor.App.Core.Packages.Installations
             {
                 instance.lockActualState.EnterWriteLock();
                 instance.currentRequest = request;
-                instance.currentState = PackageAPI.InstallRequestProgressEnum.Preparing;
+                instance.currentState = PackageAPI.InstallRequestProgressEnum.Preparation;
                 instance.currentStart = DateTime.Now;
                 instance.totalDownloadFiles = 0;
                 instance.totalDownloadSize = 0;
@@ -91,7 +91,7 @@ namespace ZalleTor.App.Core.Packages.Installations
                             if (packageState.Package != null)
                             {
                                 result.IsHidden = packageState.Package.IsHidden;
-                                if (result.CurrentState == PackageAPI.InstallRequestProgressEnum.Executing)
+                                if (result.CurrentState == PackageAPI.InstallRequestProgressEnum.Running)
                                 {
                                     PackageVersion version = packageState.Package.ActualVersion;
                                     if (version != null)

@@ -5,7 +5,6 @@ namespace ZalleTor.App.Core.Packages.Installations
     using System.Threading;
 
     using ZalleTor.App.Base.Evidence;
-    using ZalleTor.App.Base.Exceptions;
     using ZalleTor.App.Base.Files;
     using ZalleTor.App.Base.Package;
     using ZalleTor.App.Base.Package.Installations;
@@ -394,7 +393,7 @@ namespace ZalleTor.App.Core.Packages.Installations
                         // where applicable, recorded the failure. The catch below therefore only
                         // logs and rethrows.
                         this.prepareProcessRequest(request, out packageState, installResult);
-                        ServiceInstallerState.LogActualState(InstallRequestProgressEnum.Installing);
+                        ServiceInstallerState.LogActualState(InstallRequestProgressEnum.Running);
                         if (!request.IsUpdate)
                         {
                             this.processNormalRequest(request, installResult, packageState);
@@ -452,7 +451,7 @@ namespace ZalleTor.App.Core.Packages.Installations
                     // Unexpected errors are written to the service log. For normal requests they
                     // are handled here, so run still dequeues the request. Update errors are
                     // rethrown to the InstallUpdate caller.
-                    ServiceLogCache.Log(request, ex.Message, ServiceEventEnum.Unknown, false, false);
+                    ServiceLogCache.Log(request, ex.Message, ServiceEventEnum.UnhandledException, false, false);
                     if (!request.IsUpdate)
                     {
                         ExceptionHandler.HandleUnhandledException(ex, string.Format("Během požadavku {1} balíčku ID: {0}, byla zachycena výjimka:", request.PackageId, request.RequestDescription));
@@ -488,7 +487,7 @@ namespace ZalleTor.App.Core.Packages.Installations
             actualPackageState = null;
             try
             {
-                ServiceInstallerState.LogActualState(InstallRequestProgressEnum.Initializing);
+                ServiceInstallerState.LogActualState(InstallRequestProgressEnum.Start);
                 if (!request.IsUninstall) // Instalace
                 {
                     this.prepareForInstallation(request, out actualPackageState, installResult);
@@ -504,15 +503,15 @@ namespace ZalleTor.App.Core.Packages.Installations
                 {
                     // Example with REQUEST_MAX_ATTEMPTS_COUNT = 3: the first three Ignorable
                     // failures are retried, and the fourth is converted to Fatal with
-                    // InstallationAttemptsExceeded.
+                    // AttemptsCountExpired.
                     if ((++request.AttemptsCount) <= REQUEST_MAX_ATTEMPTS_COUNT)
                     {
-                        ServiceInstallerState.LogActualState(InstallRequestProgressEnum.PreparingRepeat);
+                        ServiceInstallerState.LogActualState(InstallRequestProgressEnum.PreparationRepeat);
                     }
                     else
                     {
                         string description = string.Format("Vypršel počet pokusů opakování {1}.\nDůvod posledního pokusu o opakování: \"{0}\".", ex.Message, request.RequestDescription);
-                        installResult.SetError(description, InstallExitCodeEnum.InstallationAttemptsExceeded);
+                        installResult.SetError(description, InstallExitCodeEnum.AttemptsCountExpired);
                         // Changing the type on the same exception object is what makes
                         // processRequest and run stop retrying and dequeue the request.
                         ex.Type = InstallationPrepareException.TypeEnum.Fatal;
@@ -520,14 +519,14 @@ namespace ZalleTor.App.Core.Packages.Installations
                 }
                 else
                 {
-                    // Superable and Fatal failures both get the CheckScriptFailed exit code here,
+                    // Superable and Fatal failures both get the PrepareError exit code here,
                     // whatever the actual cause was.
                     string description = string.Format("{1} byla předčasně ukončena.\nDůvod ukončení: \"{0}\".", ex.Message, request.RequestDescription);
                     if (Logger.Log.IsWarnEnabled)
                     {
                         Logger.Log.WarnFormat(description);
                     }
-                    installResult.SetError(description, InstallExitCodeEnum.CheckScriptFailed);
+                    installResult.SetError(description, InstallExitCodeEnum.PrepareError);
                 }
                 // Ignorable failures are neither reported nor recorded, because the request will
                 // run again. Updates report nothing to the server.
@@ -664,16 +663,16 @@ namespace ZalleTor.App.Core.Packages.Installations
         /// <param name="restartRequired">Zda je po instalaci vyžadován restart.</param>
         private static void logEnd(InstallationRequest request, InstallationResult installResult, bool restartRequired)
         {
-            ServiceInstallerState.LogActualState(InstallRequestProgressEnum.Unknown);
+            ServiceInstallerState.LogActualState(InstallRequestProgressEnum.None);
             if (installResult.Completed)
             {
                 if (request.IsUninstall)
                 {
-                    ServiceLogCache.Log(request, ServiceEventEnum.UninstallationDone, true, false);
+                    ServiceLogCache.Log(request, ServiceEventEnum.UnInstallationEnd, true, false);
                 }
                 else
                 {
-                    ServiceLogCache.Log(request, ServiceEventEnum.InstallationDone, true, restartRequired);
+                    ServiceLogCache.Log(request, ServiceEventEnum.InstallationEnd, true, restartRequired);
                 }
             }
             else
@@ -690,7 +689,7 @@ namespace ZalleTor.App.Core.Packages.Installations
                 }
                 if (request.IsUninstall)
                 {
-                    ServiceLogCache.Log(request, description, ServiceEventEnum.UninstallationFailed, true, false);
+                    ServiceLogCache.Log(request, description, ServiceEventEnum.UnInstallationFailed, true, false);
                 }
                 else
                 {
@@ -708,14 +707,14 @@ namespace ZalleTor.App.Core.Packages.Installations
         {
             // Resets the progress shown for the current request, because a non-retried failure
             // ends its processing.
-            ServiceInstallerState.LogActualState(InstallRequestProgressEnum.Unknown);
+            ServiceInstallerState.LogActualState(InstallRequestProgressEnum.None);
             if (Logger.Log.IsWarnEnabled)
             {
                 Logger.Log.WarnFormat("Předčasně ukončuji {2} balíčku ID: {0}, z důvodu: \"{1}\"", request.PackageId, ex.Message, request.RequestDescription);
             }
             if (request.IsUninstall)
             {
-                ServiceLogCache.Log(request, ex.Message, ServiceEventEnum.UninstallationError, true, false);
+                ServiceLogCache.Log(request, ex.Message, ServiceEventEnum.UnInstallationError, true, false);
             }
             else
             {
@@ -736,11 +735,11 @@ namespace ZalleTor.App.Core.Packages.Installations
             }
             if (request.IsUninstall)
             {
-                ServiceLogCache.Log(request, ex.Message, ServiceEventEnum.UninstallPending, false, false);
+                ServiceLogCache.Log(request, ex.Message, ServiceEventEnum.UnInstallationRepeat, false, false);
             }
             else
             {
-                ServiceLogCache.Log(request, ex.Message, ServiceEventEnum.InstallPending, false, false);
+                ServiceLogCache.Log(request, ex.Message, ServiceEventEnum.InstallationRepeat, false, false);
             }
         }
 
@@ -760,7 +759,7 @@ namespace ZalleTor.App.Core.Packages.Installations
 
             if (request.IsUninstall)
             {
-                ServiceLogCache.Log(request, ServiceEventEnum.UninstallationStart, true, false);
+                ServiceLogCache.Log(request, ServiceEventEnum.UnInstallationStart, true, false);
             }
             else
             {
@@ -808,15 +807,15 @@ namespace ZalleTor.App.Core.Packages.Installations
                 // failing on later checks. For user packages it also fills
                 // request.ClientVariables, which getDestinationPath needs in preparePackageData.
                 this.testIsUserActive(request, actualPackageState);
-                ServiceInstallerState.LogActualState(InstallRequestProgressEnum.TestingDependencies);
+                ServiceInstallerState.LogActualState(InstallRequestProgressEnum.PreparationDependencies);
                 testDependencies(request, actualPackageState);
-                ServiceInstallerState.LogActualState(InstallRequestProgressEnum.CheckingInstalled);
+                ServiceInstallerState.LogActualState(InstallRequestProgressEnum.PreparationCheckScript);
                 // The check script runs after the dependency test, so unmet dependencies fail the
                 // request even when the script would report the package as already installed.
                 runCheckScript(request, actualPackageState.Package);
                 try
                 {
-                    ServiceInstallerState.LogActualState(InstallRequestProgressEnum.PreparingData);
+                    ServiceInstallerState.LogActualState(InstallRequestProgressEnum.PreparationPreparePackageData);
                     preparePackageData(request, actualPackageState, installResult);
                 }
                 catch (UnknownSecurityTokenException ex)
@@ -1276,11 +1275,11 @@ namespace ZalleTor.App.Core.Packages.Installations
             else // Pokud balíček není instalován nebo je nainstalován
             {
                 // Runs under System when the system mode allows installation at all.
-                if (systemMode != InstallModeSystemEnum.NeverInstall) // Pod systémem je asoň jednou definováno instalaj
+                if (systemMode != InstallModeSystemEnum.Never) // Pod systémem je asoň jednou definováno instalaj
                 {
                     this.startInstallation(agentProcess, UserInfo.System, installResult);
                 }
-                else if (userMode != InstallModeUserEnum.NeverInstall) // Je pouze pro přihlášeného uživatele, provede se jen když je nějaký uživatel aktivní na tomto počitači
+                else if (userMode != InstallModeUserEnum.Never) // Je pouze pro přihlášeného uživatele, provede se jen když je nějaký uživatel aktivní na tomto počitači
                 {
                     // If only the user mode allows installation, it still runs under System, but
                     // only while some user is logged on.
@@ -1290,12 +1289,12 @@ namespace ZalleTor.App.Core.Packages.Installations
                     }
                     else
                     {
-                        installResult.SetError("Žádný uživatel není přihlášen, instalace nemůže být dokončena.", InstallExitCodeEnum.InstallNoUserLogged);
+                        installResult.SetError("Žádný uživatel není přihlášen, instalace nemůže být dokončena.", InstallExitCodeEnum.NoUserLogged);
                     }
                 }
                 else // Zásady instalace balíčku používají definici "Nikdy neinstalovat", tedy instalace není možná
                 {
-                    installResult.SetError("Typ instalace je \"Nikdy neinstalovat\".", InstallExitCodeEnum.WrongInstallType);
+                    installResult.SetError("Typ instalace je \"Nikdy neinstalovat\".", InstallExitCodeEnum.NeverInstall);
                 }
             }
         }
@@ -1321,13 +1320,13 @@ namespace ZalleTor.App.Core.Packages.Installations
                 }
                 else
                 {
-                    installResult.SetError(string.Format("Uživatel \"{0}\" není přihlášen, odinstalace nemůže být dokončena.", user.Name), InstallExitCodeEnum.InstallUserNotLogged);
+                    installResult.SetError(string.Format("Uživatel \"{0}\" není přihlášen, odinstalace nemůže být dokončena.", user.Name), InstallExitCodeEnum.UserIsNotLogged);
                 }
             }
             else // Pokud balíček není instalován nebo je instalován
             {
                 // Either mode permitting installation is enough for a user package.
-                if (systemMode != InstallModeSystemEnum.NeverInstall || userMode != InstallModeUserEnum.NeverInstall) // Pod uživatelem je aspoň jednou definováno instalaj
+                if (systemMode != InstallModeSystemEnum.Never || userMode != InstallModeUserEnum.Never) // Pod uživatelem je aspoň jednou definováno instalaj
                 {
                     if (ClientCache.Instance.IsUserActive(user)) // Instalace, bude provedena jen pokud je uživatel aktivní
                     {
@@ -1335,12 +1334,12 @@ namespace ZalleTor.App.Core.Packages.Installations
                     }
                     else
                     {
-                        installResult.SetError(string.Format("Uživatel \"{0}\" není přihlášen, instalace nemůže být dokončena.", user.Name), InstallExitCodeEnum.InstallUserNotLogged);
+                        installResult.SetError(string.Format("Uživatel \"{0}\" není přihlášen, instalace nemůže být dokončena.", user.Name), InstallExitCodeEnum.UserIsNotLogged);
                     }
                 }
                 else // Zásady instalace balíčku používají definici "Nikdy neinstalovat", tedy instalace není možná
                 {
-                    installResult.SetError("Typ instalace je \"Nikdy neinstalovat\".", InstallExitCodeEnum.WrongInstallType);
+                    installResult.SetError("Typ instalace je \"Nikdy neinstalovat\".", InstallExitCodeEnum.NeverInstall);
                 }
             }
         }
@@ -1371,7 +1370,7 @@ namespace ZalleTor.App.Core.Packages.Installations
             }
             else
             {
-                installResult.SetError(errorDescription, InstallExitCodeEnum.UnknownError);
+                installResult.SetError(errorDescription, InstallExitCodeEnum.ProcessExecutionError);
             }
         }
 
@@ -1433,7 +1432,7 @@ namespace ZalleTor.App.Core.Packages.Installations
                 // reported to the server as an empty result.
                 if (installResult.ExitCode == -99999)
                 {
-                    installResult.SetError("Prázdný výsledek instalace.", InstallExitCodeEnum.Unknown);
+                    installResult.SetError("Prázdný výsledek instalace.", InstallExitCodeEnum.EmptyResult);
                 }
 
                 try

@@ -357,14 +357,14 @@ namespace ZalleTor.App.Core.Packages.Query
             {
                 switch (packageState.Package.ModeSystem)
                 {
-                    case InstallModeSystemEnum.Always:
+                    case InstallModeSystemEnum.Allways:
                         isPackageInstallationNeeded = true;
                         break;
-                    case InstallModeSystemEnum.OneTime:
+                    case InstallModeSystemEnum.Automatically:
                         // Vlastník registru je buď uživatel, nebo systém.
                         isPackageInstallationNeeded = Registrykeeper.Instance.IsPackageInstallationNeeded(packageState, owner);
                         break;
-                    case InstallModeSystemEnum.No:
+                    case InstallModeSystemEnum.Never:
                         isPackageInstallationNeeded = false;
                         break;
                     default:
@@ -379,16 +379,16 @@ namespace ZalleTor.App.Core.Packages.Query
                 {
                     switch (packageState.Package.ModeUser)
                     {
-                        case InstallModeUserEnum.Always:
+                        case InstallModeUserEnum.Allways:
                             isPackageInstallationNeeded = true;
                             break;
-                        case InstallModeUserEnum.OneTime:
+                        case InstallModeUserEnum.Automatically:
                             isPackageInstallationNeeded = Registrykeeper.Instance.IsPackageInstallationNeeded(packageState, owner);
                             break;
-                        case InstallModeUserEnum.No:
+                        case InstallModeUserEnum.Never:
                             isPackageInstallationNeeded = false;
                             break;
-                        case InstallModeUserEnum.Wait:
+                        case InstallModeUserEnum.OnDemand:
                             // Wait mode never queues an install; it only repairs the registry's
                             // WrongDefinition marking so the package stays offered on demand.
                             processOnDemandPackage(packageState, owner);
@@ -435,27 +435,27 @@ namespace ZalleTor.App.Core.Packages.Query
             {
                 isPackageInstallationNeeded = Registrykeeper.Instance.IsPackageInstallationNeeded(packageState, owner);
             }
-            else if (packageState.Package.ModeSystem == InstallModeSystemEnum.Always
-                || packageState.Package.ModeUser == InstallModeUserEnum.Always
+            else if (packageState.Package.ModeSystem == InstallModeSystemEnum.Allways
+                || packageState.Package.ModeUser == InstallModeUserEnum.Allways
                 )
             {
                 isPackageInstallationNeeded = true;
             }
-            else if (packageState.Package.ModeSystem == InstallModeSystemEnum.No
-                && packageState.Package.ModeUser == InstallModeUserEnum.No
+            else if (packageState.Package.ModeSystem == InstallModeSystemEnum.Never
+                && packageState.Package.ModeUser == InstallModeUserEnum.Never
                 )
             {
                 // Balíček se nemá instalovat uživatelsky ani systémově.
                 isPackageInstallationNeeded = false;
             }
-            else if (packageState.Package.ModeSystem == InstallModeSystemEnum.OneTime ||
-                packageState.Package.ModeUser == InstallModeUserEnum.OneTime)
+            else if (packageState.Package.ModeSystem == InstallModeSystemEnum.Automatically ||
+                packageState.Package.ModeUser == InstallModeUserEnum.Automatically)
             {
                 // Balíček se má jednou instalovat na systém. Od toho se odvíjí instalace pro uživatele.
                 // Zda už byl jednou nainstalován v rámci uživatele, je odděleno od operace systému.
                 isPackageInstallationNeeded = Registrykeeper.Instance.IsPackageInstallationNeeded(packageState, owner);
             }
-            else if (packageState.Package.ModeUser == InstallModeUserEnum.Wait)
+            else if (packageState.Package.ModeUser == InstallModeUserEnum.OnDemand)
             {
                 // Balíček není potřeba instalovat, čeká na reakci uživatele.
                 processOnDemandPackage(packageState, owner);
@@ -575,10 +575,10 @@ namespace ZalleTor.App.Core.Packages.Query
                                 if (registryItem.IsUninstallable)
                                 {
                                     // Balíček může být odinstalován - lze odinstalovat.
-                                    ServiceRuntime.Instance.PackageInstaller.UninstallPackage(packageId, user, UserInfo.System, InstallRecordOperationEnum.ForcedUninstall);
+                                    ServiceRuntime.Instance.PackageInstaller.UninstallPackage(packageId, user, UserInfo.System, InstallRecordOperationEnum.UninstallAutomatic, false);
                                 }
                                 // Nainstaluji balíček.
-                                ServiceRuntime.Instance.PackageInstaller.InstallPackage(packageId, user, UserInfo.System, InstallRecordOperationEnum.ForcedInstall);
+                                ServiceRuntime.Instance.PackageInstaller.InstallPackage(packageId, user, UserInfo.System, InstallRecordOperationEnum.InstallAutomatic, false);
                             }
                             else
                             {
@@ -589,7 +589,7 @@ namespace ZalleTor.App.Core.Packages.Query
                         else
                         {
                             // Balíček by měl být nainstalován.
-                            ServiceRuntime.Instance.PackageInstaller.InstallPackage(packageId, user, UserInfo.System, InstallRecordOperationEnum.ForcedInstall);
+                            ServiceRuntime.Instance.PackageInstaller.InstallPackage(packageId, user, UserInfo.System, InstallRecordOperationEnum.InstallAutomatic, false);
                         }
                     }
                     else
@@ -606,14 +606,14 @@ namespace ZalleTor.App.Core.Packages.Query
                         else
                         {
                             // Balíček je nainstalován, ale může být upgradován
-                            ServiceRuntime.Instance.PackageInstaller.InstallPackage(packageId, user, UserInfo.System, InstallRecordOperationEnum.ForcedInstall);
+                            ServiceRuntime.Instance.PackageInstaller.InstallPackage(packageId, user, UserInfo.System, InstallRecordOperationEnum.InstallAutomatic, false);
                         }
                     }
                 }
                 else
                 {
                     // Balíček není v seznamu nainstalovaných balíčků - musí být nainstalován
-                    ServiceRuntime.Instance.PackageInstaller.InstallPackage(packageId, user, UserInfo.System, InstallRecordOperationEnum.ForcedInstall);
+                    ServiceRuntime.Instance.PackageInstaller.InstallPackage(packageId, user, UserInfo.System, InstallRecordOperationEnum.InstallAutomatic, false);
                 }
             }
         }
@@ -695,7 +695,7 @@ namespace ZalleTor.App.Core.Packages.Query
             }
             else
             {
-                ServiceRuntime.Instance.PackageInstaller.UninstallPackage(packageId, user, UserInfo.System, InstallRecordOperationEnum.ProgramRemoved, deleteData);
+                ServiceRuntime.Instance.PackageInstaller.UninstallPackage(packageId, user, UserInfo.System, InstallRecordOperationEnum.UninstallAutomatic, deleteData);
             }
         }
         #endregion
@@ -811,7 +811,7 @@ namespace ZalleTor.App.Core.Packages.Query
                 foreach (Dependency dependency in package.PackageDependencies)
                 {
                     // Slepá ulička se definuje pouze závislostí na "Instalovat".
-                    if (dependency.Type == DependencyTypeEnum.ForceInstallation)
+                    if (dependency.Type == DependencyTypeEnum.Requires)
                     {
                         ActualPackageState packageState;
                         if (!tryGetPackageState(dependency.PackageId, out packageState))
@@ -901,7 +901,7 @@ namespace ZalleTor.App.Core.Packages.Query
                 foreach (Dependency dependency in package.PackageDependencies)
                 {
                     if (packageList.Contains(dependency.PackageId)
-                        && (dependency.Type == DependencyTypeEnum.ForceInstallation || dependency.Type == DependencyTypeEnum.WhateverInstallation)
+                        && (dependency.Type == DependencyTypeEnum.Requires || dependency.Type == DependencyTypeEnum.MustBeAfter)
                         )
                     {
                         isLinkSet = true;

@@ -342,7 +342,7 @@ namespace ZalleTor.App.Core.Packages.Query {
 
             // posílá se bublinková hláška ?
             if (!isDifferencialQuery) {
-                this.showUserMessage(ServiceEventEnum.SyncInProgress, queryUsers, showInTray);
+                this.showUserMessage(ServiceEventEnum.ApplicationListRefreshStart, queryUsers, showInTray);
             }
 
             try {
@@ -353,7 +353,7 @@ namespace ZalleTor.App.Core.Packages.Query {
                     this.proceedResponse(response, isDifferencialQuery, isPeriodicalQuery, queryUsers);
 
                     if (!isDifferencialQuery) {
-                        this.showUserMessage(ServiceEventEnum.SyncFinished, queryUsers, showInTray);
+                        this.showUserMessage(ServiceEventEnum.ApplicationListRefreshEnd, queryUsers, showInTray);
                     }
 
                     this.rwLocker.EnterWriteLock();
@@ -364,7 +364,7 @@ namespace ZalleTor.App.Core.Packages.Query {
                     }
                 } else {
                     if (!isDifferencialQuery) {
-                        this.showUserMessage(ServiceEventEnum.SyncFailed, queryUsers, showInTray);
+                        this.showUserMessage(ServiceEventEnum.ApplicationListRefreshError, queryUsers, showInTray);
 
                         // After a failed full query a new full query is retried after the shorter
                         // differential period, e.g. in 600 s instead of 3600 s.
@@ -380,7 +380,7 @@ namespace ZalleTor.App.Core.Packages.Query {
                 }
             } catch {
                 if (!isDifferencialQuery) {
-                    this.showUserMessage(ServiceEventEnum.SyncFailed, queryUsers, showInTray);
+                    this.showUserMessage(ServiceEventEnum.ApplicationListRefreshError, queryUsers, showInTray);
                 }
                 throw;
             }

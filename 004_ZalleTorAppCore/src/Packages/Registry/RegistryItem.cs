@@ -177,26 +177,8 @@ namespace ZalleTor.App.Core.Packages.Registry
             if (newPackageState == null)
                 return true;
 
-            // The new package's mode decides, so changing the mode on the server takes effect
-            // right away.
-            var reinstallMode = newPackageState.Package.ReinstallMode;
-            switch (reinstallMode)
-            {
-                case ReinstallModeEnum.IfDefinitionChanged:
-                    return !localPackageState.Equals(newPackageState);
-
-                case ReinstallModeEnum.IfPackageChanged:
-                    return !localPackageState.Package.Equals(newPackageState.Package);
-
-                case ReinstallModeEnum.IfElementsChanged:
-                    // Like IfPackageChanged, but executable timing dates also count as a change.
-                    return !localPackageState.Package.Equals(newPackageState.Package, includeExecutablesTimingsDates: true);
-
-                case ReinstallModeEnum.Never:
-                    return false;
-                default:
-                    throw new NotImplementedException("Neznámý typ reinstalace: " + reinstallMode);
-            }
+            // The new package's mode decides (ActualPackageState.IsReinstallNeeded).
+            return localPackageState.IsReinstallNeeded(newPackageState);
         }
         
 

@@ -4,9 +4,7 @@ using System.Xml.Serialization;
 using System.Xml.Schema;
 using ZalleTor.App.Base.Package.Query;
 using ZalleTor.App.Base.Package;
-using ZalleTor.App.Base.Security;
 using ZalleTor.App.Core.Files.Storage;
-using ZalleTor.App.Base.Storage.Deployment;
 
 namespace ZalleTor.App.Core.Packages.Registry
 {

@@ -168,9 +168,9 @@ namespace ZalleTor.App.Core.Packages.Registry
 				{
 					foreach (Dependency requirePag in package.PackageDependencies)
 					{
-						// Only RequiredPackage dependencies are checked; all other dependency
+						// Only Requires dependencies are checked; all other dependency
 						// types are ignored here.
-						if (requirePag.Type == DependencyTypeEnum.RequiredPackage)
+						if (requirePag.Type == DependencyTypeEnum.Requires)
 						{
 							// The PackageCache lookup runs while the read lock is held, so it must
 							// never call back into this keeper for a write lock.

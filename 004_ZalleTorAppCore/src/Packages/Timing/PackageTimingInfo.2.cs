@@ -67,7 +67,7 @@ namespace ZalleTor.App.Core.Packages.Timing
 				{
                     // Schedules whose end date lies before dateFrom are skipped so an expired
                     // schedule cannot produce the earliest date.
-                    if (info.EndType == RecurrenceEndType.AfterDate && info.EndDate < dateFrom)
+                    if (info.EndType == RecurrenceEndType.EndDate && info.EndDate < dateFrom)
                         continue;
 
 					DateTime currentDate = generator.GetNextRecurrenceDate(info, dateFrom);
@@ -91,7 +91,7 @@ namespace ZalleTor.App.Core.Packages.Timing
 			// Schedule types not listed here yield null and are ignored by ComputeNextRunDate.
 			switch (definition.ScheduleType)
 			{
-				case ScheduleTypeEnum.Minutely:
+				case ScheduleTypeEnum.Minutly:
 					MinutelyRecurrenceInfo recurenceMinutely = new MinutelyRecurrenceInfo();
 					setBaseRecurrenceInfo(recurenceMinutely, definition);
 					recurenceMinutely.OccureEvery = definition.Periodicity;
@@ -131,7 +131,7 @@ namespace ZalleTor.App.Core.Packages.Timing
 					MonthlyRecurrenceInfo recurenceMonthly = new MonthlyRecurrenceInfo();
 					setBaseRecurrenceInfo(recurenceMonthly, definition);
 					recurenceMonthly.OccureEvery = definition.Periodicity;
-					recurenceMonthly.OccurenceType = OccurenceType.OnDay;
+					recurenceMonthly.OccurenceType = OccurenceType.OnSpecificDay;
 					recurenceMonthly.OccureOnDay = definition.DayOfMonth;
 					recurenceMonthly.BackwardDays = definition.DayOfMonthBackwards;
 					info = recurenceMonthly;
@@ -141,7 +141,7 @@ namespace ZalleTor.App.Core.Packages.Timing
 					YearlyRecurrenceInfo recurenceYearly = new YearlyRecurrenceInfo();
 					setBaseRecurrenceInfo(recurenceYearly, definition);
 					recurenceYearly.OccureEvery = definition.Periodicity;
-					recurenceYearly.OccurenceType = OccurenceType.OnDay;
+					recurenceYearly.OccurenceType = OccurenceType.OnSpecificDay;
 					// Only day and month of DayOfYear are used; its year is ignored.
 					recurenceYearly.OccureOnDay = definition.DayOfYear.Day;
 					recurenceYearly.OccureOnMonth = definition.DayOfYear.Month;
@@ -162,10 +162,10 @@ namespace ZalleTor.App.Core.Packages.Timing
 			if (end != null)
 			{
 				info.EndDate = (DateTime)end;
-				info.EndType = RecurrenceEndType.AfterDate;
+				info.EndType = RecurrenceEndType.EndDate;
 			}
 			else
-				info.EndType = RecurrenceEndType.None;
+				info.EndType = RecurrenceEndType.NoEndDate;
 
 			info.StartDate = start;
 			// Week boundaries follow the culture of the running process, so weekly results may

@@ -336,7 +336,7 @@ namespace ZalleTor.App.Core.Packages.Timing
               info.Id.PackageId,
               info.Id.User,
               UserInfo.System,
-              ZalleTor.App.Base.Evidence.InstallRecordOperationEnum.TimingJob,
+              ZalleTor.App.Base.Evidence.InstallRecordOperationEnum.InstallTimed,
               false
             );
 
