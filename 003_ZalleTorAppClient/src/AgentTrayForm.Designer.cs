@@ -29,7 +29,7 @@ namespace ZalleTor.App.Client {
                     components.Dispose();
                 }
 
-                Notifier.Instance.Dispose();
+                Notifier.Instance?.Dispose();
                 notifyIconSysTray.Dispose();
                 ZalleTor.App.Client.Runtime.AgentGuiRuntime.Instance.ConnectedChanged -= onConnectedChanged;
             }

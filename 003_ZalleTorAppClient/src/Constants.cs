@@ -2,8 +2,6 @@ namespace ZalleTor.App.Client {
     using System.ServiceModel;
     using System.ServiceModel.Channels;
     using ZalleTor.App.CoreAPI;
-    using ZalleTor.App.CoreAPI.Core;
-    using ZalleTor.App.CoreAPI.Data;
 
     internal class Constants : Base.CommonConstants {
 

@@ -2,7 +2,6 @@ using System.Windows.Forms;
 using log4net;
 using ZalleTor.App.Client.Runtime;
 using ZalleTor.App.Client.Packages;
-using ZalleTor.App.Client.Runtime.Configuration;
 using ZalleTor.App.Client.Service;
 using System.Net.Sockets;
 using System.Runtime.Remoting;

@@ -181,7 +181,7 @@ namespace ZalleTor.App.Client
 		{
 			try {
 				Process current = Process.GetCurrentProcess();
-				Process[] array = Process.GetProcessesByName(current.ProcessName);
+				Process[] array = Array.FindAll(Process.GetProcesses(), p => isProgram(p, current.ProcessName));
 				foreach (Process process in array) {
 					// The current process is skipped so that /kill does not end itself before the
 					// others.
@@ -200,6 +200,27 @@ namespace ZalleTor.App.Client
 			catch (Exception ex) {
 				Logger.Log.Error("Chyba zabíjení ostatních procesů!", ex);
 			}
+		}
+		
+		/// <summary>
+		/// Under Mono another managed process carries the runtime's name; its command line then names the exe.
+		/// </summary>
+		private static bool isProgram(Process process, string name)
+		{
+			try {
+				if (process.ProcessName == name)
+					return true;
+				if (process.ProcessName.StartsWith("mono")) {
+					foreach (string arg in File.ReadAllText("/proc/" + process.Id + "/cmdline").Split('\0')) {
+						if (string.Equals(Path.GetFileName(arg.Replace('\\', '/')), name + ".exe", StringComparison.OrdinalIgnoreCase))
+							return true;
+					}
+				}
+			}
+			catch (Exception) {
+				// the process has ended meanwhile
+			}
+			return false;
 		}
 		
 		#region exceptions

@@ -62,9 +62,9 @@ namespace ZalleTor.App.Client.Applications
 				case UserPackagePropertyEnum.State:
 					return getDisplayState(package.State);
 				case UserPackagePropertyEnum.Installed:
-					// The installation date is shown only for the OK state; any other state shows
+					// The installation date is shown only for the IsInstalled state; any other state shows
 					// an empty cell.
-					if (package.State == UserPackageStateEnum.OK)
+					if (package.State == UserPackageStateEnum.IsInstalled)
 						return package.InstallationDate;
 					return null;
 				case UserPackagePropertyEnum.Description:
@@ -80,21 +80,21 @@ namespace ZalleTor.App.Client.Applications
 		private static string getDisplayState(UserPackageStateEnum state)
 		{
 			switch (state) {
-				case UserPackageStateEnum.AwaitingInstall:
+				case UserPackageStateEnum.Available:
 					return "K instalaci";
-				case UserPackageStateEnum.BadStructure:
+				case UserPackageStateEnum.ErrorStructure:
 					return "Chybná struktura balíčku";
-				case UserPackageStateEnum.DependencyError:
+				case UserPackageStateEnum.DependencyFailed:
 					return "Chyba závislosti";
-				case UserPackageStateEnum.UninstallError:
+				case UserPackageStateEnum.UninstallationFailed:
 					return "Odinstalace selhala";
-				case UserPackageStateEnum.InstallError:
+				case UserPackageStateEnum.InstallationFailed:
 					return "Instalace selhala";
-				case UserPackageStateEnum.InstallQueue:
+				case UserPackageStateEnum.IsInInstallQueue:
 					return "Ve frontě pro instalaci";
-				case UserPackageStateEnum.Installing:
+				case UserPackageStateEnum.Ready:
 					return "Probíhá instalace";
-				case UserPackageStateEnum.OK:
+				case UserPackageStateEnum.IsInstalled:
 					return "Nainstalováno";
 				default:
 					// Any state without a case here throws, which also breaks grid display for

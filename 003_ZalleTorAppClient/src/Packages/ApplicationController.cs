@@ -9,10 +9,8 @@ using ZalleTor.App.Client.Runtime;
 using ZalleTor.App.Client.Service;
 using ZalleTor.App.CoreAPI.Applications;
 using ZalleTor.App.CoreAPI.Packages;
-using ZalleTor.App.CoreAPI.Version;
 using ZalleTor.App.Base.Package;
 using ZalleTor.App.CoreAPI.Log;
-using ZalleTor.App.CoreAPI.Service.Consumer;
 using ZalleTor.App.CoreAPI.Packages.Dependencies;
 using System.Collections.Generic;
 
@@ -63,7 +61,7 @@ namespace ZalleTor.App.Client.Packages
 			{
 				// The pre-install question is shown only for packages that are not installed; an
 				// installed package starts without asking.
-				if (package.State == UserPackageStateEnum.UnInstalled)
+				if (package.State == UserPackageStateEnum.Available)
 				{
 					if (!DisplayPreInstallQuestion(package))
 					{
@@ -77,7 +75,7 @@ namespace ZalleTor.App.Client.Packages
 				}
 
                 // Both out values come from the service call below; dependenciesInfo is used only
-                // in the DependenciesNotFulfilled case.
+                // in the UnmetDependencies case.
                 PackageDependenciesInfo dependenciesInfo;
                 // Volani sluzby
                 ApplicationLaunchInfo launchInfo;
@@ -95,32 +93,33 @@ namespace ZalleTor.App.Client.Packages
 
 					switch (launchState)
 					{
-						case ApplicationStateEnum.ReadyToRun:
+						case ApplicationStateEnum.Ready:
 							{
 								ApplicationLauncher.Instance.LaunchApplication(launchInfo);
 							}
 							break;
 
-						case ApplicationStateEnum.Running:
+						case ApplicationStateEnum.Installing:
 							{
 								Notifier.Instance.DisplayWarning("Aplikace", string.Format("Probíhá instalace aplikace \"{0}\".\r\nVyčkejte do doby než bude nainstalována.", package.Name));
 							}
 							break;
 
-						case ApplicationStateEnum.RestartRequired:
+						case ApplicationStateEnum.InstalledWithRestart:
 							{
 								Notifier.Instance.DisplayWarning("Aplikace", string.Format("Probíhá instalace aplikace \"{0}\".\r\nVyčkejte do doby než bude nainstalována.\r\n(Bude vyžadován restart.)", package.Name));
 							}
 							break;
 
-						case ApplicationStateEnum.Unrunnable:
+						case ApplicationStateEnum.NotLaunchable:
+						case ApplicationStateEnum.ProcessError:
 							{
 								Dialogs.ShowError(string.Format("Aplikaci \"{0}\" není možné spustit.", package.Name));
 							}
 							break;
 
-						case ApplicationStateEnum.NotRegistered:
-						case ApplicationStateEnum.NotProvided:
+						case ApplicationStateEnum.UnavailablePackage:
+						case ApplicationStateEnum.NotInstallable:
 							{
 								Dialogs.ShowError(string.Format("Aplikace \"{0}\" již není v tuto chvíli dostupná.", package.Name));
 							}
@@ -132,7 +131,7 @@ namespace ZalleTor.App.Client.Packages
 							}
 							break;
 
-                        case ApplicationStateEnum.DependenciesNotFulfilled:
+                        case ApplicationStateEnum.UnmetDependencies:
                             {
                                 // The default answer is No; passing true starts the dependency
                                 // processing with a run request, whereas Install and ReInstall
@@ -144,7 +143,7 @@ namespace ZalleTor.App.Client.Packages
                             }
                             break;
 
-						case ApplicationStateEnum.AnotherVersionExists:
+						case ApplicationStateEnum.ObsoletePackage:
 							{
 								// A null launchInfo means no older version is installed to fall
 								// back on, so there is only an informational message.
@@ -168,7 +167,7 @@ namespace ZalleTor.App.Client.Packages
 							}
 							break;
 
-						case ApplicationStateEnum.InvalidPackageDigest:
+						case ApplicationStateEnum.RestartRequired:
 							{
 								Dialogs.ShowWarning(string.Format("Před spuštěním aplikace \"{0}\" je potřeba restartovat stanici."
 									, package.Name));
@@ -208,7 +207,7 @@ namespace ZalleTor.App.Client.Packages
 		}
 
 		/// <summary>
-		/// Returns false only when a Question-mode prompt is answered No; an empty question text,
+		/// Returns false only when a QuestionYesNo-mode prompt is answered No; an empty question text,
 		/// Information, Warning, None and unknown modes all let the action go on.
 		/// </summary>
 		private static bool DisplayPreInstallQuestion(UserPackage package)
@@ -232,7 +231,7 @@ namespace ZalleTor.App.Client.Packages
 					return true;
 				}
 
-				case PackageQuestionModeEnum.Question:
+				case PackageQuestionModeEnum.QuestionYesNo:
 				{
 					return Dialogs.ShowQuestionYesNoDefaultNo(package.QuestionText);
 				}
@@ -300,7 +299,7 @@ namespace ZalleTor.App.Client.Packages
 				ApplicationStateEnum returnState = ServiceProvider.InstallApplication(package.PackageId, false, false, out dependenciesInfo);
 				switch (returnState)
 				{
-					case ApplicationStateEnum.AnotherVersionExists:
+					case ApplicationStateEnum.ObsoletePackage:
 						{
 							Dialogs.ShowWarning(string.Format("Na serveru se připravuje nová verze aplikace \"{0}\".\r\nOpakujte akci později prosím.", package.Name));
 						}
@@ -312,7 +311,7 @@ namespace ZalleTor.App.Client.Packages
 						}
 						break;
 
-                    case ApplicationStateEnum.DependenciesNotFulfilled:
+                    case ApplicationStateEnum.UnmetDependencies:
                         {
                             if (Dialogs.ShowQuestionYesNoDefaultNo(PrepareDependencyQuestion(dependenciesInfo, "nainstalovat", package.Name)))
                             {
@@ -320,6 +319,12 @@ namespace ZalleTor.App.Client.Packages
                             }
                         }
                         break;
+
+					case ApplicationStateEnum.ProcessError:
+						{
+							Dialogs.ShowError(string.Format("Při zpracování požadavku pro aplikaci \"{0}\" došlo k chybě.", package.Name));
+						}
+						break;
 
 					// Every state without its own case, including unexpected ones, is reported as
 					// an install that will happen.
@@ -364,14 +369,20 @@ namespace ZalleTor.App.Client.Packages
 			if (AgentGuiRuntime.Instance.ConnectionState != ConnectionStateEnum.DisconnectedFromService)
 			{
                 PackageDependenciesInfo dependenciesInfo;
-				// Dependency states are not handled here; anything but AnotherVersionExists is
+				// Dependency states are not handled here; anything but ObsoletePackage and ProcessError is
 				// reported as a removal that will happen.
 				ApplicationStateEnum returnState = ServiceProvider.InstallApplication(package.PackageId, false, true, out dependenciesInfo);
 				switch (returnState)
 				{
-					case ApplicationStateEnum.AnotherVersionExists:
+					case ApplicationStateEnum.ObsoletePackage:
 						{
 							Dialogs.ShowWarning(string.Format("Na serveru se připravuje nová verze aplikace \"{0}\".\r\nOpakujte akci později prosím.", package.Name));
+						}
+						break;
+
+					case ApplicationStateEnum.ProcessError:
+						{
+							Dialogs.ShowError(string.Format("Při zpracování požadavku pro aplikaci \"{0}\" došlo k chybě.", package.Name));
 						}
 						break;
 
@@ -422,7 +433,7 @@ namespace ZalleTor.App.Client.Packages
 				ApplicationStateEnum returnState = ServiceProvider.InstallApplication(package.PackageId, true, false, out dependenciesInfo);
 				switch (returnState)
 				{
-					case ApplicationStateEnum.AnotherVersionExists:
+					case ApplicationStateEnum.ObsoletePackage:
 						{
 							Dialogs.ShowWarning(string.Format("Na serveru se připravuje nová verze aplikace \"{0}\".\r\nOpakujte akci později prosím.", package.Name));
 						}
@@ -434,12 +445,18 @@ namespace ZalleTor.App.Client.Packages
 						}
 						break;
 
-					case ApplicationStateEnum.DependenciesNotFulfilled:
+					case ApplicationStateEnum.UnmetDependencies:
 						{
                             if (Dialogs.ShowQuestionYesNoDefaultNo(PrepareDependencyQuestion(dependenciesInfo, "nainstalovat", package.Name)))
                             {
                                 ServiceProvider.ProcessDependencies(dependenciesInfo, false);
                             }
+						}
+						break;
+
+					case ApplicationStateEnum.ProcessError:
+						{
+							Dialogs.ShowError(string.Format("Při zpracování požadavku pro aplikaci \"{0}\" došlo k chybě.", package.Name));
 						}
 						break;
 

@@ -370,7 +370,7 @@ namespace ZalleTor.App.Client.Packages {
 				instance.lockerNames.ExitReadLock();
 			}
 			// Server lookup only when online; failures are logged and the empty result stands.
-			if (string.IsNullOrEmpty(result) && AgentGuiRuntime.Instance.ConnectionState != ConnectionStates.Offline) {
+			if (string.IsNullOrEmpty(result) && AgentGuiRuntime.Instance.ConnectionState != ConnectionStateEnum.DisconnectedFromService) {
                 try {
 				result = ServiceProvider.GetPackageName(packageId);
 					if (!string.IsNullOrEmpty(result)) {

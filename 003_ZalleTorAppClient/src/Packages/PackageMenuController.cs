@@ -53,7 +53,7 @@ namespace ZalleTor.App.Client.Packages
             popupMenu.BeginUpdate();
             clearMenu(popupMenu);
             // When disconnected, the menu is only cleared and shows just the fixed commands.
-            if (AgentGuiRuntime.Instance.ConnectionState != ConnectionStateEnum.Disconnected)
+            if (AgentGuiRuntime.Instance.ConnectionState != ConnectionStateEnum.DisconnectedFromService)
             {
                 List<UserPackage> packages = PackageCache.Instance.GetPackages();
                 if (Logger.Log.IsDebugEnabled) Logger.Log.DebugFormat("Generuji menu pro {0} balíčků...", packages.Count);
@@ -77,24 +77,22 @@ namespace ZalleTor.App.Client.Packages
 
         /// <summary>
         /// Returns whether the package appears in the menu, and through enabled whether it can be
-        /// clicked. TerminalDeactivatedNew is shown but disabled.
+        /// clicked. ErrorStructure is shown but disabled.
         /// </summary>
         private static bool isPackageForMenu(UserPackageStateEnum state, out bool enabled)
         {
             switch (state)
             {
-                case UserPackageStateEnum.TerminalDeactivatedNew:
+                case UserPackageStateEnum.ErrorStructure:
                     enabled = false;
                     return true;
-                case UserPackageStateEnum.NotAssigned:
-                case UserPackageStateEnum.TerminalDeactivated:
-                    enabled = false;
-                    return false;
-                case UserPackageStateEnum.ApplicationInstalled:
-                case UserPackageStateEnum.Installable:
-                case UserPackageStateEnum.Obsolete:
-                case UserPackageStateEnum.TerminalManuallyDeleted:
-                case UserPackageStateEnum.TerminalNeedsNewVersion:
+                case UserPackageStateEnum.Ready:
+                case UserPackageStateEnum.IsInstalled:
+                case UserPackageStateEnum.Available:
+                case UserPackageStateEnum.IsInInstallQueue:
+                case UserPackageStateEnum.InstallationFailed:
+                case UserPackageStateEnum.UninstallationFailed:
+                case UserPackageStateEnum.DependencyFailed:
                     enabled = true;
                     return true;
                 default:

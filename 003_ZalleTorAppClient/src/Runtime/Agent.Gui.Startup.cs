@@ -297,7 +297,7 @@ namespace ZalleTor.App.Client.Runtime
                         Dialogs.ShowWarning(warning);
                         closeApplication = true;
                         Program.DoRestart = true;
-                        System.Windows.Forms.Application.Exit();
+                        exitApplication();
                         return false;
                     }
                     else
@@ -309,7 +309,7 @@ namespace ZalleTor.App.Client.Runtime
                         if (!result)
                         {
                             closeApplication = true;
-                            System.Windows.Forms.Application.Exit();
+                            exitApplication();
                             return false;
                         }
                     }
@@ -362,7 +362,7 @@ namespace ZalleTor.App.Client.Runtime
                     closeApplication = true;
                     Program.DoRestart = true;
 
-                    System.Windows.Forms.Application.Exit();
+                    exitApplication();
                 }
 
                 if(Logger.Log.IsDebugEnabled)
@@ -372,6 +372,23 @@ namespace ZalleTor.App.Client.Runtime
             {
                 if(Logger.Log.IsDebugEnabled)
                     Logger.Log.Debug("tryFixVersionError() - Došlo k chybě při testu verze exe GUI:", exc);
+            }
+        }
+
+        /// <summary>
+        /// Ends the application on the tray form's thread: a reconnect runs on the scheduler thread, and
+        /// Mono's Application.Exit ends only the message loop of the calling thread.
+        /// </summary>
+        private static void exitApplication()
+        {
+            AgentTrayForm form = Program.Form;
+            if (form != null && form.InvokeRequired)
+            {
+                form.BeginInvoke(new System.Windows.Forms.MethodInvoker(System.Windows.Forms.Application.Exit));
+            }
+            else
+            {
+                System.Windows.Forms.Application.Exit();
             }
         }
 

@@ -1,9 +1,6 @@
 using System;
-using ZalleTor.App.Client.Client;
-using ZalleTor.App.Client.SystemOperations;
 using ZalleTor.App.Base.Package.Query;
 using ZalleTor.App.Base.Scheduler;
-using ZalleTor.App.Client.Forms;
 using ZalleTor.App.Client.Properties;
 using System.Drawing;
 using ZalleTor.App.Client.Service;

@@ -64,8 +64,8 @@ namespace ZalleTor.App.Client.Runtime
         }
 
         /// <summary>
-        /// Set true only when a queue poll reports FinalizeCommandRun, and recomputed on every
-        /// poll. The null-reply and Problem-state paths clear it before reconnecting. The exception
+        /// Set true only when a queue poll reports Running, and recomputed on every
+        /// poll. The null-reply and DisconnectedFromService paths clear it before reconnecting. The exception
         /// paths reconnect without touching it, so it keeps its last value.
         /// </summary>
         private static bool blockShutDown;
@@ -133,9 +133,9 @@ namespace ZalleTor.App.Client.Runtime
                 // failure.
                 if (info != null)
                 {
-                    // In Problem state a successful ping only triggers a reconnect. State, package
+                    // In DisconnectedFromService state a successful ping only triggers a reconnect. State, package
                     // list, log and progress are refreshed on the next run.
-                    if (AgentGuiRuntime.Instance.ConnectionState == ConnectionStateEnum.Problem)
+                    if (AgentGuiRuntime.Instance.ConnectionState == ConnectionStateEnum.DisconnectedFromService)
                     {
                         // Řídící služba byla asi restartována (nebo už byla sama připravená)
                         BlockShutDown = false;
@@ -145,7 +145,7 @@ namespace ZalleTor.App.Client.Runtime
                     {
                         // The state is written only when it differs, so an unchanged state leaves
                         // the runtime untouched.
-                        ConnectionStateEnum currentState = info.IsFullyConnected ? ConnectionStateEnum.Connected : ConnectionStateEnum.ConnectedCommunicationLost;
+                        ConnectionStateEnum currentState = info.IsFullyConnected ? ConnectionStateEnum.Connected : ConnectionStateEnum.ServiceDisconnectedFromServer;
                         if (currentState != AgentGuiRuntime.Instance.ConnectionState)
                         {
                             AgentGuiRuntime.Instance.ConnectionState = currentState;
@@ -243,9 +243,9 @@ namespace ZalleTor.App.Client.Runtime
             try
             {
                 InstallQueueInfo queueInfo = ServiceProvider.GetInstallQueueInfo();
-                // A null queue info clears the flag, so shutdown is blocked only while a finalize
-                // command is running.
-                BlockShutDown = queueInfo != null && queueInfo.CurrentState == InstallRequestProgressEnum.FinalizeCommandRun;
+                // A null queue info clears the flag, so shutdown is blocked only while a request
+                // is in the Running state.
+                BlockShutDown = queueInfo != null && queueInfo.CurrentState == InstallRequestProgressEnum.Running;
 
                 // Throttles notifications to one per DisplayProgressPeriod seconds. Example: with
                 // period 5 and a last display at 10:00:00, nothing is shown before 10:00:05. The
@@ -278,11 +278,11 @@ namespace ZalleTor.App.Client.Runtime
                     // over silently.
                     switch (queueInfo.CurrentState)
                     {
-                        case InstallRequestProgressEnum.DownloadFiles:
+                        case InstallRequestProgressEnum.PreparationPreparePackageData:
                             displayFileDownloadProgress(queueInfo, packageName);
                             break;
 
-                        case InstallRequestProgressEnum.FinalizeCommandRun:
+                        case InstallRequestProgressEnum.Running:
                             if (queueInfo.CurrentRequest.IsUninstall)
                             {
                                 displayCurrentProgress(queueInfo, "Odinstalace", string.Format("Probíhá odinstalace aplikace \"{0}\"", packageName));
@@ -359,7 +359,7 @@ namespace ZalleTor.App.Client.Runtime
                 string packageName = PackageCache.GetPackageName(item.PackageId);
                 switch (item.Type)
                 {
-                    case ServiceEventEnum.ServiceException:
+                    case ServiceEventEnum.UnhandledException:
                         source = "Jádro";
                         if (item.IsUpdate)
                         {
@@ -372,7 +372,7 @@ namespace ZalleTor.App.Client.Runtime
                         level = GuiLogCacheItem.Level.Error; 
                         break;
 
-                    case ServiceEventEnum.InstallStarted:
+                    case ServiceEventEnum.InstallationStart:
                         source = "Aplikace";
                         if (item.IsUpdate)
                         {
@@ -385,13 +385,13 @@ namespace ZalleTor.App.Client.Runtime
                         level = GuiLogCacheItem.Level.Info; 
                         break;
 
-                    case ServiceEventEnum.UninstallStarted:
+                    case ServiceEventEnum.UnInstallationStart:
                         source = "Aplikace";
                         message = string.Format("Zahajuji odinstalaci aplikace \"{0}\".", packageName);
                         level = GuiLogCacheItem.Level.Info; 
                         break;
 
-                    case ServiceEventEnum.InstallFinished:
+                    case ServiceEventEnum.InstallationEnd:
                         source = "Aplikace";
                         if (item.IsUpdate)
                         {
@@ -411,13 +411,13 @@ namespace ZalleTor.App.Client.Runtime
                         level = GuiLogCacheItem.Level.Info; 
                         break;
 
-                    case ServiceEventEnum.UninstallFinished:
+                    case ServiceEventEnum.UnInstallationEnd:
                         source = "Aplikace";
                         message = string.Format("Odinstalace aplikace \"{0}\" byla dokončena.", packageName);
                         level = GuiLogCacheItem.Level.Info; 
                         break;
 
-                    case ServiceEventEnum.InstallFailedFinal:
+                    case ServiceEventEnum.InstallationFailed:
                         source = "Aplikace";
                         if (item.IsUpdate)
                         {
@@ -432,13 +432,13 @@ namespace ZalleTor.App.Client.Runtime
                         level = GuiLogCacheItem.Level.Info; 
                         break;
 
-                    case ServiceEventEnum.UninstallFailedFinal:
+                    case ServiceEventEnum.UnInstallationFailed:
                         source = "Aplikace";
                         message = string.Format("Odinstalace aplikace \"{0}\" byla dokončena s chybou: \"{1}\".", packageName, item.Message);
                         level = GuiLogCacheItem.Level.Info; 
                         break;
 
-                    case ServiceEventEnum.InstallFailedTemporary:
+                    case ServiceEventEnum.InstallationError:
                         source = "Aplikace";
                         if (item.IsUpdate)
                         {
@@ -453,13 +453,13 @@ namespace ZalleTor.App.Client.Runtime
                         level = GuiLogCacheItem.Level.Error; 
                         break;
 
-                    case ServiceEventEnum.UninstallFailedTemporary:
+                    case ServiceEventEnum.UnInstallationError:
                         source = "Aplikace";
                         message = string.Format("Předčasně ukončuji odinstalaci aplikace \"{1}\", z důvodu: \"{0}\".", item.Message, packageName);
                         level = GuiLogCacheItem.Level.Error; 
                         break;
 
-                    case ServiceEventEnum.InstallReInstall:
+                    case ServiceEventEnum.InstallationRepeat:
                         source = "Aplikace";
                         if (item.IsUpdate)
                         {
@@ -472,25 +472,25 @@ namespace ZalleTor.App.Client.Runtime
                         level = GuiLogCacheItem.Level.Warning; 
                         break;
 
-                    case ServiceEventEnum.UninstallReInstall:
+                    case ServiceEventEnum.UnInstallationRepeat:
                         source = "Aplikace";
                         message = string.Format("Odinstalace aplikace \"{1}\" bude opakována, z důvodu: \"{0}\".", item.Message, packageName);
                         level = GuiLogCacheItem.Level.Warning; 
                         break;
 
-                    case ServiceEventEnum.RefreshPackageListStarted:
+                    case ServiceEventEnum.ApplicationListRefreshStart:
                         source = "Aplikace";
                         message = "Aktualizace seznamu aplikací byla spuštěna...";
                         level = GuiLogCacheItem.Level.Info; 
                         break;
 
-                    case ServiceEventEnum.RefreshPackageListFailed:
+                    case ServiceEventEnum.ApplicationListRefreshError:
                         source = "Aplikace";
                         message = "Během aktualizace seznamu aplikací došlo k chybě.\r\nAktualizace nebyla dokončena.";
                         level = GuiLogCacheItem.Level.Warning;
                         break;
 
-                    case ServiceEventEnum.RefreshPackageListFinished:
+                    case ServiceEventEnum.ApplicationListRefreshEnd:
                         source = "Aplikace";
                         message = "Aktualizace seznamu aplikací byla dokončena";
                         level = GuiLogCacheItem.Level.Info;

@@ -1,7 +1,6 @@
 using System;
 using System.Configuration;
 using System.ServiceModel;
-using ZalleTor.App.Base.RemotingObjects;
 using ZalleTor.App.CoreAPI;
 using ZalleTor.App.CoreAPI.Packages;
 using ZalleTor.App.CoreAPI.Applications;

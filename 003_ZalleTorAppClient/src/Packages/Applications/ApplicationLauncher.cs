@@ -240,7 +240,7 @@ namespace ZalleTor.App.Client.Packages.Applications
 					// not exist never reaches process start.
 					ProcessUtility.StartProcess(fileName, arguments, directory, true, false, false, true);
 
-					GuiLogCache.Instance.AddGuiItem(string.Format("Byla spuštěna aplikace \"{0}\".", launchInfo.PackageName), GuiLogCacheItem.Level.Information);
+					GuiLogCache.Instance.AddGuiItem(string.Format("Byla spuštěna aplikace \"{0}\".", launchInfo.PackageName), GuiLogCacheItem.Level.Info);
 
 					retValue = true;
 				}
@@ -283,7 +283,7 @@ namespace ZalleTor.App.Client.Packages.Applications
 		{
             workingDirectory = null;
             command = PathUtility.ReplaceEnvironmentPathVariables(command);
-            ProcessUtility.ParseCommand(command, out fileName, out arguments, out workingDirectory);
+            ProcessUtility.ParseCommand(command, out fileName, out arguments, ref workingDirectory);
             
             if (Path.IsPathRooted(fileName))
             {
@@ -310,7 +310,7 @@ namespace ZalleTor.App.Client.Packages.Applications
                     ApplicationStateEnum returnState = ZalleTor.App.Client.Service.ServiceProvider.InstallApplication(packageId, true, false, out dependenciesInfo);
                     switch (returnState)
                     {
-                        case ApplicationStateEnum.AnotherVersionExists:
+                        case ApplicationStateEnum.ObsoletePackage:
                             {
                                 Dialogs.ShowWarning(string.Format("Na serveru se připravuje nová verze aplikace \"{0}\".\r\nOpakujte akci později prosím.", package.Name));
                             }
@@ -322,7 +322,7 @@ namespace ZalleTor.App.Client.Packages.Applications
                             }
                             break;
 
-                        case ApplicationStateEnum.DependenciesNotFulfilled:
+                        case ApplicationStateEnum.UnmetDependencies:
                             {
                                 if (Dialogs.ShowQuestionYesNoDefaultNo(ApplicationController.PrepareDependencyQuestion(dependenciesInfo, "nainstalovat", package.Name)))
                                 {

@@ -79,7 +79,7 @@ namespace ZalleTor.App.Client.Packages.Installations {
 					try {
 						// While offline no server call is made; the loop waits one PERIOD and
 						// checks again.
-						if (AgentGuiRuntime.Instance.ConnectionState == ConnectionStates.Offline) {
+						if (AgentGuiRuntime.Instance.ConnectionState == ConnectionStateEnum.DisconnectedFromService) {
 							Thread.Sleep(PERIOD);
 							continue; // přeskočím do dalšího kuku, není tu práce. Vyčkám
 						}
@@ -103,7 +103,7 @@ namespace ZalleTor.App.Client.Packages.Installations {
 								string errorMessage = null;
 								// Runs synchronously, so the next job is picked up only after this
 								// one finishes.
-								base.startProcess(agentProcess, ref exitCode, ref errorMessage);
+								base.startProcess(agentProcess, out exitCode, out errorMessage);
 								if (Logger.Log.IsDebugEnabled) {
 									Logger.Log.DebugFormat("  exitCode = {0}", exitCode);
 									Logger.Log.DebugFormat("  errorMessage = {0}", errorMessage);
