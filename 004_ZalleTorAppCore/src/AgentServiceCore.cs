@@ -43,12 +43,7 @@ namespace ZalleTor.App.Core
 
             // Steps run in a fixed order and the first failure stops the start: the runtime must
             // exist before the scheduler, and the scheduler before the client cache job is
-            // registered in it.
-            if (!initGuiConnetion())
-            {
-                return false;
-            }
-
+            // registered in it. The GUI connection opens last, once a GUI login finds all it uses.
             if (!openServerConnection())
             {
                 return false;
@@ -85,6 +80,11 @@ namespace ZalleTor.App.Core
             }
 
             if (!startRequirementHandler())
+            {
+                return false;
+            }
+
+            if (!initGuiConnetion())
             {
                 return false;
             }

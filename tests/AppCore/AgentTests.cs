@@ -28,11 +28,11 @@ namespace ZalleTor.Tests.AppCore
         private readonly StringBuilder output = new StringBuilder();
 
         /// <summary>Starts `program arguments` in the agent's folder (program: mono or mono-service).</summary>
-        public AgentProcess(string program, string arguments)
+        public AgentProcess(string program, string arguments, string folder = null)
         {
             ProcessStartInfo start = new ProcessStartInfo(program, arguments)
             {
-                WorkingDirectory = Folder, UseShellExecute = false,
+                WorkingDirectory = folder ?? Folder, UseShellExecute = false,
                 RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true
             };
             process = new Process { StartInfo = start };
@@ -69,15 +69,20 @@ namespace ZalleTor.Tests.AppCore
 
         public bool WaitForExit()
         {
-            return process.WaitForExit(30000);
+            if (!process.WaitForExit(30000))
+                return false;
+            // Without a timeout it also waits until the redirected output is read.
+            process.WaitForExit();
+            return true;
         }
 
         /// <summary>The GUI's remoting proxy once the agent answers (a stale pooled connection fails once).</summary>
-        public static IServiceFactory Gui()
+        public static IServiceFactory Gui(string url = GuiUrl)
         {
-            if (ChannelServices.GetChannel("appcore-tests") == null)
-                ChannelServices.RegisterChannel(new TcpClientChannel("appcore-tests", null), false);
-            IServiceFactory gui = (IServiceFactory)Activator.GetObject(typeof(IServiceFactory), GuiUrl);
+            lock (typeof(AgentProcess))
+                if (ChannelServices.GetChannel("appcore-tests") == null)
+                    ChannelServices.RegisterChannel(new TcpClientChannel("appcore-tests", null), false);
+            IServiceFactory gui = (IServiceFactory)Activator.GetObject(typeof(IServiceFactory), url);
             for (int attempt = 0; ; attempt++)
             {
                 try

@@ -1,5 +1,6 @@
 // Test helper, not a test: runs the deployment server stand-in (bin/DeploymentServer) on a free
-// loopback port for tests of the agent against it; its output folder defaults to a new temp folder.
+// loopback port (or a given one) for tests of the agent against it; its output folder defaults to a new
+// temp folder.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -23,12 +24,12 @@ namespace ZalleTor.Tests.DeploymentServer
         /// <summary>The agent's ServerUrl for this server.</summary>
         public string Url => "tcp://127.0.0.1:" + Port;
 
-        public DeploymentServerHost(string dataPath = null, string outPath = null)
+        public DeploymentServerHost(string dataPath = null, string outPath = null, int port = 0)
         {
             string root = RepositoryRoot();
             dataPath = dataPath ?? Path.Combine(root, "stubs", "DeploymentServer", "data");
             OutPath = outPath ?? Path.Combine(Path.GetTempPath(), "DeploymentServer-" + Guid.NewGuid().ToString("N"));
-            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+            TcpListener listener = new TcpListener(IPAddress.Loopback, port);
             listener.Start();
             Port = ((IPEndPoint)listener.LocalEndpoint).Port;
             listener.Stop();
@@ -61,7 +62,10 @@ namespace ZalleTor.Tests.DeploymentServer
         public void Dispose()
         {
             if (!process.HasExited)
+            {
                 process.Kill();
+                process.WaitForExit();
+            }
             process.Dispose();
         }
     }

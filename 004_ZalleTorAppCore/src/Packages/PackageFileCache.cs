@@ -145,6 +145,10 @@ namespace ZalleTor.App.Core.Packages
                     try
                     {
                         File.WriteAllBytes(fullName, content);
+                        // A check script is started directly; on Unix, Mono sets its execute bit
+                        // for this attribute.
+                        if (this.packageFileType == PackageFileTypeEnum.ControlScript && Environment.OSVersion.Platform == PlatformID.Unix)
+                            File.SetAttributes(fullName, File.GetAttributes(fullName) | (FileAttributes)unchecked((int)0x80000000));
                     }
                     catch (Exception exc)
                     {

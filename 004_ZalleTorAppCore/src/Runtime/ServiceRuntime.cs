@@ -1,5 +1,6 @@
 using System;
 using System.Configuration;
+using System.IO;
 using ZalleTor.App.Base;
 using ZalleTor.App.Base.Package;
 using ZalleTor.App.Base.Scheduler;
@@ -390,6 +391,8 @@ namespace ZalleTor.App.Core.Runtime
             {
                 // raw adresář
                 retVal = PathUtility.FixRawPath(retVal);
+                // A relative path lies in the service's data directory, like its registry.
+                retVal = Path.Combine(serviceDataStoragePath, PathUtility.ReplaceEnvironmentPathVariables(retVal));
 
                 // \test\ se změní na \test
                 // \t\ -> \t

@@ -1390,6 +1390,12 @@ namespace ZalleTor.App.Core.Packages.Installations
                 Logger.Log.DebugFormat("Zahajuji aktualizaci agenta spuštěním příkazu: \"{0}\".", updateCommand);
             }
 
+            // The downloaded update program is started directly; on Unix, Mono sets its execute
+            // bit for this attribute.
+            string updateProgram = PathUtility.RemoveQuotes(updateCommand);
+            if (Environment.OSVersion.Platform == PlatformID.Unix)
+                System.IO.File.SetAttributes(updateProgram, System.IO.File.GetAttributes(updateProgram) | (System.IO.FileAttributes)unchecked((int)0x80000000));
+
             // The update process is started directly, not through AgentProcess, so
             // INSTALLATION_MAX_TIMEOUT does not apply to it.
             Process updateProcess = ProcessUtility.StartProcess(updateCommand, updateDestinationPath, false, false, true, true);
