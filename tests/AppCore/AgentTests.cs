@@ -30,6 +30,8 @@ namespace ZalleTor.Tests.AppCore
         /// <summary>Starts `program arguments` in the agent's folder (program: mono or mono-service).</summary>
         public AgentProcess(string program, string arguments, string folder = null)
         {
+            // The agent's layout: the GUI's folder lies beside it.
+            Directory.CreateDirectory(Path.Combine(folder ?? Folder, "..", "AppClient"));
             ProcessStartInfo start = new ProcessStartInfo(program, arguments)
             {
                 WorkingDirectory = folder ?? Folder, UseShellExecute = false,
