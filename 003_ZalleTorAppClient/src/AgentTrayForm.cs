@@ -25,9 +25,10 @@ namespace ZalleTor.App.Client {
 
         /// <summary>
         /// Relative path, so it resolves against the process working directory; the left menu
-        /// enables the remote-admin item only while this file exists there.
+        /// enables the remote-admin item only while this file exists there. Built with the platform's
+        /// separator: Mono's MONO_IOMAP does not map a backslash for File.Exists.
         /// </summary>
-        public const string RemoteAdminFile = @"RemoteAdmin\RemoteAdmin.exe";
+        public static readonly string RemoteAdminFile = Path.Combine("RemoteAdmin", "RemoteAdmin.exe");
 
         /// <summary>
         /// Set to false after the first user close, so the "only minimised" hint appears just once

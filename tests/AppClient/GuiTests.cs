@@ -34,8 +34,9 @@ using Package = ZalleTor.App.Base.Package.Package;
 namespace ZalleTor.Tests.AppClient
 {
     /// <summary>
-    /// The tray GUI (G1-G6, G9) through its own classes; the agent's answers come from FakeAgent in place of
-    /// the Remoting provider. Windows Forms under Mono need an X display (DISPLAY, e.g. Xvfb).
+    /// The tray GUI (G1-G3, G6, G9) through its own classes; the agent's answers come from FakeAgent in place of
+    /// the Remoting provider (AgentGuiTests run the application jobs against a real agent). Windows Forms under
+    /// Mono need an X display (DISPLAY, e.g. Xvfb).
     /// </summary>
     public class GuiTests
     {
@@ -92,58 +93,6 @@ namespace ZalleTor.Tests.AppClient
             e = new SessionEndingEventArgs(SessionEndReasons.Logoff);
             sessionEnding.Invoke(null, new object[] { null, e });
             Assert.False(e.Cancel);
-        }
-
-        [Fact]
-        public void AppMenu_GroupsPackagesByCategory_AndRunsTheClickedOne()
-        {
-            agent.Packages.AddRange(new[] {
-                Pkg("Word", "Office\\Text", UserPackageStateEnum.IsInstalled), Pkg("Calc", "Office", UserPackageStateEnum.Available),
-                Pkg("Notes", null, UserPackageStateEnum.InstallationFailed), Pkg("Broken", "Office", UserPackageStateEnum.ErrorStructure) });
-            WithTray(tray => {
-                PackageCache.Instance.TryRefresh(false);
-                PopupMenu menu = (PopupMenu)typeof(AgentTrayForm).GetField("popupMenuTrayLeft", Any).GetValue(tray);
-                for (int i = 0; i < 2; i++)
-                    PackageMenuController.PrepareMenu(menu);
-
-                List<BarItem> top = menu.ItemLinks.Cast<BarItemLink>().Select(l => l.Item).ToList();
-                Assert.Equal(new[] { "Připojte aplikaci k jádru agenta", "Office", "Notes", "Vzdálená správa" }, top.Select(b => b.Caption));
-                List<BarItem> office = ((BarSubItem)top[1]).ItemLinks.Cast<BarItemLink>().Select(l => l.Item).ToList();
-                Assert.Equal(new[] { "Text", "Broken", "Calc" }, office.Select(b => b.Caption));
-                Assert.Equal("Word", ((BarSubItem)office[0]).ItemLinks[0].Item.Caption);
-                Assert.False(office[1].Enabled);
-
-                agent.State = ApplicationStateEnum.Installing;
-                menu.ShowPopup(Point.Empty);
-                ToolStripMenuItem officeMenu = (ToolStripMenuItem)menu.Strip.Items[1];
-                officeMenu.DropDownItems.Cast<ToolStripItem>().First(i => i.Text == "Calc").PerformClick();
-                menu.Strip.Close();
-                Assert.Contains("launch " + office[2].Tag, agent.Calls);
-            });
-            Assert.Contains(Log(GuiLogCacheItem.Level.Warning), m => m.StartsWith("Probíhá instalace aplikace \"Calc\"."));
-        }
-
-        [Fact]
-        public void ApplicationsOverview_InstallsTheFocusedPackage()
-        {
-            UserPackage calc = Pkg("Calc", "Office", UserPackageStateEnum.Available);
-            agent.Packages.AddRange(new[] { calc, Pkg("Word", "Office\\Text", UserPackageStateEnum.IsInstalled) });
-            PackageCache.Instance.TryRefresh(false);
-            using (Form form = new Form())
-            {
-                AgentMainControl control = new AgentMainControl { Dock = DockStyle.Fill };
-                form.Controls.Add(control);
-                form.Show();
-                control.DoRefresh(false);
-
-                Assert.Equal(calc.PackageId, control.FocusedPackage.PackageId);
-                List<Button> buttons = control.Controls.OfType<FlowLayoutPanel>().Single().Controls.Cast<Button>().ToList();
-                Assert.False(buttons.Single(b => b.Text == "Odinstalovat").Enabled);
-                agent.State = ApplicationStateEnum.Licensed;
-                buttons.Single(b => b.Text == "Nainstalovat").PerformClick();
-            }
-            Assert.Contains("install " + calc.PackageId + " False False", agent.Calls);
-            Assert.Contains("Aplikace \"Calc\" bude nainstalována.", Log(GuiLogCacheItem.Level.Info));
         }
 
         [Fact]
@@ -273,9 +222,7 @@ namespace ZalleTor.Tests.AppClient
     {
         public readonly List<UserPackage> Packages = new List<UserPackage>();
         public readonly List<ServiceLogCacheItem> Events = new List<ServiceLogCacheItem>();
-        public readonly List<string> Calls = new List<string>();
         public InstallQueueInfo Queue;
-        public ApplicationStateEnum State;
 
         public ServiceInfo Ping(Guid agentGuiId) { return new ServiceInfo { IsFullyConnected = true }; }
         public Version GetVersion() { return AgentGuiRuntime.Version; }
@@ -286,8 +233,7 @@ namespace ZalleTor.Tests.AppClient
         public ApplicationStateEnum InstallApplication(Guid agentGuiId, Guid packageId, bool reinstall, bool uninstall, out PackageDependenciesInfo dependencies)
         {
             dependencies = null;
-            Calls.Add("install " + packageId + " " + reinstall + " " + uninstall);
-            return State;
+            return ApplicationStateEnum.Licensed;
         }
 
         public void InstallObsoletePackage(Guid agentGuiId, Guid packageId) { }
@@ -296,8 +242,7 @@ namespace ZalleTor.Tests.AppClient
         {
             launchInfo = null;
             dependencies = null;
-            Calls.Add("launch " + packageId);
-            return State;
+            return ApplicationStateEnum.Ready;
         }
 
         public bool GetApplicationsToRun(Guid agentGuiId, out List<ApplicationLaunchInfo> applications) { applications = null; return false; }
