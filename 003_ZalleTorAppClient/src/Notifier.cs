@@ -1,4 +1,5 @@
 using System;
+using System.Threading;
 using System.Windows.Forms;
 using ZalleTor.App.Client.Runtime.Log;
 using ZalleTor.App.CoreAPI.Log;
@@ -15,6 +16,9 @@ namespace ZalleTor.App.Client {
 
     private NotifyIcon notifyIcon;
 
+    // vlakno ikony: bubliny ukazuje jen ono (Mono jinak bublinu jineho vlakna nikdy nezavre)
+    private SynchronizationContext uiContext;
+
     // singleton
     public static Notifier Instance {
       get { return instance; }
@@ -26,6 +30,7 @@ namespace ZalleTor.App.Client {
     // inicializace
     public void Init(NotifyIcon icon) {
       notifyIcon = icon;
+      uiContext = SynchronizationContext.Current;
     }
 
     public void DisplayInfo(string caption, string message) {
@@ -64,9 +69,8 @@ namespace ZalleTor.App.Client {
       }
       GuiLogCache.Instance.AddGuiItem(message, level);
       // Notifications go through the GUI log cache before the balloon is shown, so every message
-      // reaches the on-screen log. Init must have supplied the icon first, because notifyIcon is
-      // dereferenced here.
-      notifyIcon.ShowBalloonTip(250, caption, message, tipIcon);
+      // reaches the on-screen log. Init must have supplied the icon first.
+      showBalloon(caption, message, tipIcon);
     }
 
     public void Display(string caption, string message, ToolTipIcon icon) {
@@ -88,7 +92,13 @@ namespace ZalleTor.App.Client {
                                level.ToString(), caption, message);
       }
       GuiLogCache.Instance.AddGuiItem(message, level);
-      notifyIcon.ShowBalloonTip(250, caption, message, icon);
+      showBalloon(caption, message, icon);
+    }
+
+    // PingJob hlasi z vlakna scheduleru: bublina se preda vlaknu ikony.
+    private void showBalloon(string caption, string message, ToolTipIcon icon) {
+      NotifyIcon target = notifyIcon;
+      uiContext.Post(state => target.ShowBalloonTip(250, caption, message, icon), null);
     }
 
     /// <summary>
