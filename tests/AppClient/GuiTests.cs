@@ -121,6 +121,11 @@ namespace ZalleTor.Tests.AppClient
                 Assert.Contains("Aktualizaci seznamu aplikací není možné spustit.", Log(GuiLogCacheItem.Level.Warning));
                 Assert.Contains("Nepodařilo se připojit ke službě agenta!", Log(GuiLogCacheItem.Level.Warning));
                 Assert.Contains(Log(GuiLogCacheItem.Level.Error), m => m.StartsWith("Došlo k chybě při spuštění jádra agenta"));
+                // The agent keeps its last request after it ends, with the state None: nothing runs.
+                agent.Queue = new InstallQueueInfo { CurrentRequest = new InstallationRequest() };
+                AgentGuiRuntime.Instance.ConnectionState = ConnectionStateEnum.Connected;
+                typeof(ServiceStateForm).GetMethod("doRefresh", Any).Invoke(ServiceStateForm.SingletonForm, null);
+                Assert.Equal("Žádný požadavek se neprovádí.", ((Label)typeof(ServiceStateForm).GetField("labelCurrent", Any).GetValue(ServiceStateForm.SingletonForm)).Text);
                 AboutForm.runningForm.Close();
                 ServiceStateForm.SingletonForm.Close();
                 Assert.Null(AboutForm.runningForm);

@@ -62,7 +62,7 @@ namespace ZalleTor.App.Client.Runtime.ServiceState
 			}
 			try {
 				InstallQueueInfo queueInfo = ServiceProvider.GetInstallQueueInfo();
-				labelCurrent.Text = queueInfo == null || queueInfo.CurrentRequest == null ? "Žádný požadavek se neprovádí."
+				labelCurrent.Text = queueInfo == null || queueInfo.CurrentRequest == null || queueInfo.CurrentState == InstallRequestProgressEnum.None ? "Žádný požadavek se neprovádí."
 					: string.Format("Probíhá: {0} \"{1}\" od {2:dd.MM. HH:mm:ss}, stav {3}, staženo {4:#,##0} z {5:#,##0} kB",
 						new InstallGridRow(queueInfo.CurrentRequest).Operation, PackageCache.GetPackageName(queueInfo.CurrentRequest.PackageId),
 						queueInfo.CurrentStart, queueInfo.CurrentState, queueInfo.CurrentDownloadSize / 1024, queueInfo.TotalDownloadSize / 1024);
