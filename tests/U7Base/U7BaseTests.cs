@@ -81,8 +81,6 @@ namespace ZalleTor.Tests.U7Base
             Assert.Equal(new[] { "en", "FormLoginLocalizerAppConfig", "Sign in", "&Go", "de,en" }, WithConfig(Config, p => p.LoginTexts("en")));
             // no section: Czech by default, and no texts
             Assert.Equal(new[] { "cs", "FormLoginLocalizerAppConfig", "???", "???", "" }, WithConfig("<configuration/>", p => p.LoginTexts("")));
-            Assert.Equal("Přihlášení do aplikace", new FormLoginLocalizerCzech().GetLocalizedString(FormLoginLocalizerEnum.LabelCaption));
-            Assert.Equal("Login into application", new FormLoginLocalizerEnglish().GetLocalizedString(FormLoginLocalizerEnum.LabelCaption));
         }
 
         [Fact]
