@@ -186,12 +186,6 @@ namespace DevExpress.XtraGrid.Views.Grid
 			return rowHandle >= 0 && rowHandle < order.Count ? order[rowHandle] : -1;
 		}
 
-		public object GetRow(int rowHandle)
-		{
-			int index = GetDataSourceRowIndex(rowHandle);
-			return index < 0 ? null : GridControl.List[index];
-		}
-
 		private DataGridView grid
 		{
 			get { return GridControl == null ? null : GridControl.Grid; }

@@ -1,6 +1,6 @@
 // Stand-in for WMI (System.Management), for running the agent under Mono, whose System.Management
 // throws NotImplementedException. Holds only what the agent's DiskSpaceUtility calls and answers
-// "SELECT <properties> FROM Win32_LogicalDisk [WHERE Name = '<drive>']" from System.IO.DriveInfo.
+// "SELECT <properties> FROM Win32_LogicalDisk WHERE Name = '<drive>'" from System.IO.DriveInfo.
 using System.Collections;
 using System.Collections.Generic;
 using System.IO;
@@ -43,8 +43,6 @@ namespace System.Management
 				throw new ManagementException("Not found: " + propertyName);
 			return value;
 		}
-
-		public object this[string propertyName] => GetPropertyValue(propertyName);
 	}
 
 	public class ManagementObject : ManagementBaseObject
@@ -57,8 +55,6 @@ namespace System.Management
 
 		internal ManagementObjectCollection(List<ManagementObject> items) { this.items = items; }
 
-		public int Count => items.Count;
-
 		public IEnumerator GetEnumerator() => items.GetEnumerator();
 
 		public void Dispose() { }
@@ -67,14 +63,12 @@ namespace System.Management
 	public class ManagementObjectSearcher : IDisposable
 	{
 		private static readonly Regex QUERY = new Regex(
-			@"^\s*SELECT\s+(?<props>[\w\s,*]+?)\s+FROM\s+(?<class>\w+)(\s+WHERE\s+Name\s*=\s*'(?<name>(\\.|[^'\\])*)')?\s*$",
+			@"^\s*SELECT\s+(?<props>[\w\s,*]+?)\s+FROM\s+(?<class>\w+)\s+WHERE\s+Name\s*=\s*'(?<name>(\\.|[^'\\])*)'\s*$",
 			RegexOptions.IgnoreCase);
 
 		private readonly ObjectQuery query;
 
 		public ManagementObjectSearcher(ManagementScope scope, ObjectQuery query) { this.query = query; }
-
-		public ManagementObjectSearcher(string queryString) : this(null, new ObjectQuery(queryString)) { }
 
 		public ManagementObjectCollection Get()
 		{
@@ -83,20 +77,11 @@ namespace System.Management
 				throw new ManagementException("Invalid query: " + query.QueryString);
 
 			List<ManagementObject> result = new List<ManagementObject>();
-			if (match.Groups["name"].Success)
-			{
-				// WQL escapes '\' and '\'' with a backslash.
-				string name = Regex.Replace(match.Groups["name"].Value, @"\\(.)", "$1");
-				DriveInfo drive = findDrive(name);
-				if (drive != null)
-					result.Add(describe(drive, name));
-			}
-			else
-			{
-				foreach (DriveInfo drive in DriveInfo.GetDrives())
-					if (drive.IsReady)
-						result.Add(describe(drive, drive.Name));
-			}
+			// WQL escapes '\' and '\'' with a backslash.
+			string name = Regex.Replace(match.Groups["name"].Value, @"\\(.)", "$1");
+			DriveInfo drive = findDrive(name);
+			if (drive != null)
+				result.Add(describe(drive, name));
 			return new ManagementObjectCollection(result);
 		}
 
@@ -126,7 +111,6 @@ namespace System.Management
 			ManagementObject disk = new ManagementObject();
 			disk.Properties["Name"] = name;
 			disk.Properties["FreeSpace"] = (ulong)drive.AvailableFreeSpace;
-			disk.Properties["Size"] = (ulong)drive.TotalSize;
 			return disk;
 		}
 

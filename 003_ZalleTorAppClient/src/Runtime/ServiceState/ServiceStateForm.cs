@@ -17,7 +17,7 @@ using ZalleTor.App.CoreAPI.Packages;
 namespace ZalleTor.App.Client.Runtime.ServiceState
 {
 	/// <summary>
-	/// Informace o jádře agenta: fronta instalací, historie stahování a ladicí informace; obnovuje se každé 2 s.
+	/// Informace o jádře agenta: fronta instalací, historie stahování a ladicí informace.
 	/// Běží nejvýše jednou (SingletonForm).
 	/// </summary>
 	public class ServiceStateForm : XtraForm
@@ -34,7 +34,6 @@ namespace ZalleTor.App.Client.Runtime.ServiceState
 		private GridView gridViewQueue;
 		private DownloadHistoryControl downloadHistoryControl;
 		private TextBox textBoxDebugInfo;
-		private Timer timerRefresh;
 
 		public ServiceStateForm()
 		{
@@ -45,12 +44,10 @@ namespace ZalleTor.App.Client.Runtime.ServiceState
 		private void ServiceStateForm_Load(object sender, EventArgs e)
 		{
 			doRefresh();
-			timerRefresh.Start();
 		}
 
 		private void ServiceStateForm_FormClosed(object sender, FormClosedEventArgs e)
 		{
-			timerRefresh.Stop();
 			SingletonForm = null;
 		}
 
@@ -113,7 +110,6 @@ namespace ZalleTor.App.Client.Runtime.ServiceState
 			gridViewQueue = new GridView();
 			downloadHistoryControl = new DownloadHistoryControl();
 			textBoxDebugInfo = new TextBox();
-			timerRefresh = new Timer(components);
 			((ISupportInitialize)gridControlQueue).BeginInit();
 			((ISupportInitialize)gridViewQueue).BeginInit();
 			SuspendLayout();
@@ -170,11 +166,6 @@ namespace ZalleTor.App.Client.Runtime.ServiceState
 			tabControl.TabPages[1].Controls.Add(downloadHistoryControl);
 			tabControl.TabPages[2].Controls.Add(textBoxDebugInfo);
 			tabControl.SelectedIndexChanged += delegate { doRefresh(); };
-			// 
-			// timerRefresh
-			// 
-			timerRefresh.Interval = 2000;
-			timerRefresh.Tick += delegate { doRefresh(); };
 			// 
 			// ServiceStateForm
 			// 
