@@ -54,6 +54,9 @@ namespace ZalleTor.App.Core
                 return false;
             }
 
+            // An agent update interrupted by the last stop is finished before the core goes on.
+            tryFixUpdate();
+
             if (!startScheduler())
             {
                 return false;
@@ -175,6 +178,8 @@ namespace ZalleTor.App.Core
                 stopPackageInstaller();
                 stopApplicationLauncher();
                 stopRegistrator();
+                // Still registered: the server is told, before its connection closes.
+                RegistrationWorker.LogoutFromServer();
                 // The runtime goes last because each stop method above reads its fields from
                 // ServiceRuntime.Instance.
                 uninitRuntime();

@@ -345,7 +345,8 @@ namespace ZalleTor.App.Client.Runtime
                 // on the process having been started from the install folder.
                 string guiExe = System.IO.Path.GetFullPath("App.Client.exe");
 
-                Version exeGuiVersion = System.Reflection.Assembly.LoadFile(guiExe).GetName().Version;
+                // Read from the file's bytes: Mono's LoadFile returns the image already loaded from that path.
+                Version exeGuiVersion = System.Reflection.Assembly.Load(System.IO.File.ReadAllBytes(guiExe)).GetName().Version;
 
                 if(Logger.Log.IsDebugEnabled)
                     Logger.Log.Debug("   ActualGuiVersion = " + exeGuiVersion);

@@ -110,7 +110,7 @@ namespace ZalleTor.App.Core.Clients
         {
             bool loginAllowed = false;
 
-            if (user != null && user != UserInfo.System)
+            if (user != null && !user.Equals(UserInfo.System))
             {
                 // The upgradeable lock is held for the whole login so the check, the add and the
                 // first-client test are atomic against other logins. Only one thread can hold it,

@@ -18,6 +18,8 @@ namespace ZalleTor.Support.Actualizer.Files
 		public static List<UpdateFileInfo> FindAllFiles(string sourceDirectory, List<FileItemInfo> updateDef)
 		{
 			List<UpdateFileInfo> allFiles = new List<UpdateFileInfo>();
+			// A file and destination matched by two definitions is copied once.
+			HashSet<string> knownFiles = new HashSet<string>();
 			foreach (var def in updateDef)
 			{
 				if (Logger.Log.IsDebugEnabled)
@@ -25,7 +27,7 @@ namespace ZalleTor.Support.Actualizer.Files
 					Logger.Log.DebugFormat("Prohledávám definici {0} => {1}", def.Source, def.Destination);
 				}
 				List<UpdateFileInfo> nextPartFiles = FindFiles(sourceDirectory, def);
-				allFiles.AddRange(nextPartFiles);
+				allFiles.AddRange(nextPartFiles.FindAll(f => knownFiles.Add(f.FullName + "-" + f.Destination)));
 			}
 			return allFiles;
 		}
@@ -116,13 +118,13 @@ namespace ZalleTor.Support.Actualizer.Files
 					FileInfo fiSrc = new FileInfo(ufi.FileInfo.FullName);
 					FileInfo fiDest = new FileInfo(destFile);
 
-					// Only UTC modification times are compared, in either direction, so an older
-					// source file also counts as changed. Size and content are not checked.
-					if (fiSrc.LastWriteTimeUtc != fiDest.LastWriteTimeUtc)
+					// Size and UTC modification time are compared, the time in either direction, so an
+					// older source file also counts as changed. Content is not checked.
+					if (fiSrc.Length != fiDest.Length || fiSrc.LastWriteTimeUtc != fiDest.LastWriteTimeUtc)
 					{
 						if (Logger.Log.IsDebugEnabled)
 						{
-							Logger.Log.DebugFormat("  - lze přepsat - liší se datum modifikace. Zdroj {0}, Cíl {1}", fiSrc.LastWriteTimeUtc, fiDest.LastWriteTimeUtc);
+							Logger.Log.DebugFormat("  - lze přepsat - liší se velikost nebo datum modifikace. Zdroj {0}, Cíl {1}", fiSrc.LastWriteTimeUtc, fiDest.LastWriteTimeUtc);
 						}
 						changedUpdateFiles.Add(ufi);
 						added = true;

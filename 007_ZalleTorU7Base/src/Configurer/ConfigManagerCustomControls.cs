@@ -58,20 +58,21 @@ namespace ZalleTor.U7.Base.Configurer
         /// </summary>
         public override void LoadConfig()
         {
-
+            configDatas = XmlReadWriter.XmlRead(controlElement);
         }
 
         /// <summary>
-        /// Empty, so values set through the base class are kept only in memory.
+        /// Writes the values set through the base class under the root element of the file.
         /// </summary>
         public override void SaveConfig()
         {
-
+            XmlReadWriter.XmlWrite(controlElement, configDatas, path + "\\customcontrols.xml");
         }
 
         public override void ClearConfig()
         {
-
+            controlElement.RemoveAll();
+            configDatas.Clear();
         }
     }
 }

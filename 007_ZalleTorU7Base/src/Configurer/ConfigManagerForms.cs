@@ -52,21 +52,22 @@ namespace ZalleTor.U7.Base.Configurer
         }
 
         /// <summary>
-        /// Does nothing, so the inherited getters see only values set during this run.
+        /// Reads the values kept under the controls element.
         /// </summary>
         public override void LoadConfig()
         {
-
+            configDatas = XmlReadWriter.XmlRead(controlsElement);
         }
 
         public override void SaveConfig()
         {
-
+            XmlReadWriter.XmlWrite(controlsElement, configDatas, path + "\\miscellaneous.xml");
         }
 
         public override void ClearConfig()
         {
-
+            controlsElement.RemoveAll();
+            configDatas.Clear();
         }
     }
 }

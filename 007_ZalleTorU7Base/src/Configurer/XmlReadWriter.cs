@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.IO;
 using System.Xml;
 
 namespace ZalleTor.U7.Base.Configurer
@@ -47,6 +48,28 @@ namespace ZalleTor.U7.Base.Configurer
             }
             writer.WriteEndElement();
             writer.WriteEndDocument();
+        }
+
+        /// <summary>
+        /// Reads the config data kept under the element of a config file.
+        /// </summary>
+        public static List<ConfigData> XmlRead(XmlElement element)
+        {
+            return XmlRead(new XmlTextReader(new StringReader(element.OuterXml)));
+        }
+
+        /// <summary>
+        /// Writes the config data under the element, in place of what it held, and saves the
+        /// element's document to the file.
+        /// </summary>
+        public static void XmlWrite(XmlElement element, List<ConfigData> configDatas, string filePath)
+        {
+            StringWriter text = new StringWriter();
+            XmlWrite(new XmlTextWriter(text), configDatas);
+            XmlDocument written = new XmlDocument();
+            written.LoadXml(text.ToString());
+            element.InnerXml = written.DocumentElement.OuterXml;
+            element.OwnerDocument.Save(filePath);
         }
     }
 }

@@ -78,10 +78,19 @@ namespace ZalleTor.Stubs.DeploymentServer
 			return agentId;
 		}
 
+		/// <summary>
+		/// Ends the session; the agent's registration is marked logged out.
+		/// </summary>
 		public void Logout(Guid securityToken)
 		{
+			Guid agentId = CheckToken(securityToken);
 			lock (sync)
 				agentsByToken.Remove(securityToken);
+			string registration = Path.Combine("registrations", agentId + ".xml");
+			XElement element = XElement.Load(Path.Combine(OutPath, registration));
+			element.SetAttributeValue("logged_out", DateTime.Now);
+			WriteText(registration, element.ToString());
+			Log("Logout agent {0}", agentId);
 		}
 
 		/// <summary>
