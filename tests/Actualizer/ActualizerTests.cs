@@ -1,12 +1,16 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using ZalleTor.Support.Actualizer;
+using ZalleTor.Support.Actualizer.Definition;
 using ZalleTor.Support.Actualizer.Files;
+using ZalleTor.Tests.AppCore;
+using ZalleTor.Tests.DeploymentServer;
 using Xunit;
 
 namespace ZalleTor.Tests.Actualizer
 {
-    /// <summary>A1: the update run through Updater, as Program drives it, on temporary folders.</summary>
+    /// <summary>A1: the update run through Updater, as Program drives it, on temporary folders; A2: the usage.</summary>
     public class ActualizerTests : IDisposable
     {
         private readonly string root = Path.Combine(Path.GetTempPath(), "actualizer-" + Guid.NewGuid().ToString("N"));
@@ -56,6 +60,33 @@ namespace ZalleTor.Tests.Actualizer
             Assert.False(second.CheckUpgradeAvailable());
             Assert.Equal(ExitCodes.InstallOk, second.DoUpgrade());
             Assert.Equal(written, File.GetLastWriteTimeUtc(Path.Combine(Dst, "b.dll")));
+        }
+
+        [Fact]
+        public void Analyzer_TakesAFileMatchedTwiceOnce_AndAnotherSizeInTheSameSecondAsChanged()
+        {
+            File.WriteAllText(Path.Combine(Src, "a.dll"), "new a");
+            File.WriteAllText(Path.Combine(Dst, "a.dll"), "old");
+            File.SetLastWriteTimeUtc(Path.Combine(Dst, "a.dll"), File.GetLastWriteTimeUtc(Path.Combine(Src, "a.dll")));
+
+            List<UpdateFileInfo> found = FileAnalyzer.FindAllFiles(Src, new List<FileItemInfo> { new FileItemInfo("*.dll", ""), new FileItemInfo("a.dll", "") });
+            Assert.Single(found);
+            Assert.Single(FileAnalyzer.AnalyzeChangedFiles(Dst, found));
+        }
+
+        [Fact]
+        public void WrongArgumentCount_PrintsTheUsageAndCopiesNothing()
+        {
+            File.WriteAllText(Path.Combine(Src, "a.dll"), "a");
+            string exe = Path.Combine(DeploymentServerHost.RepositoryRoot(), "bin", "Actualizer", "Support.Actualizer.exe");
+            using (AgentProcess actualizer = new AgentProcess("mono", $"\"{exe}\" \"{Definition(Files)}\" \"{Src}\"", Dst))
+            {
+                actualizer.PressEnter();
+                Assert.True(actualizer.WaitForExit());
+                Assert.Contains("Support.Actualizer.exe <file.xml> <sourcedir> <destdir>", actualizer.Output);
+                Assert.Equal(0, actualizer.ExitCode);
+            }
+            Assert.Empty(Directory.GetFiles(Dst));
         }
 
         [Fact]

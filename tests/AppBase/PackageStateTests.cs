@@ -54,7 +54,6 @@ namespace ZalleTor.Tests.AppBase
                 case "account": server.Package.AccountType = AccountTypeEnum.User; break;
             }
             Assert.Equal(expected, installed.IsReinstallNeeded(server));
-            Assert.True(installed.IsReinstallNeeded(null));
         }
 
         [Theory]
@@ -82,6 +81,7 @@ namespace ZalleTor.Tests.AppBase
 
                 Assert.True(state.Equals(loaded));
                 Assert.False(state.IsReinstallNeeded(loaded));
+                Assert.True(state.IsReinstallNeeded(null));
             }
             finally
             {

@@ -1,4 +1,4 @@
-// Tests of the GUI's application jobs (G4, G5, G7, G8): App.Client.exe runs in an application domain of
+// Tests of the GUI's jobs against a real agent (G4-G9): App.Client.exe runs in an application domain of
 // the test process, its tray form driven as a user's clicks would, against the agent (a copy of bin/AppCore
 // as its own process) and the deployment server stand-in with the sample data and packages of two more
 // categories.
@@ -11,11 +11,15 @@ using System.Threading;
 using System.Windows.Forms;
 using DevExpress.XtraBars;
 using DevExpress.XtraGrid.Views.Grid;
+using Microsoft.Win32;
 using Xunit;
 using ZalleTor.App.Client;
 using ZalleTor.App.Client.Applications;
 using ZalleTor.App.Client.Packages;
 using ZalleTor.App.Client.Runtime;
+using ZalleTor.App.Client.Runtime.Log;
+using ZalleTor.App.Client.Runtime.ServiceState;
+using ZalleTor.App.CoreAPI.Log;
 using ZalleTor.App.CoreAPI.Packages;
 using ZalleTor.Tests.DeploymentServer;
 using ZalleTor.Tests.Server;
@@ -88,6 +92,33 @@ namespace ZalleTor.Tests.AppClient
             });
         }
 
+        /// <summary>The messages of the GUI's log cache of that level (service events, balloons).</summary>
+        public string[] Log(GuiLogCacheItem.Level level)
+        {
+            return GuiLogCache.Instance.GetItems().Where(i => i.Type == level).Select(i => i.Message).ToArray();
+        }
+
+        /// <summary>The session end as the system signals it; true when the GUI cancels it.</summary>
+        public bool SessionEndCancelled()
+        {
+            SessionEndingEventArgs e = new SessionEndingEventArgs(SessionEndReasons.Logoff);
+            typeof(Program).GetMethod("SystemEvents_SessionEnding", Any).Invoke(null, new object[] { null, e });
+            return e.Cancel;
+        }
+
+        /// <summary>The core information of the tray menu's advanced items: its current request line, then closed.</summary>
+        public string CoreInformation()
+        {
+            return onTray(tray => {
+                PopupMenu menu = (PopupMenu)typeof(AgentTrayForm).GetField("popupMenuTrayRight", Any).GetValue(tray);
+                PackageMenuController.SetAdvancedVisibility(menu, true);
+                menu.Strip.Items.OfType<ToolStripMenuItem>().Single(i => i.Text == "Informace o jádře").PerformClick();
+                string text = ((Label)typeof(ServiceStateForm).GetField("labelCurrent", Any).GetValue(ServiceStateForm.SingletonForm)).Text;
+                ServiceStateForm.SingletonForm.Close();
+                return text;
+            });
+        }
+
         public void Exit()
         {
             onTray<object>(tray => { Application.Exit(); return null; });
@@ -111,7 +142,7 @@ namespace ZalleTor.Tests.AppClient
         public GuiRun()
         {
             userPackage(11, "Calc", "Office", "id -un &gt; %DEFAULT%/Calc/installed", "rm %DEFAULT%/Calc/installed");
-            userPackage(12, "Broken", "Office", "exit 3", "true");
+            userPackage(12, "Broken", "Office", "sleep 3; exit 3", "true");
             userPackage(13, "Word", "Office\\Text", "true", "true");
             Server = new DeploymentServerHost(Data);
             Site = new AgentSite(Server.Url);
@@ -199,6 +230,9 @@ namespace ZalleTor.Tests.AppClient
             Assert.True(AgentSite.Until(() => gui.State(GuiRun.CALC) == UserPackageStateEnum.IsInstalled), run.Site.Agent.Output);
             Assert.Equal("Nainstalováno: Spustit, Přeinstalovat, Odinstalovat, Aktualizace aplikací", gui.Overview(GuiRun.CALC));
             Assert.Equal(Environment.UserName, File.ReadAllText(installed).Trim());
+            // The ping job brings the agent's events into the log cache.
+            Assert.True(AgentSite.Until(() => gui.Log(GuiLogCacheItem.Level.Info).Contains("Instalace aplikace \"Calc\" byla dokončena.")));
+            Assert.Contains("Zahajuji instalaci aplikace \"Calc\".", gui.Log(GuiLogCacheItem.Level.Info));
 
             gui.Overview(GuiRun.CALC, "Přeinstalovat");
             Assert.True(AgentSite.Until(() => result(GuiRun.CALC, "ReinstallDemand", 0) && AgentSite.Results(run.Server, GuiRun.CALC).Count == 3
@@ -210,12 +244,16 @@ namespace ZalleTor.Tests.AppClient
         }
 
         [Fact]
-        public void UserSessionCommand_ItsExitCodeReachesTheServer()
+        public void UserSessionCommand_BlocksTheSessionEndWhileItRuns_ItsExitCodeReachesTheServer()
         {
             Assert.True(AgentSite.Until(() => gui.State(GuiRun.BROKEN) == UserPackageStateEnum.Available), run.Site.Agent.Output);
             gui.Overview(GuiRun.BROKEN, "Nainstalovat");
+            Assert.True(AgentSite.Until(() => gui.SessionEndCancelled()), run.Site.Agent.Output);
             Assert.True(AgentSite.Until(() => result(GuiRun.BROKEN, "InstallDemand", 3)), run.Site.Agent.Output);
             Assert.True(AgentSite.Until(() => gui.State(GuiRun.BROKEN) == UserPackageStateEnum.InstallationFailed));
+            Assert.True(AgentSite.Until(() => !gui.SessionEndCancelled()));
+            // The agent keeps the ended request, with the state None: nothing runs.
+            Assert.Equal("Žádný požadavek se neprovádí.", gui.CoreInformation());
         }
     }
 }

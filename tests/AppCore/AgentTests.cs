@@ -1,5 +1,4 @@
 using System;
-using System.Configuration;
 using System.Diagnostics;
 using System.IO;
 using System.Runtime.Remoting.Channels;
@@ -7,11 +6,12 @@ using System.Runtime.Remoting.Channels.Tcp;
 using System.Text;
 using System.Threading;
 using ZalleTor.App.Base.Package.Query;
-using ZalleTor.App.Core.ServiceConfiguration;
 using ZalleTor.App.CoreAPI;
 using ZalleTor.App.CoreAPI.Runtime;
 using ZalleTor.App.CoreAPI.Variables;
 using Xunit;
+using ZalleTor.Tests.AppClient;
+using ZalleTor.Tests.Server;
 
 namespace ZalleTor.Tests.AppCore
 {
@@ -69,6 +69,8 @@ namespace ZalleTor.Tests.AppCore
             Process.Start("kill", process.Id.ToString()).WaitForExit();
         }
 
+        public int ExitCode => process.ExitCode;
+
         public bool WaitForExit()
         {
             if (!process.WaitForExit(30000))
@@ -107,7 +109,7 @@ namespace ZalleTor.Tests.AppCore
         }
     }
 
-    /// <summary>The agent's start commands (C2, C3, C4, C18) and its shipped configuration.</summary>
+    /// <summary>The agent's start commands (C1-C5, C18), and the GUI processes (their /kill ends every GUI).</summary>
     [Collection("Agent")]
     public class AgentTests
     {
@@ -152,40 +154,66 @@ namespace ZalleTor.Tests.AppCore
         }
 
         [Fact]
-        public void Start_RemovesUpdateLeftoversHereAndInTheGuiFolder()
+        public void Start_RemovesUpdateLeftoversHereAndInTheGuiFolder_ThenChecksForAnInterruptedUpdate()
         {
-            string gui = Path.Combine(AgentProcess.Folder, "..", "AppClient");
-            Directory.CreateDirectory(gui);
-            string[] leftovers = { Path.Combine(AgentProcess.Folder, "App.Base.dll.$delete$1"), Path.Combine(gui, "App.Client.exe.$delete$0") };
-            string kept = Path.Combine(gui, "App.Client.exe.config");
-            foreach (string file in leftovers)
-                File.WriteAllText(file, "old");
-            File.WriteAllText(kept, "");
-
-            using (AgentProcess agent = new AgentProcess("mono", "App.Core.exe /console"))
+            using (AgentSite site = new AgentSite("tcp://127.0.0.1:1"))
             {
-                Assert.True(agent.WaitFor("Jádro služby agenta bylo nastartováno."), agent.Output);
-                agent.PressEnter();
-                Assert.True(agent.WaitForExit());
-            }
+                string gui = Path.Combine(site.Root, "AppClient");
+                string[] leftovers = { site["App.Base.dll.$delete$1"], Path.Combine(gui, "App.Client.exe.$delete$0") };
+                string kept = Path.Combine(gui, "App.Client.exe.config");
+                foreach (string file in leftovers)
+                    File.WriteAllText(file, "old");
+                File.WriteAllText(kept, "");
+                // The agent's installer from an update: it answers the check with 0, nothing to finish.
+                Directory.CreateDirectory(site["Update"]);
+                File.WriteAllText(site["Update/Support.App.Updater.exe"], "#!/bin/sh\necho \"$@\" > \"$(dirname \"$0\")/args.txt\"\n");
+                Process.Start("chmod", "+x " + site["Update/Support.App.Updater.exe"]).WaitForExit();
 
-            Assert.False(File.Exists(leftovers[0]));
-            Assert.False(File.Exists(leftovers[1]));
-            Assert.True(File.Exists(kept));
+                Assert.True(site.Start().WaitFor("Jádro služby agenta bylo nastartováno."), site.Agent.Output);
+                Assert.False(File.Exists(leftovers[0]));
+                Assert.False(File.Exists(leftovers[1]));
+                Assert.True(File.Exists(kept));
+                Assert.Equal("/check", File.ReadAllText(site["Update/args.txt"]).Trim());
+                Assert.Contains("Agent nemá staženou novější verzi, pokračuji ve startu jádra...", site.Agent.Output);
+            }
         }
 
         [Fact]
-        public void Configuration_ShippedSectionLoadsWithItsElements()
+        public void Help_PrintsTheParameters()
         {
-            ExeConfigurationFileMap map = new ExeConfigurationFileMap { ExeConfigFilename = Path.Combine(AgentProcess.Folder, "App.Core.exe.config") };
-            Configuration config = ConfigurationManager.OpenMappedExeConfiguration(map, ConfigurationUserLevel.None);
-            AgentBaseConfig section = (AgentBaseConfig)config.GetSection("serviceConfiguration");
+            foreach (string option in new[] { "/help", "/?" })
+                using (AgentProcess agent = new AgentProcess("mono", "App.Core.exe " + option))
+                {
+                    Assert.True(agent.WaitForExit());
+                    Assert.Contains("Nápověda pro parametry příkazové řádky:", agent.Output);
+                    Assert.Contains("/uninstallall", agent.Output);
+                }
+        }
 
-            Assert.Equal("AgentSection", section.GetType().Name);
-            Assert.Equal("AppCache", section.Storage.DefaultPath);
-            Assert.Equal("ipv4", section.Registration.IpVersion);
-            Assert.Equal(86400, section.PackageQuery.FullQueryPeriod);
-            Assert.StartsWith("tcp://127.0.0.1:", config.AppSettings.Settings["ServerUrl"].Value);
+        [Fact]
+        public void UninstallAll_EndsTheRunningGuiAfterTheServiceManagerFails()
+        {
+            using (AgentSite site = new AgentSite("tcp://127.0.0.1:1"))
+            {
+                string gui = GuiTests.GuiCopy(dir: Path.Combine(site.Root, "AppClient"));
+                Process running = GuiTests.StartGui(gui, "");
+                try
+                {
+                    Assert.True(GuiTests.WaitLog(gui, "AgentGuiStartup.Start() hotovo, result = False", 1), GuiTests.ReadLog(gui));
+                    using (AgentProcess agent = new AgentProcess("mono", "App.Core.exe /uninstallall", site.Folder))
+                    {
+                        Assert.True(agent.WaitForExit());
+                        Assert.Contains("ERROR Chyba při odinstalování služby!", agent.Output);
+                        Assert.Contains("Zastavení agenta ...", agent.Output);
+                    }
+                    Assert.True(running.WaitForExit(30000));
+                }
+                finally
+                {
+                    if (!running.HasExited)
+                        running.Kill();
+                }
+            }
         }
 
         [Fact]

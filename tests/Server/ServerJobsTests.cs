@@ -335,6 +335,7 @@ namespace ZalleTor.Tests.Server
             IServiceFactory gui = site.Gui();
             Guid client = site.Login("session-user");
             Assert.False(gui.LoginAgentGui(client, new UserInfo("session-user"), new ClientVariables()));
+            Assert.False(gui.LoginAgentGui(Guid.NewGuid(), UserInfo.System, new ClientVariables()));
             Assert.NotNull(gui.Ping(client));
             gui.LogoutAgentGui(client);
             Assert.ThrowsAny<Exception>(() => gui.Ping(client));
@@ -372,7 +373,7 @@ namespace ZalleTor.Tests.Server
     public class ServerErrorTests
     {
         [Fact]
-        public void Registration_AfterTheServerRestartsTheRejectedTokenMakesTheAgentRegisterAgain()
+        public void Registration_AfterTheServerRestartsTheRejectedTokenMakesTheAgentRegisterAgain_TheStopLogsOut()
         {
             string data = AgentSite.Data(), outPath = AgentSite.Temp("out");
             int port = AgentSite.FreePort();
@@ -394,6 +395,11 @@ namespace ZalleTor.Tests.Server
                     Assert.Contains("Chyba při pokusu o ping serveru - vypršela session.", File.ReadAllText(site["Logs/App.Core.log"]));
                     site.Login("reconnect-user2");
                     Assert.True(AgentSite.Until(() => { lock (restarted.Output) return restarted.Output.Any(l => l.Contains("QueryPackages from agent " + agentId) && l.Contains("1 users")); }), site.Agent.Output);
+                    site.Agent.PressEnter();
+                    Assert.True(site.Agent.WaitForExit());
+                    lock (restarted.Output)
+                        Assert.Contains(restarted.Output, l => l.Contains("Logout agent " + agentId));
+                    Assert.NotNull(XElement.Load(Path.Combine(outPath, "registrations", agentId + ".xml")).Attribute("logged_out"));
                 }
             }
             AgentSite.Delete(data);

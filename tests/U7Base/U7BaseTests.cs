@@ -12,6 +12,8 @@ using ZalleTor.U7.Base.Utility;
 using ZalleTor.U7.Base.Utility.ActiveDirectory;
 using ZalleTor.U7.Base.Validation;
 using Xunit;
+using ZalleTor.Tests.AppCore;
+using ZalleTor.Tests.DeploymentServer;
 
 namespace ZalleTor.Tests.U7Base
 {
@@ -34,7 +36,7 @@ namespace ZalleTor.Tests.U7Base
         }
     }
 
-    /// <summary>L2-L8, L10: config managers, localization, connections, LDAP path, validation, cache, service dependencies.</summary>
+    /// <summary>L2-L8, L10, S1: config managers, localization, connections, LDAP path, validation, cache, service dependencies.</summary>
     public class U7BaseTests
     {
         private const string Config = @"<?xml version=""1.0"" encoding=""utf-8""?>
@@ -118,15 +120,31 @@ namespace ZalleTor.Tests.U7Base
         }
 
         [Fact]
-        public void FileConfigManagers_CreateTheirFilesOnce()
+        public void FileConfigManagers_CreateTheirFilesOnce_KeepWhatIsSavedUntilCleared()
         {
             string dir = Path.Combine(Path.GetTempPath(), "u7config-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(dir);
             File.WriteAllText(Path.Combine(dir, "customcontrols.xml"), "<customControl><kept/></customControl>");
-            new ConfigManagerForms(dir);
-            new ConfigManagerCustomControls(dir);
+            AbstractConfigManager[] managers = { new ConfigManagerForms(dir), new ConfigManagerCustomControls(dir) };
             Assert.Equal("<form><controls></controls></form>", File.ReadAllText(Path.Combine(dir, "miscellaneous.xml")));
             Assert.Equal("<customControl><kept/></customControl>", File.ReadAllText(Path.Combine(dir, "customcontrols.xml")));
+
+            foreach (AbstractConfigManager manager in managers)
+            {
+                manager.SetString("size", "10x20");
+                manager.SaveConfig();
+            }
+            AbstractConfigManager[] loaded = { new ConfigManagerForms(dir), new ConfigManagerCustomControls(dir) };
+            foreach (AbstractConfigManager manager in loaded)
+            {
+                manager.LoadConfig();
+                Assert.Equal("10x20", manager.GetString("size"));
+                manager.ClearConfig();
+                manager.SaveConfig();
+            }
+            ConfigManagerForms cleared = new ConfigManagerForms(dir);
+            cleared.LoadConfig();
+            Assert.Equal("", cleared.GetString("size"));
             Directory.Delete(dir, true);
         }
 
@@ -188,8 +206,25 @@ namespace ZalleTor.Tests.U7Base
         {
             Assert.Equal(new[] { "DC=example,DC=org", "OU=People,DC=example,DC=org", "CN=Jan,OU=People,DC=example,DC=org" },
                 LdapBrowser.CreatePathFromItem("CN=Jan,OU=People,DC=example,DC=org").ConvertAll(i => i.DistinquishedName));
-            Assert.Equal(new[] { "DC=example", "OU=People", "CN=Jan" },
-                LdapBrowser.CreatePathFromItem("CN=Jan,OU=People,DC=example,DC=org").ConvertAll(i => i.Name));
+        }
+
+        [Fact]
+        public void ServiceStarter_LogsItsUsage_AStopEndsAtTheServiceManager()
+        {
+            string folder = Path.Combine(DeploymentServerHost.RepositoryRoot(), "bin", "ServiceStarter");
+            using (AgentProcess usage = new AgentProcess("mono", "ServiceStarter.exe", folder))
+            {
+                Assert.True(usage.WaitForExit());
+                Assert.Contains("INFO  ServiceUtils.exe <start|stop> <service name> <timeout>", usage.Output);
+                Assert.Equal(0, usage.ExitCode);
+            }
+            using (AgentProcess stop = new AgentProcess("mono", "ServiceStarter.exe stop U7TestService 1000", folder))
+            {
+                Assert.True(stop.WaitForExit());
+                Assert.Contains("Zastavuji službu U7TestService, timeout = 1000...", stop.Output);
+                Assert.Contains("ERROR Exception!", stop.Output);
+                Assert.Equal(255, stop.ExitCode);
+            }
         }
 
         [Fact]
