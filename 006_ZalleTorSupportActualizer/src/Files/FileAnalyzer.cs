@@ -27,7 +27,13 @@ namespace ZalleTor.Support.Actualizer.Files
 					Logger.Log.DebugFormat("Prohledávám definici {0} => {1}", def.Source, def.Destination);
 				}
 				List<UpdateFileInfo> nextPartFiles = FindFiles(sourceDirectory, def);
-				allFiles.AddRange(nextPartFiles.FindAll(f => knownFiles.Add(f.FullName + "-" + f.Destination)));
+				foreach (UpdateFileInfo file in nextPartFiles)
+				{
+					if (knownFiles.Add(file.FullName + "-" + file.Destination))
+					{
+						allFiles.Add(file);
+					}
+				}
 			}
 			return allFiles;
 		}
