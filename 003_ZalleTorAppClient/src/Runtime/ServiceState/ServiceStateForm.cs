@@ -27,7 +27,6 @@ namespace ZalleTor.App.Client.Runtime.ServiceState
 		/// </summary>
 		public static ServiceStateForm SingletonForm;
 
-		private IContainer components;
 		private TabControl tabControl;
 		private Label labelCurrent;
 		private GridControl gridControlQueue;
@@ -93,17 +92,8 @@ namespace ZalleTor.App.Client.Runtime.ServiceState
 			gridViewQueue.Columns.Add(column);
 		}
 
-		protected override void Dispose(bool disposing)
-		{
-			if (disposing && components != null) {
-				components.Dispose();
-			}
-			base.Dispose(disposing);
-		}
-
 		private void InitializeComponent()
 		{
-			components = new Container();
 			tabControl = new TabControl();
 			labelCurrent = new Label();
 			gridControlQueue = new GridControl();
