@@ -152,7 +152,7 @@ namespace ZalleTor.App.Base.Files {
 					this.processDirectory(tmpDirectoryInfo, relativePathPrefix, installStructure, computeMd5);
 				} else {
 					FileInfo tmpFileInfo = tmpFileSystemInfo as FileInfo;
-					if (tmpFileInfo != null && tmpFileInfo.Exists) {
+					if (tmpFileInfo != null && tmpFileInfo.Exists && !tmpFileInfo.Extension.ToLower().Contains(CommonConstants.FILE_DELETE_EXTENSION_PATTERN)) {
 						this.processFile(tmpFileInfo, relativePathPrefix, installStructure, computeMd5);
 					}
 				}
