@@ -106,7 +106,7 @@ namespace ZalleTor.App.Base.Package {
             // comparison. IgnoreAllChanges never reinstalls, and an unknown mode throws.
             switch (reinstallMode) {
                 case ReinstallModeEnum.AllwaysReinstall:
-					return package.IsReinstallNeeded(newPackageState.package, reinstallMode) || !installStructure.Equals(newPackageState.installStructure);
+					return package == null || installStructure == null || package.IsReinstallNeeded(newPackageState.package, reinstallMode) || !installStructure.Equals(newPackageState.installStructure);
                 case ReinstallModeEnum.IgnoreFileChange:
             	case ReinstallModeEnum.IgnoreVersionChange:
 					return package.IsReinstallNeeded(newPackageState.package, reinstallMode);
