@@ -432,8 +432,7 @@ namespace ZalleTor.App.Base.Package
         /// <param name="p">Balíčky.</param>
         public PackageExt(Package p)
         {
-            // Copies the Package fields one by one. QuestionMode and QuestionText are not among
-            // them, so the copy leaves them at their defaults.
+            // Copies the Package fields one by one.
             this.AccountType = p.AccountType;
             // The version object and the list items are shared with the source, not copied.
             this.ActualVersion = p.ActualVersion;
@@ -454,6 +453,8 @@ namespace ZalleTor.App.Base.Package
             this.Source = p.Source;
             this.EvidenceName = p.EvidenceName;
             this.State = p.State;
+            this.QuestionMode = p.QuestionMode;
+            this.QuestionText = p.QuestionText;
 
             if (p.PackageDependencies != null && p.PackageDependencies.Count > 0)
                 this.PackageDependencies.AddRange(p.PackageDependencies);
