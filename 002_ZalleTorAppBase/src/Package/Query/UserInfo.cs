@@ -69,7 +69,7 @@ namespace ZalleTor.App.Base.Package.Query
 
 		public UserInfo Clone()
 		{
-			return new UserInfo(this.name);
+			return this.name.Length == 0 ? new UserInfo() : new UserInfo(this.name);
 		}
 
 		object ICloneable.Clone()
