@@ -14,7 +14,12 @@ namespace ZalleTor.App.Base.Recurrence.Recurrencing
                 return DateTime.MinValue;
 
             if (((DailyRecurrenceInfo)RecurrenceInfo).WeekdaysOnly)
-                return getNextWeekday(currentDate, false);
+            {
+                DateTime weekday = getNextWeekday(RecurrenceInfo.StartDate, true);
+                while (weekday < currentDate)
+                    weekday = getNextWeekday(weekday, false);
+                return weekday;
+            }
 
             DailyRecurrenceInfo recInfo = (DailyRecurrenceInfo)RecurrenceInfo;
 
