@@ -406,7 +406,7 @@ namespace ZalleTor.App.Base.Recurrence.Recurrencing
 					}
 					list.Add(dateTime);
 					dateTime = dateTime.AddMonths(monthlyRecurrenceInfo.OccureEvery);
-					if (!(dateTime <= monthlyRecurrenceInfo.EndDate))
+					if (!(this.getCustomDate(dateTime) <= monthlyRecurrenceInfo.EndDate))
 					{
 						break;
 					}
