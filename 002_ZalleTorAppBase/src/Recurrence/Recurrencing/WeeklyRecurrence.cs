@@ -14,10 +14,7 @@ namespace ZalleTor.App.Base.Recurrence.Recurrencing
                 return DateTime.MinValue;
 
             // The search starts from StartDate, not from currentDate, so the week cycle stays
-            // aligned with the start; only dates after currentDate are returned. The search steps
-            // past StartDate itself, so a selected start day still ahead is returned here.
-            if (RecurrenceInfo.StartDate > currentDate && ((WeeklyRecurrenceInfo)RecurrenceInfo).SelectedDays.Contains(RecurrenceInfo.StartDate.DayOfWeek))
-                return RecurrenceInfo.StartDate;
+            // aligned with the start; only dates after currentDate are returned.
             return getNextDay(currentDate, false, true);
         }
 
@@ -38,6 +35,9 @@ namespace ZalleTor.App.Base.Recurrence.Recurrencing
             else
                 retVal = dateFrom;
 
+            if (useStartDate && ((WeeklyRecurrenceInfo)RecurrenceInfo).SelectedDays.Contains(retVal.DayOfWeek) && retVal > dateFrom)
+                return retVal;
+
             // Stepping back one day lets the first step land on the start date itself.
             if (includeDateFrom)
                 retVal = retVal.AddDays(-1);
@@ -56,7 +56,7 @@ namespace ZalleTor.App.Base.Recurrence.Recurrencing
                 retVal = retVal.AddDays(1);
 
                 // The loop never ends if SelectedDays is empty.
-                if (((WeeklyRecurrenceInfo)RecurrenceInfo).SelectedDays.Contains(retVal.DayOfWeek) && retVal > dateFrom)
+                if (((WeeklyRecurrenceInfo)RecurrenceInfo).SelectedDays.Contains(retVal.DayOfWeek) && (retVal > dateFrom || includeDateFrom))
                     retDate = retVal;
             } while (retDate == null);
 
