@@ -587,12 +587,14 @@ namespace ZalleTor.App.Core
             {
                 Logger.Log.Info("Inicializuji spojení se serverem.");
                 // A missing ServerUrl setting yields null, which is logged and passed on to the
-                // channel registration.
+                // channel registration. Only the address before the first ';' is logged, not the
+                // options with the credentials.
                 String serverUrl = ConfigurationManager.AppSettings[Constants.CONFIG_SERVER_URL];
-                Logger.Log.InfoFormat("  Adresa serveru: \"{0}\"", serverUrl);
+                String serverAddress = serverUrl?.Split(';')[0];
+                Logger.Log.InfoFormat("  Adresa serveru: \"{0}\"", serverAddress);
 
                 RemotingConnections.Instance.RegisterNewChannel(
-                    "ClientToServer", serverUrl, serverUrl
+                    "ClientToServer", serverUrl, serverAddress
                 );
             }
             catch (Exception ex)

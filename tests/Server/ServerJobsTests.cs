@@ -169,7 +169,8 @@ namespace ZalleTor.Tests.Server
             string big = Path.Combine(Data, "packages", "big", "files", "big.bin");
             File.WriteAllBytes(big, Enumerable.Range(0, 8 << 20).Select(i => (byte)(i * 7 % 251)).ToArray());
             Server = new DeploymentServerHost(Data);
-            Site = new AgentSite(Server.Url, "packageQuery differentialQueryPeriod 2", "download defaultBlockSize 4096");
+            // Credentials among the server address's options stay out of the agent's log.
+            Site = new AgentSite(Server.Url + ";username=agent;password=secret", "packageQuery differentialQueryPeriod 2", "download defaultBlockSize 4096");
             // The big file is touched once its first download has started.
             new Thread(() =>
             {
@@ -218,6 +219,7 @@ namespace ZalleTor.Tests.Server
             XElement registration = XElement.Load(Path.Combine(server.OutPath, "registrations", agentId + ".xml"));
             Assert.Equal(Environment.MachineName, (string)registration.Attribute("computer"), StringComparer.OrdinalIgnoreCase);
             Assert.True(logged("QueryPackages from agent " + agentId));
+            Assert.DoesNotContain("secret", File.ReadAllText(site["Logs/App.Core.log"]));
         }
 
         [Fact]

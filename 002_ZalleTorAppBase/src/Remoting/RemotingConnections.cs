@@ -98,7 +98,7 @@ namespace ZalleTor.App.Base.Remoting
                 {
                     Logger.Log.Debug("RegisterNewChannel() spuštěno...");
                     Logger.Log.Debug("  channelName = " + channelName);
-                    Logger.Log.Debug("  connection = " + connection);
+                    Logger.Log.Debug("  connection zadáno? " + !string.IsNullOrEmpty(connection));
                     Logger.Log.Debug("  description = " + description);
                 }
 

@@ -521,7 +521,7 @@ namespace ZalleTor.App.Client.Runtime
                     // create remoting channel, which connects to service
                     string serviceUrl = System.Configuration.ConfigurationManager.AppSettings["ServiceUrl"];
 
-                    RemotingConnections.Instance.RegisterNewChannel("ClientToServer", serviceUrl, serviceUrl);
+                    RemotingConnections.Instance.RegisterNewChannel("ClientToServer", serviceUrl, serviceUrl?.Split(';')[0]);
                 }
             }
             catch (Exception ex)
