@@ -99,9 +99,9 @@ namespace ZalleTor.App.Base.Utility.Services
         public bool InstallService(string path, string serviceName, string serviceDisplayName,
             string user, string password, string dependency, bool startService, bool interactUserDeskTop)
         {
-            // A null or empty user or password makes both null, so CreateService runs the service
-            // under the LocalSystem account and no half-filled credential pair reaches the API.
-            if (String.IsNullOrEmpty(user) || String.IsNullOrEmpty(password))
+            // A null or empty user makes both null, so CreateService runs the service under the
+            // LocalSystem account; an empty password is passed on for accounts that have none.
+            if (String.IsNullOrEmpty(user))
             {
                 user = null;
                 password = null;
@@ -111,16 +111,16 @@ namespace ZalleTor.App.Base.Utility.Services
             {
                 //otevřít SC MANAGER 
                 IntPtr SCMHANDLE = OpenSCManager(null, null, SC_MANAGER_CREATE_SERVICE);
-                // OpenSCManager returns zero on failure; ToInt32 is used for the zero test on the
+                // OpenSCManager returns zero on failure; IntPtr.Zero is used for the zero test on the
                 // returned handle.
-                if (SCMHANDLE.ToInt32() != 0)
+                if (SCMHANDLE != IntPtr.Zero)
                 {
                     // The caller separates dependencies with '|'; CreateService expects each name
-                    // ended by '\0'. For example "A|B" becomes "A\0B", and the marshalled string
+                    // ended by '\0'. For example "A|B" becomes "A\0B\0", and the marshalled string
                     // adds the final terminator.
                     if (!String.IsNullOrEmpty(dependency))
                         //Jednotlivé závislosti se oddělují znakem \0
-                        dependency = dependency.Replace('|', '\0');
+                        dependency = dependency.Replace('|', '\0') + "\0";
 
                     //Vytvořit Service             
                     try
@@ -143,7 +143,7 @@ namespace ZalleTor.App.Base.Utility.Services
 
                         // A zero handle means creation failed, for example when the name exists or
                         // access is denied; nothing is logged here and false is returned.
-                        if (servHandle.ToInt32() == 0)
+                        if (servHandle == IntPtr.Zero)
                             return false;
 
                         // The service handle is closed on every path, including an early return
@@ -205,13 +205,13 @@ namespace ZalleTor.App.Base.Utility.Services
                 // The manager is opened with GENERIC_WRITE, and the service is then opened with
                 // DELETE access only.
                 IntPtr SCMHANDLE = OpenSCManager(null, null, GENERIC_WRITE);
-                if (SCMHANDLE.ToInt32() != 0)
+                if (SCMHANDLE != IntPtr.Zero)
                 {
                     //Získat přístup k Service
                     try
                     {
                         IntPtr SVHANDLE = OpenService(SCMHANDLE, svcName, DELETE);
-                        if (SVHANDLE.ToInt32() != 0)
+                        if (SVHANDLE != IntPtr.Zero)
                         {
                             try
                             {
@@ -262,7 +262,7 @@ namespace ZalleTor.App.Base.Utility.Services
                 // Unlike UnInstallService, a manager that cannot be opened here throws
                 // OpenServiceControllerException instead of returning false.
                 IntPtr SCMHANDLE = OpenSCManager(null, null, GENERIC_WRITE);
-                if (SCMHANDLE.ToInt32() != 0)
+                if (SCMHANDLE != IntPtr.Zero)
                 {
                     //Získat přístup k Service
                     try
@@ -270,7 +270,7 @@ namespace ZalleTor.App.Base.Utility.Services
                         // Existence is tested by opening with DELETE access, so a service the
                         // caller may not delete also reads as missing.
                         IntPtr SVHANDLE = OpenService(SCMHANDLE, svcName, DELETE);
-                        if (SVHANDLE.ToInt32() != 0)
+                        if (SVHANDLE != IntPtr.Zero)
                         {
                             CloseServiceHandle(SVHANDLE);
                             return true;
