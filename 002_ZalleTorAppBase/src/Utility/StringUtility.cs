@@ -76,7 +76,7 @@ namespace ZalleTor.App.Base.Utility
 					int length = value.Length;
 					// Removes the value only when it occurs at both ends as separate occurrences.
 					// The end is removed first so the start index stays valid.
-					if (num == 0 && num2 == text.Length - length && num != num2)
+					if (num == 0 && num2 == text.Length - length && num != num2 && num2 >= length)
 					{
 						text = text.Remove(num2, length);
 						text = text.Remove(num, length);
