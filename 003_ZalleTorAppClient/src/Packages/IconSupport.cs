@@ -19,11 +19,8 @@ namespace ZalleTor.App.Client.Packages
                 try
                 {
                     byte[] data = File.ReadAllBytes(package.IconPath);
-                    using (MemoryStream ms = new MemoryStream(data))
-                    {
-                        // nejprve to bereme jako Iamge, abychom zjistili formát obrázku
-                        i = Image.FromStream(ms);
-                    }
+                    // nejprve to bereme jako Iamge, abychom zjistili formát obrázku
+                    i = Image.FromStream(new MemoryStream(data));
 
                     if (i != null)
                     {
@@ -33,12 +30,10 @@ namespace ZalleTor.App.Client.Packages
                         {
                             // pro ikony zkusime druhy pristup, uloz do pameti a pak nacti z pameti jako PNG
                             // pri uložení PNG nahraje do paměti o správné velikosti, přičemž některé barvy pak chybí - jsou průhledné
-                            using (MemoryStream ms = new MemoryStream(data))
-                            {
-                                i.Save(ms, ImageFormat.Png);
-                                ms.Seek(0, SeekOrigin.Begin);
-                                i = Image.FromStream(ms);
-                            }
+                            MemoryStream ms = new MemoryStream(data);
+                            i.Save(ms, ImageFormat.Png);
+                            ms.Seek(0, SeekOrigin.Begin);
+                            i = Image.FromStream(ms);
                         }
 
                         // Only images larger than 16 pixels in either direction are shrunk;
