@@ -146,10 +146,25 @@ namespace ZalleTor.App.Client.Packages
                 DevExpress.XtraBars.BarItems barItems = popupMenu.Manager.Items;
                 foreach (BarItemLink binToRemove in binsToDispose)
                 {
+                    removeSubItems(barItems, binToRemove.Item);
                     barItems.Remove(binToRemove.Item);
                     binToRemove.Dispose();
                 }
                 popupMenu.Manager.EndUpdate();//обновить
+            }
+        }
+
+        private static void removeSubItems(DevExpress.XtraBars.BarItems barItems, BarItem item)
+        {
+            BarSubItem subItem = item as BarSubItem;
+            if (subItem == null) return;
+            List<BarItem> children = new List<BarItem>();
+            foreach (BarItemLink link in subItem.ItemLinks)
+                children.Add(link.Item);
+            foreach (BarItem child in children)
+            {
+                removeSubItems(barItems, child);
+                barItems.Remove(child);
             }
         }
 
