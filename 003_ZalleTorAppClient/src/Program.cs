@@ -77,6 +77,7 @@ namespace ZalleTor.App.Client
 					}
 					// The check runs again and replaces the mutex field. If the user confirms, a
 					// second instance runs anyway.
+					mutex.Close();
 					if (isAlreadyRunning()) {
 						if (!Dialogs.ShowWarningQuestion("Aplikace GUI agenta pravděpodobně již běží.\r\nChcete opravdu spustit aplikaci ještě jednou?")) {
 							Logger.Log.Info("Vypínám kvůli násobnému spuštění klienta.");
