@@ -172,6 +172,7 @@ namespace ZalleTor.App.Client.Runtime
                 {
                     //# Uzavření WCF spojení
                     WCFController.Instance.Dispose();
+                    connectionInitialized = false;
                 }
                 else
                 {
