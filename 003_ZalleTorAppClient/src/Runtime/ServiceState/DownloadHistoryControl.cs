@@ -353,9 +353,9 @@ namespace ZalleTor.App.Client.Runtime.ServiceState
 			{
 				for(int i = 0; i < dataSource.Count; i++)
 				{
-					// A row is matched again by file name plus start time; rows with a null Start
-					// would throw here.
-					if(string.Equals(focusedRow.FileName, dataSource[i].FileName) && focusedRow.Start.Value == dataSource[i].Start.Value)
+					// A row is matched again by file name plus start time; a null Start matches
+					// only another null Start.
+					if(string.Equals(focusedRow.FileName, dataSource[i].FileName) && focusedRow.Start == dataSource[i].Start)
 					{
 						gridView1.FocusedRowHandle = gridView1.GetRowHandle(i);
 						break;
