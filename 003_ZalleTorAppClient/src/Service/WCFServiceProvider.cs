@@ -23,8 +23,8 @@ namespace ZalleTor.App.Client.Service
         #region IServiceFactory Members
 
         /// <summary>
-        /// Close also runs when the call throws; a channel in the faulted state then throws from
-        /// Close, and that exception replaces the original one.
+        /// Close also runs when the call throws; a channel in the faulted state is aborted instead,
+        /// so the original exception is kept.
         /// </summary>
         public ServiceInfo Ping(Guid agentId)
         {
@@ -35,7 +35,7 @@ namespace ZalleTor.App.Client.Service
             }
             finally
             {
-                ((ICommunicationObject)srv).Close();
+                closeChannel(srv);
             }
         }
         public Version GetVersion()
@@ -47,7 +47,7 @@ namespace ZalleTor.App.Client.Service
             }
             finally
             {
-                ((ICommunicationObject)srv).Close();
+                closeChannel(srv);
             }
         }
         public string GetLogsDirectory()
@@ -59,7 +59,7 @@ namespace ZalleTor.App.Client.Service
             }
             finally
             {
-                ((ICommunicationObject)srv).Close();
+                closeChannel(srv);
             }
         }
 
@@ -72,7 +72,7 @@ namespace ZalleTor.App.Client.Service
             }
             finally
             {
-                ((ICommunicationObject)srv).Close();
+                closeChannel(srv);
             }
         }
         public void LogoutAgentGui(Guid agentId)
@@ -84,7 +84,7 @@ namespace ZalleTor.App.Client.Service
             }
             finally
             {
-                ((ICommunicationObject)srv).Close();
+                closeChannel(srv);
             }
         }
 
@@ -100,7 +100,7 @@ namespace ZalleTor.App.Client.Service
             }
             finally
             {
-                ((ICommunicationObject)srv).Close();
+                closeChannel(srv);
             }
         }
         public void InstallObsoletePackage(Guid agentId, Guid packageId)
@@ -112,7 +112,7 @@ namespace ZalleTor.App.Client.Service
             }
             finally
             {
-                ((ICommunicationObject)srv).Close();
+                closeChannel(srv);
             }
         }
         public ApplicationStateEnum GetApplicationLaunchInfo(Guid agentId, Guid packageId, out ApplicationLaunchInfo launchInfo, out PackageDependenciesInfo dependencies)
@@ -124,7 +124,7 @@ namespace ZalleTor.App.Client.Service
             }
             finally
             {
-                ((ICommunicationObject)srv).Close();
+                closeChannel(srv);
             }
         }
         /// <summary>
@@ -140,7 +140,7 @@ namespace ZalleTor.App.Client.Service
             }
             finally
             {
-                ((ICommunicationObject)srv).Close();
+                closeChannel(srv);
             }
         }
 
@@ -153,7 +153,7 @@ namespace ZalleTor.App.Client.Service
             }
             finally
             {
-                ((ICommunicationObject)srv).Close();
+                closeChannel(srv);
             }
         }
         public UserPackage GetUserPackage(Guid agentId, Guid packageId)
@@ -165,7 +165,7 @@ namespace ZalleTor.App.Client.Service
             }
             finally
             {
-                ((ICommunicationObject)srv).Close();
+                closeChannel(srv);
             }
         }
 
@@ -178,7 +178,7 @@ namespace ZalleTor.App.Client.Service
             }
             finally
             {
-                ((ICommunicationObject)srv).Close();
+                closeChannel(srv);
             }
         }
         public string GetPackageName(Guid agentId, Guid packageId)
@@ -190,7 +190,7 @@ namespace ZalleTor.App.Client.Service
             }
             finally
             {
-                ((ICommunicationObject)srv).Close();
+                closeChannel(srv);
             }
         }
 
@@ -203,7 +203,7 @@ namespace ZalleTor.App.Client.Service
             }
             finally
             {
-                ((ICommunicationObject)srv).Close();
+                closeChannel(srv);
             }
         }
 
@@ -216,7 +216,7 @@ namespace ZalleTor.App.Client.Service
             }
             finally
             {
-                ((ICommunicationObject)srv).Close();
+                closeChannel(srv);
             }
         }
         public void CommitPickup(Guid agentId, Guid agentProcessId)
@@ -228,7 +228,7 @@ namespace ZalleTor.App.Client.Service
             }
             finally
             {
-                ((ICommunicationObject)srv).Close();
+                closeChannel(srv);
             }
         }
         public void SaveProcessResult(Guid agentId, Guid agentProcessId, int? exitCode, string errorMessage)
@@ -240,7 +240,7 @@ namespace ZalleTor.App.Client.Service
             }
             finally
             {
-                ((ICommunicationObject)srv).Close();
+                closeChannel(srv);
             }
         }
 
@@ -254,7 +254,7 @@ namespace ZalleTor.App.Client.Service
             }
             finally
             {
-                ((ICommunicationObject)srv).Close();
+                closeChannel(srv);
             }
         }
         public bool TryConnectToServer()
@@ -266,7 +266,7 @@ namespace ZalleTor.App.Client.Service
             }
             finally
             {
-                ((ICommunicationObject)srv).Close();
+                closeChannel(srv);
             }
         }
 
@@ -279,7 +279,7 @@ namespace ZalleTor.App.Client.Service
             }
             finally
             {
-                ((ICommunicationObject)srv).Close();
+                closeChannel(srv);
             }
         }
 
@@ -297,7 +297,7 @@ namespace ZalleTor.App.Client.Service
             }
             finally
             {
-                ((ICommunicationObject)srv).Close();
+                closeChannel(srv);
             }
         }
 
@@ -310,7 +310,7 @@ namespace ZalleTor.App.Client.Service
             }
             finally
             {
-                ((ICommunicationObject)srv).Close();
+                closeChannel(srv);
             }
         }
 
@@ -323,7 +323,7 @@ namespace ZalleTor.App.Client.Service
             }
             finally
             {
-                ((ICommunicationObject)srv).Close();
+                closeChannel(srv);
             }
         }
 
@@ -336,10 +336,29 @@ namespace ZalleTor.App.Client.Service
             }
             finally
             {
-                ((ICommunicationObject)srv).Close();
+                closeChannel(srv);
             }
         }
 
         #endregion
+
+        private static void closeChannel(IServiceFactory srv)
+        {
+            ICommunicationObject channel = (ICommunicationObject)srv;
+            if (channel.State == CommunicationState.Faulted)
+            {
+                channel.Abort();
+                return;
+            }
+            try
+            {
+                channel.Close();
+            }
+            catch
+            {
+                channel.Abort();
+                throw;
+            }
+        }
     }
 }
