@@ -454,9 +454,17 @@ namespace ZalleTor.App.Core.Clients
         internal UserInfo GetUserByClientId(Guid agentGuiId)
         {
             ClientInfo client;
-            if (this.activeClients.TryGetValue(agentGuiId, out client))
+            this.cacheLock.EnterReadLock();
+            try
             {
-                return client.UserInfo;
+                if (this.activeClients.TryGetValue(agentGuiId, out client))
+                {
+                    return client.UserInfo;
+                }
+            }
+            finally
+            {
+                this.cacheLock.ExitReadLock();
             }
 
             throw new System.Security.SecurityException("Gui agent není přihlášen ke službě");
