@@ -90,7 +90,7 @@ namespace ZalleTor.App.Core.Clients
             this.variables  = variables;
 
             // nastavení posledního přístupu
-            this.lastActivity = DateTime.UtcNow;
+            this.lastActivity = lastActivity;
         }
 
         #endregion
