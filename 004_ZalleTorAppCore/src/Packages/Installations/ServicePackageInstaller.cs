@@ -794,7 +794,7 @@ namespace ZalleTor.App.Core.Packages.Installations
             {
                 actualPackageState = PackageCache.Instance.GetById(request.PackageId); // Ostatní požadavky se zpracovávají dle dat, které má služba.
             }
-            if (!request.IsUpdate)
+            if (!request.IsUpdate && actualPackageState != null)
             {
                 // Files of the installed version are removed only when its install structure
                 // differs from the one about to be installed.
