@@ -245,7 +245,8 @@ namespace ZalleTor.App.Core.Packages {
 			if (installedPackageState != null && installedPackageState.IsLaunchable) {
 				// There is installed older package with compatible structure - start it anyway.
 				state = ApplicationStateEnum.ObsoletePackage;
-				launchInfo = new ApplicationLaunchInfo(packageId, installedPackageState.Package.ActualVersion.RunCommand, installedPackageState.Package.Name);
+				string launchCommand = PathUtility.ReplaceDefaultPathVariable(installedPackageState.Package.ActualVersion.RunCommand, ServiceRuntime.Instance.DefaultStoragePath);
+				launchInfo = new ApplicationLaunchInfo(packageId, launchCommand, installedPackageState.Package.Name);
 			}
 			else {
 				// There is nothing to launch - enqueue the launch request to run it after successful instalation.
