@@ -83,10 +83,10 @@ namespace ZalleTor.App.Core.Packages.Query {
                 this.rwLocker.EnterUpgradeableReadLock();
                 try {
                     if (!requestQueue.Contains(userInfo)) {
-                        // A user is queued when no query is pending, or when the pending query is
-                        // a one-off (no LastServerTime) that does not already include this user. A
-                        // user already in a pending one-off query is not queued again.
-                        if (this.actualQuery == null || (!(actualQuery.LastServerTime.HasValue) && !this.actualQuery.UserList.Contains(userInfo))) {
+                        // A user is queued when no query is pending, when the pending query is
+                        // differential (has LastServerTime), or when it does not include this
+                        // user. A user already in a pending full-list query is not queued again.
+                        if (this.actualQuery == null || actualQuery.LastServerTime.HasValue || !this.actualQuery.UserList.Contains(userInfo)) {
                             // Upgrading from the upgradeable read lock lets the Contains checks
                             // run without blocking readers and still makes the insert atomic with
                             // them.
