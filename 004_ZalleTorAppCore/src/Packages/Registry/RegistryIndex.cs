@@ -23,7 +23,7 @@ namespace ZalleTor.App.Core.Packages.Registry
 	    /// <param name="reader"><see cref="XmlReader"/>.</param>
 	    void  IXmlSerializable.ReadXml(XmlReader reader)
         {
-            // An empty root element adds nothing and leaves the reader on it.
+            // An empty root element adds nothing; the reader just moves past it.
             bool wasEmpty = reader.IsEmptyElement;
             if (!wasEmpty)
             {
@@ -52,6 +52,10 @@ namespace ZalleTor.App.Core.Packages.Registry
             	}
             	
                 reader.ReadEndElement();
+            }
+            else
+            {
+                reader.Read();
             }
         }
 
