@@ -123,7 +123,7 @@ namespace ZalleTor.App.Core
             Service.AgentServiceControl instalator = new Service.AgentServiceControl();
             instalator.DoUninstall();
 
-            string programName = Path.GetFullPath(@"..\AppClient\App.Client.exe");
+            string programName = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, @"..\AppClient\App.Client.exe"));
             if (File.Exists(programName))
             {
                 Logger.Log.Info("  Zastavení agenta ...");
@@ -157,7 +157,7 @@ namespace ZalleTor.App.Core
             Service.AgentServiceControl instalator = new Service.AgentServiceControl();
             instalator.DoInstall(userName, password, true);
 
-            string programName = Path.GetFullPath(@"..\AppClient\App.Client.exe");
+            string programName = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, @"..\AppClient\App.Client.exe"));
             if (File.Exists(programName))
             {
                 Logger.Log.Info("  Spuštění agenta ...");

@@ -200,9 +200,12 @@ namespace ZalleTor.Tests.AppCore
                 try
                 {
                     Assert.True(GuiTests.WaitLog(gui, "AgentGuiStartup.Start() hotovo, result = False", 1), GuiTests.ReadLog(gui));
-                    using (AgentProcess agent = new AgentProcess("mono", "App.Core.exe /uninstallall", site.Folder))
+                    // Started from another folder, it still finds its config and the GUI beside it.
+                    string elsewhere = Directory.CreateDirectory(site["Logs"]).FullName;
+                    using (AgentProcess agent = new AgentProcess("mono", site["App.Core.exe"] + " /uninstallall", elsewhere))
                     {
                         Assert.True(agent.WaitForExit());
+                        Assert.Contains("Pokus o odinstalování služby \"AgentService\"", agent.Output);
                         Assert.Contains("ERROR Chyba při odinstalování služby!", agent.Output);
                         Assert.Contains("Zastavení agenta ...", agent.Output);
                     }

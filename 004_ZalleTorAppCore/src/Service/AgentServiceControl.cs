@@ -21,7 +21,7 @@ namespace ZalleTor.App.Core.Service
         {
             try
             {
-                string fileName = Path.Combine(Environment.CurrentDirectory, ExecutableFile);
+                string fileName = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, ExecutableFile);
                 Configuration config = ConfigurationManager.OpenExeConfiguration(fileName);
                 string serviceName = config.AppSettings.Settings["ServiceName"].Value;
 
@@ -89,7 +89,7 @@ namespace ZalleTor.App.Core.Service
         {
             try
             {
-                string fileName = Path.Combine(Environment.CurrentDirectory, ExecutableFile);
+                string fileName = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, ExecutableFile);
 
                 Configuration config = ConfigurationManager.OpenExeConfiguration(fileName);
                 string serviceName = config.AppSettings.Settings["ServiceName"].Value;
