@@ -574,11 +574,10 @@ namespace ZalleTor.App.Core.Registration
 
 					try
 					{
-                        // After a successful registration the disposing flag is set just to end
-                        // this loop; a later startRegistrationJob makes a new thread, but its loop
-                        // exits at once because the flag stays true.
+                        // After a successful registration this loop ends; a later
+                        // startRegistrationJob makes a new thread that retries again.
                         if (doRegistration())
-							this.isDisposing = true;
+							break;
 						else
 							Thread.Sleep(ATTEMPT_DELAY);
 					}
