@@ -76,9 +76,9 @@ namespace ZalleTor.U7.Base.Utility.Services
                                     string serviceDisplayName, string user,
                                     string password,string dependency,bool startService)
         {
-            // If only one credential is given, both are dropped, so CreateService receives null
-            // for the account and password.
-            if (String.IsNullOrEmpty(user) || string.IsNullOrEmpty(password))
+            // Without a user both are dropped, so CreateService receives null for the account and
+            // password; an empty password is passed on for accounts that have none.
+            if (String.IsNullOrEmpty(user))
             {
                 user = null;  // local system account  
                 password = null;
@@ -91,13 +91,14 @@ namespace ZalleTor.U7.Base.Utility.Services
 
                 // A zero handle means the Service Control Manager could not be opened with the
                 // create right.
-                if (sc_handle.ToInt32() != 0)
+                if (sc_handle != IntPtr.Zero)
                 {
                     if (!String.IsNullOrEmpty(dependency))
                     {
                         // Callers separate dependency names with '|', but CreateService expects
-                        // them separated by NUL characters. For example, "A|B" becomes "A\0B".
-                        dependency = dependency.Replace('|', '\0');
+                        // them separated by NUL characters and the list ended by an extra NUL.
+                        // For example, "A|B" becomes "A\0B\0".
+                        dependency = dependency.Replace('|', '\0') + "\0";
                     }
 
                     try
@@ -114,7 +115,7 @@ namespace ZalleTor.U7.Base.Utility.Services
 
                         // A zero handle means CreateService failed, for example when the name
                         // already exists. This returns false without logging.
-                        if (sv_handle.ToInt32() == 0)
+                        if (sv_handle == IntPtr.Zero)
                         {
                             return false;
                         }
@@ -174,12 +175,12 @@ namespace ZalleTor.U7.Base.Utility.Services
             {
                 IntPtr sc_handle = ServiceInstall.OpenSCManager(null, null, ServiceInstall.GENERIC_WRITE);
 
-                if (sc_handle.ToInt32() != 0)
+                if (sc_handle != IntPtr.Zero)
                 {
                     try
                     {
                         IntPtr svc_handle = ServiceInstall.OpenService(sc_handle, svcName, ServiceInstall.DELETE);
-                        if (svc_handle.ToInt32() != 0)
+                        if (svc_handle != IntPtr.Zero)
                         {
                             try
                             {
@@ -226,12 +227,12 @@ namespace ZalleTor.U7.Base.Utility.Services
             {
                 IntPtr sc_handle = ServiceInstall.OpenSCManager(null, null, ServiceInstall.GENERIC_WRITE);
 
-                if (sc_handle.ToInt32() != 0)
+                if (sc_handle != IntPtr.Zero)
                 {
                     try
                     {
                         IntPtr svc_handle = ServiceInstall.OpenService(sc_handle, svcName, ServiceInstall.DELETE);
-                        if (svc_handle.ToInt32() != 0)
+                        if (svc_handle != IntPtr.Zero)
                         {
                             // Closed here rather than in a finally because the handle is open only
                             // on this path.
