@@ -10,7 +10,7 @@ using Xunit;
 
 namespace ZalleTor.Tests.Actualizer
 {
-    /// <summary>A1: the update run through Updater, as Program drives it, on temporary folders; A2: the usage.</summary>
+    /// <summary>The update run through Updater, as Program drives it, on temporary folders; the usage.</summary>
     public class ActualizerTests : IDisposable
     {
         private readonly string root = Path.Combine(Path.GetTempPath(), "actualizer-" + Guid.NewGuid().ToString("N"));

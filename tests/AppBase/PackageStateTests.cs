@@ -8,7 +8,7 @@ using Xunit;
 
 namespace ZalleTor.Tests.AppBase
 {
-    /// <summary>Package states as the agent compares them (C7, C9) and keeps them in its registry.</summary>
+    /// <summary>Package states as the agent compares them and keeps them in its registry.</summary>
     public class PackageStateTests
     {
         private static readonly Guid PackageId = Guid.NewGuid();

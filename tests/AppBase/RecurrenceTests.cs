@@ -6,7 +6,7 @@ using Xunit;
 
 namespace ZalleTor.Tests.AppBase
 {
-    /// <summary>Next run dates of timed packages (C10), as PackageTimingInfo asks for them.</summary>
+    /// <summary>Next run dates of timed packages, as PackageTimingInfo asks for them.</summary>
     public class RecurrenceTests
     {
         private static DateTime D(string s) => DateTime.Parse(s, CultureInfo.InvariantCulture);

@@ -12,7 +12,7 @@ using Xunit;
 
 namespace ZalleTor.Tests.AppBase
 {
-    /// <summary>The agent's connection to the server (C6 and every server call after it).</summary>
+    /// <summary>The agent's connection to the server, which every server call uses.</summary>
     public class RemotingTests
     {
         private class RegistrationServer : MarshalByRefObject, IRegistrationFactory

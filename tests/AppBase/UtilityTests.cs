@@ -7,7 +7,7 @@ using Xunit;
 
 namespace ZalleTor.Tests.AppBase
 {
-    /// <summary>Rules the download, storage and install jobs (C8, C9) and the agent's scheduler rest on.</summary>
+    /// <summary>Rules the download, storage and install jobs and the agent's scheduler rest on.</summary>
     public class UtilityTests
     {
         private static readonly string Sep = PathUtility.DIRECTORY_SEPARATOR;

@@ -1,4 +1,4 @@
-// Tests of the GUI's jobs against a real agent (G4-G9): App.Client.exe runs in an application domain of
+// Tests of the GUI's jobs against a real agent: App.Client.exe runs in an application domain of
 // the test process, its tray form driven as a user's clicks would, against the agent (a copy of bin/AppCore
 // as its own process) and the deployment server stand-in with the sample data and packages of two more
 // categories.

@@ -21,7 +21,7 @@ using ZalleTor.Tests.Server;
 namespace ZalleTor.Tests.AppClient
 {
     /// <summary>
-    /// The tray GUI with the agent down (G1-G3) through its own classes, and as its own processes (G1, G2, G10);
+    /// The tray GUI with the agent down through its own classes, and as its own processes;
     /// AgentGuiTests run the jobs against a real agent. Windows Forms under Mono need an X display (DISPLAY,
     /// e.g. Xvfb). In the collection of the agent's process tests: /kill ends every GUI process.
     /// </summary>

@@ -109,7 +109,7 @@ namespace ZalleTor.Tests.AppCore
         }
     }
 
-    /// <summary>The agent's start commands (C1-C5, C18), and the GUI processes (their /kill ends every GUI).</summary>
+    /// <summary>The agent's start commands, and the GUI processes (their /kill ends every GUI).</summary>
     [Collection("Agent")]
     public class AgentTests
     {

@@ -1,4 +1,4 @@
-// Tests of the agent's server jobs (C6-C16): the agent, a copy of bin/AppCore in a temp folder, runs
+// Tests of the agent's server jobs: the agent, a copy of bin/AppCore in a temp folder, runs
 // as its own process against the deployment server stand-in, each on a free loopback port.
 using System;
 using System.Collections.Generic;

@@ -6,7 +6,7 @@ using Xunit;
 
 namespace ZalleTor.Tests.U7Base
 {
-    /// <summary>L1: what CsvWriter writes reads back through CsvReader and its parser; bad input gives positioned errors.</summary>
+    /// <summary>What CsvWriter writes reads back through CsvReader and its parser; bad input gives positioned errors.</summary>
     public class CsvTests
     {
         private static CsvRecord Record(params string[] fields)

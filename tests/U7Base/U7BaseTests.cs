@@ -36,7 +36,7 @@ namespace ZalleTor.Tests.U7Base
         }
     }
 
-    /// <summary>L2-L8, L10, S1: config managers, localization, connections, LDAP path, validation, cache, service dependencies.</summary>
+    /// <summary>Config managers, localization, connections, LDAP path, validation, cache, service dependencies.</summary>
     public class U7BaseTests
     {
         private const string Config = @"<?xml version=""1.0"" encoding=""utf-8""?>
