@@ -47,14 +47,14 @@ namespace ZalleTor.App.Base.Recurrence.Recurrencing
 		{
 			DateTime result = date;
 			int occureOnDay = ((MonthlyRecurrenceInfo)this.RecurrenceInfo).OccureOnDay;
-			int num = DateTime.DaysInMonth(result.Year, result.Month);
+			int daysInMonth = DateTime.DaysInMonth(result.Year, result.Month);
 			// Changes only dates that fall before the wanted day and are not already on the
 			// month's last day.
-			if (result.Day < occureOnDay && num > result.Day)
+			if (result.Day < occureOnDay && daysInMonth > result.Day)
 			{
-				if (occureOnDay > num)
+				if (occureOnDay > daysInMonth)
 				{
-					result = new DateTime(result.Year, result.Month, num, result.Hour, result.Minute, result.Second);
+					result = new DateTime(result.Year, result.Month, daysInMonth, result.Hour, result.Minute, result.Second);
 				}
 				else
 				{
@@ -71,101 +71,101 @@ namespace ZalleTor.App.Base.Recurrence.Recurrencing
 		private DateTime getCustomDate(DateTime date)
 		{
 			int year = date.Year;
-			DateTime dateTime = new DateTime(year, date.Month, 1, date.Hour, date.Minute, date.Second);
-			int num = 1;
+			DateTime occurrence = new DateTime(year, date.Month, 1, date.Hour, date.Minute, date.Second);
+			int day = 1;
 			MonthWeekDayPosition monthWeekDay = ((MonthlyRecurrenceInfo)this.RecurrenceInfo).MonthWeekDay;
-			int daysInMonth = DateTime.DaysInMonth(year, dateTime.Month);
+			int daysInMonth = DateTime.DaysInMonth(year, occurrence.Month);
 			switch (((MonthlyRecurrenceInfo)this.RecurrenceInfo).WeekDayType)
 			{
 			case MonthlyWeekDayType.Day:
 				if (monthWeekDay == MonthWeekDayPosition.Last)
 				{
-					dateTime = new DateTime(year, dateTime.Month, daysInMonth, dateTime.Hour, dateTime.Minute, dateTime.Second);
+					occurrence = new DateTime(year, occurrence.Month, daysInMonth, occurrence.Hour, occurrence.Minute, occurrence.Second);
 				}
 				else
 				{
 					// The position maps to a day number: First gives day 1, Second gives day 2,
 					// and so on.
-					dateTime = new DateTime(year, dateTime.Month, (int)monthWeekDay + 1, dateTime.Hour, dateTime.Minute, dateTime.Second);
+					occurrence = new DateTime(year, occurrence.Month, (int)monthWeekDay + 1, occurrence.Hour, occurrence.Minute, occurrence.Second);
 				}
 				break;
 			case MonthlyWeekDayType.Weekday:
 			{
-				int num2 = 0;
-				DateTime result = dateTime;
+				int weekdayCount = 0;
+				DateTime lastWeekday = occurrence;
 				// For Last, the loop runs through the whole month, keeping the latest match. For
 				// other positions it stops on the Nth match.
 				do
 				{
-					if (dateTime.DayOfWeek != DayOfWeek.Saturday && dateTime.DayOfWeek != DayOfWeek.Sunday)
+					if (occurrence.DayOfWeek != DayOfWeek.Saturday && occurrence.DayOfWeek != DayOfWeek.Sunday)
 					{
 						if (monthWeekDay == MonthWeekDayPosition.Last)
 						{
-							result = dateTime;
+							lastWeekday = occurrence;
 						}
-						else if (++num2 == (int)monthWeekDay + 1)
+						else if (++weekdayCount == (int)monthWeekDay + 1)
 						{
 							break;
 						}
 					}
-					dateTime = dateTime.AddDays(1.0);
+					occurrence = occurrence.AddDays(1.0);
 				}
-				while (++num <= daysInMonth);
+				while (++day <= daysInMonth);
 				if (monthWeekDay == MonthWeekDayPosition.Last)
 				{
-					dateTime = result;
+					occurrence = lastWeekday;
 				}
 				break;
 			}
 			case MonthlyWeekDayType.WeekendDay:
 			{
-				int num3 = 0;
-				DateTime result2 = dateTime;
+				int weekendDayCount = 0;
+				DateTime lastWeekendDay = occurrence;
 				do
 				{
-					if (dateTime.DayOfWeek == DayOfWeek.Saturday || dateTime.DayOfWeek == DayOfWeek.Sunday)
+					if (occurrence.DayOfWeek == DayOfWeek.Saturday || occurrence.DayOfWeek == DayOfWeek.Sunday)
 					{
 						if (monthWeekDay == MonthWeekDayPosition.Last)
 						{
-							result2 = dateTime;
+							lastWeekendDay = occurrence;
 						}
-						else if (++num3 == (int)monthWeekDay + 1)
+						else if (++weekendDayCount == (int)monthWeekDay + 1)
 						{
 							break;
 						}
 					}
-					dateTime = dateTime.AddDays(1.0);
+					occurrence = occurrence.AddDays(1.0);
 				}
-				while (++num <= daysInMonth);
+				while (++day <= daysInMonth);
 				if (monthWeekDay == MonthWeekDayPosition.Last)
 				{
-					dateTime = result2;
+					occurrence = lastWeekendDay;
 				}
 				break;
 			}
 			case MonthlyWeekDayType.Sunday:
-				dateTime = this.getCustomWeekday(dateTime, DayOfWeek.Sunday, daysInMonth, monthWeekDay);
+				occurrence = this.getCustomWeekday(occurrence, DayOfWeek.Sunday, daysInMonth, monthWeekDay);
 				break;
 			case MonthlyWeekDayType.Monday:
-				dateTime = this.getCustomWeekday(dateTime, DayOfWeek.Monday, daysInMonth, monthWeekDay);
+				occurrence = this.getCustomWeekday(occurrence, DayOfWeek.Monday, daysInMonth, monthWeekDay);
 				break;
 			case MonthlyWeekDayType.Tuesday:
-				dateTime = this.getCustomWeekday(dateTime, DayOfWeek.Tuesday, daysInMonth, monthWeekDay);
+				occurrence = this.getCustomWeekday(occurrence, DayOfWeek.Tuesday, daysInMonth, monthWeekDay);
 				break;
 			case MonthlyWeekDayType.Wednesday:
-				dateTime = this.getCustomWeekday(dateTime, DayOfWeek.Wednesday, daysInMonth, monthWeekDay);
+				occurrence = this.getCustomWeekday(occurrence, DayOfWeek.Wednesday, daysInMonth, monthWeekDay);
 				break;
 			case MonthlyWeekDayType.Thursday:
-				dateTime = this.getCustomWeekday(dateTime, DayOfWeek.Thursday, daysInMonth, monthWeekDay);
+				occurrence = this.getCustomWeekday(occurrence, DayOfWeek.Thursday, daysInMonth, monthWeekDay);
 				break;
 			case MonthlyWeekDayType.Friday:
-				dateTime = this.getCustomWeekday(dateTime, DayOfWeek.Friday, daysInMonth, monthWeekDay);
+				occurrence = this.getCustomWeekday(occurrence, DayOfWeek.Friday, daysInMonth, monthWeekDay);
 				break;
 			case MonthlyWeekDayType.Saturday:
-				dateTime = this.getCustomWeekday(dateTime, DayOfWeek.Saturday, daysInMonth, monthWeekDay);
+				occurrence = this.getCustomWeekday(occurrence, DayOfWeek.Saturday, daysInMonth, monthWeekDay);
 				break;
 			}
-			return dateTime;
+			return occurrence;
 		}
 
 		/// <summary>
@@ -174,57 +174,57 @@ namespace ZalleTor.App.Base.Recurrence.Recurrencing
 		/// </summary>
 		private DateTime getCustomWeekday(DateTime date, DayOfWeek weekday, int daysInMonth, MonthWeekDayPosition weekdayPos)
 		{
-			int num = 1;
-			int num2 = 0;
-			DateTime result = date;
-			DateTime dateTime = date;
+			int day = 1;
+			int matchCount = 0;
+			DateTime lastOccurrence = date;
+			DateTime current = date;
 			do
 			{
-				if (dateTime.DayOfWeek == weekday)
+				if (current.DayOfWeek == weekday)
 				{
 					if (weekdayPos == MonthWeekDayPosition.Last)
 					{
-						result = dateTime;
+						lastOccurrence = current;
 					}
-					else if (++num2 == (int)weekdayPos + 1)
+					else if (++matchCount == (int)weekdayPos + 1)
 					{
 						break;
 					}
 				}
-				dateTime = dateTime.AddDays(1.0);
+				current = current.AddDays(1.0);
 			}
-			while (++num <= daysInMonth);
+			while (++day <= daysInMonth);
 			if (weekdayPos == MonthWeekDayPosition.Last)
 			{
-				dateTime = result;
+				current = lastOccurrence;
 			}
-			return dateTime;
+			return current;
 		}
 
 		private List<DateTime> getSpecificDayDates()
 		{
-			List<DateTime> list = new List<DateTime>();
-			DateTime dateTime = this.RecurrenceInfo.StartDate;
+			List<DateTime> dates = new List<DateTime>();
+			DateTime current = this.RecurrenceInfo.StartDate;
 			MonthlyRecurrenceInfo monthlyRecurrenceInfo = (MonthlyRecurrenceInfo)this.RecurrenceInfo;
 			int occureOnDay = monthlyRecurrenceInfo.OccureOnDay;
-			int num = DateTime.DaysInMonth(dateTime.Year, dateTime.Month);
+			int daysInMonth = DateTime.DaysInMonth(current.Year, current.Month);
 			// In forward mode the first date is the wanted day in the start month, or the same day
 			// a month later if that is already past. Example: start Mar 20 with day 15 gives Apr
 			// 15.
 			if (!monthlyRecurrenceInfo.BackwardDays)
 			{
-				if (num < occureOnDay)
+				if (daysInMonth < occureOnDay)
 				{
-					occureOnDay = num;
+					occureOnDay = daysInMonth;
 				}
-				DateTime dateTime2 = new DateTime(dateTime.Year, dateTime.Month, occureOnDay, dateTime.Hour, dateTime.Minute, dateTime.Second);
-				if (dateTime2 < dateTime)
+				DateTime startMonthDate = new DateTime(current.Year, current.Month, occureOnDay, current.Hour, current.Minute, current.Second);
+				if (startMonthDate < current)
 				{
-					dateTime = dateTime2.AddMonths(1);
+					current = startMonthDate.AddMonths(1);
 				}
 				else
 				{
-					dateTime = dateTime2;
+					current = startMonthDate;
 				}
 			}
 			switch (this.RecurrenceInfo.EndType)
@@ -242,20 +242,20 @@ namespace ZalleTor.App.Base.Recurrence.Recurrencing
 							// In backward mode the date counts back from the start of the next
 							// month. Example: OccureOnDay 1 in March gives Mar 31, and 2 gives Mar
 							// 30.
-							DateTime dateTime3 = new DateTime(dateTime.Year, dateTime.Month, 1, dateTime.Hour, dateTime.Minute, dateTime.Second);
-							dateTime3 = dateTime3.AddMonths(1);
-							dateTime3 = dateTime3.AddDays((double)(monthlyRecurrenceInfo.OccureOnDay * -1));
+							DateTime backwardDate = new DateTime(current.Year, current.Month, 1, current.Hour, current.Minute, current.Second);
+							backwardDate = backwardDate.AddMonths(1);
+							backwardDate = backwardDate.AddDays(monthlyRecurrenceInfo.OccureOnDay * -1);
 							// If the backward date lands before StartDate, that month is skipped
 							// and the next interval is used.
-							if (dateTime3 < monthlyRecurrenceInfo.StartDate)
+							if (backwardDate < monthlyRecurrenceInfo.StartDate)
 							{
-								dateTime = dateTime.AddMonths(monthlyRecurrenceInfo.OccureEvery);
-								dateTime3 = new DateTime(dateTime.Year, dateTime.Month, 1, dateTime.Hour, dateTime.Minute, dateTime.Second);
-								dateTime3 = dateTime3.AddMonths(1);
-								dateTime3 = dateTime3.AddDays((double)(monthlyRecurrenceInfo.OccureOnDay * -1));
+								current = current.AddMonths(monthlyRecurrenceInfo.OccureEvery);
+								backwardDate = new DateTime(current.Year, current.Month, 1, current.Hour, current.Minute, current.Second);
+								backwardDate = backwardDate.AddMonths(1);
+								backwardDate = backwardDate.AddDays(monthlyRecurrenceInfo.OccureOnDay * -1);
 							}
-							list.Add(dateTime3);
-							dateTime = dateTime.AddMonths(monthlyRecurrenceInfo.OccureEvery);
+							dates.Add(backwardDate);
+							current = current.AddMonths(monthlyRecurrenceInfo.OccureEvery);
 						}
 					}
 					else
@@ -263,9 +263,9 @@ namespace ZalleTor.App.Base.Recurrence.Recurrencing
 						int j;
 						for (j = 0; j < base.MaxOccurrencesForNoEnd; j++)
 						{
-							list.Add(dateTime);
-							dateTime = dateTime.AddMonths(monthlyRecurrenceInfo.OccureEvery);
-							dateTime = this.getCorrectedDate(dateTime);
+							dates.Add(current);
+							current = current.AddMonths(monthlyRecurrenceInfo.OccureEvery);
+							current = this.getCorrectedDate(current);
 						}
 					}
 					break;
@@ -277,58 +277,58 @@ namespace ZalleTor.App.Base.Recurrence.Recurrencing
 			case RecurrenceEndType.NumberOccurrences:
 				if (monthlyRecurrenceInfo.BackwardDays)
 				{
-					int i2;
-					for (i2 = 0; i2 < monthlyRecurrenceInfo.NumberOccurences; i2++)
+					int i;
+					for (i = 0; i < monthlyRecurrenceInfo.NumberOccurences; i++)
 					{
-						DateTime dateTime4 = new DateTime(dateTime.Year, dateTime.Month, 1, dateTime.Hour, dateTime.Minute, dateTime.Second);
-						dateTime4 = dateTime4.AddMonths(1);
-						dateTime4 = dateTime4.AddDays((double)(monthlyRecurrenceInfo.OccureOnDay * -1));
-						if (dateTime4 < monthlyRecurrenceInfo.StartDate)
+						DateTime backwardDate = new DateTime(current.Year, current.Month, 1, current.Hour, current.Minute, current.Second);
+						backwardDate = backwardDate.AddMonths(1);
+						backwardDate = backwardDate.AddDays(monthlyRecurrenceInfo.OccureOnDay * -1);
+						if (backwardDate < monthlyRecurrenceInfo.StartDate)
 						{
-							dateTime = dateTime.AddMonths(monthlyRecurrenceInfo.OccureEvery);
-							dateTime4 = new DateTime(dateTime.Year, dateTime.Month, 1, dateTime.Hour, dateTime.Minute, dateTime.Second);
-							dateTime4 = dateTime4.AddMonths(1);
-							dateTime4 = dateTime4.AddDays((double)(monthlyRecurrenceInfo.OccureOnDay * -1));
+							current = current.AddMonths(monthlyRecurrenceInfo.OccureEvery);
+							backwardDate = new DateTime(current.Year, current.Month, 1, current.Hour, current.Minute, current.Second);
+							backwardDate = backwardDate.AddMonths(1);
+							backwardDate = backwardDate.AddDays(monthlyRecurrenceInfo.OccureOnDay * -1);
 						}
-						list.Add(dateTime4);
-						dateTime = dateTime.AddMonths(monthlyRecurrenceInfo.OccureEvery);
+						dates.Add(backwardDate);
+						current = current.AddMonths(monthlyRecurrenceInfo.OccureEvery);
 					}
 				}
 				else
 				{
-					int i3;
-					for (i3 = 0; i3 < monthlyRecurrenceInfo.NumberOccurences; i3++)
+					int i;
+					for (i = 0; i < monthlyRecurrenceInfo.NumberOccurences; i++)
 					{
-						list.Add(dateTime);
-						dateTime = dateTime.AddMonths(monthlyRecurrenceInfo.OccureEvery);
-						dateTime = this.getCorrectedDate(dateTime);
+						dates.Add(current);
+						current = current.AddMonths(monthlyRecurrenceInfo.OccureEvery);
+						current = this.getCorrectedDate(current);
 					}
 				}
 				break;
 			case RecurrenceEndType.EndDate:
 				if (monthlyRecurrenceInfo.BackwardDays)
 				{
-					DateTime dateTime5 = new DateTime(dateTime.Year, dateTime.Month, 1, dateTime.Hour, dateTime.Minute, dateTime.Second);
-					dateTime5 = dateTime5.AddMonths(1);
-					dateTime5 = dateTime5.AddDays((double)(monthlyRecurrenceInfo.OccureOnDay * -1));
+					DateTime backwardDate = new DateTime(current.Year, current.Month, 1, current.Hour, current.Minute, current.Second);
+					backwardDate = backwardDate.AddMonths(1);
+					backwardDate = backwardDate.AddDays(monthlyRecurrenceInfo.OccureOnDay * -1);
 					// Returns an empty list when the first backward date is already after EndDate.
-					if (dateTime5 <= monthlyRecurrenceInfo.EndDate)
+					if (backwardDate <= monthlyRecurrenceInfo.EndDate)
 					{
 						do
 						{
-							if (dateTime5 < monthlyRecurrenceInfo.StartDate)
+							if (backwardDate < monthlyRecurrenceInfo.StartDate)
 							{
-								dateTime = dateTime.AddMonths(monthlyRecurrenceInfo.OccureEvery);
-								dateTime5 = new DateTime(dateTime.Year, dateTime.Month, 1, dateTime.Hour, dateTime.Minute, dateTime.Second);
-								dateTime5 = dateTime5.AddMonths(1);
-								dateTime5 = dateTime5.AddDays((double)(monthlyRecurrenceInfo.OccureOnDay * -1));
+								current = current.AddMonths(monthlyRecurrenceInfo.OccureEvery);
+								backwardDate = new DateTime(current.Year, current.Month, 1, current.Hour, current.Minute, current.Second);
+								backwardDate = backwardDate.AddMonths(1);
+								backwardDate = backwardDate.AddDays(monthlyRecurrenceInfo.OccureOnDay * -1);
 							}
-							list.Add(dateTime5);
-							dateTime = dateTime.AddMonths(monthlyRecurrenceInfo.OccureEvery);
-							dateTime5 = new DateTime(dateTime.Year, dateTime.Month, 1, dateTime.Hour, dateTime.Minute, dateTime.Second);
-							dateTime5 = dateTime5.AddMonths(1).AddDays((double)(monthlyRecurrenceInfo.OccureOnDay * -1));
+							dates.Add(backwardDate);
+							current = current.AddMonths(monthlyRecurrenceInfo.OccureEvery);
+							backwardDate = new DateTime(current.Year, current.Month, 1, current.Hour, current.Minute, current.Second);
+							backwardDate = backwardDate.AddMonths(1).AddDays(monthlyRecurrenceInfo.OccureOnDay * -1);
 						}
-						while (dateTime5 <= monthlyRecurrenceInfo.EndDate);
+						while (backwardDate <= monthlyRecurrenceInfo.EndDate);
 					}
 				}
 				else
@@ -336,10 +336,10 @@ namespace ZalleTor.App.Base.Recurrence.Recurrencing
 					// The start date is always added, even when it lies after EndDate.
 					while (true)
 					{
-						list.Add(dateTime);
-						dateTime = dateTime.AddMonths(monthlyRecurrenceInfo.OccureEvery);
-						dateTime = this.getCorrectedDate(dateTime);
-						if (!(dateTime <= monthlyRecurrenceInfo.EndDate))
+						dates.Add(current);
+						current = current.AddMonths(monthlyRecurrenceInfo.OccureEvery);
+						current = this.getCorrectedDate(current);
+						if (!(current <= monthlyRecurrenceInfo.EndDate))
 						{
 							break;
 						}
@@ -347,7 +347,7 @@ namespace ZalleTor.App.Base.Recurrence.Recurrencing
 				}
 				break;
 			}
-			return list;
+			return dates;
 		}
 
 		/// <summary>
@@ -356,8 +356,8 @@ namespace ZalleTor.App.Base.Recurrence.Recurrencing
 		/// </summary>
 		private List<DateTime> getCustomDayDates()
 		{
-			List<DateTime> list = new List<DateTime>();
-			DateTime dateTime = this.RecurrenceInfo.StartDate;
+			List<DateTime> dates = new List<DateTime>();
+			DateTime occurrence = this.RecurrenceInfo.StartDate;
 			MonthlyRecurrenceInfo monthlyRecurrenceInfo = (MonthlyRecurrenceInfo)this.RecurrenceInfo;
 			switch (this.RecurrenceInfo.EndType)
 			{
@@ -366,14 +366,14 @@ namespace ZalleTor.App.Base.Recurrence.Recurrencing
 				{
 					for (int i = 0; i < base.MaxOccurrencesForNoEnd; i++)
 					{
-						dateTime = this.getCustomDate(dateTime);
-						if (dateTime < monthlyRecurrenceInfo.StartDate)
+						occurrence = this.getCustomDate(occurrence);
+						if (occurrence < monthlyRecurrenceInfo.StartDate)
 						{
-							dateTime = dateTime.AddMonths(1);
-							dateTime = this.getCustomDate(dateTime);
+							occurrence = occurrence.AddMonths(1);
+							occurrence = this.getCustomDate(occurrence);
 						}
-						list.Add(dateTime);
-						dateTime = dateTime.AddMonths(monthlyRecurrenceInfo.OccureEvery);
+						dates.Add(occurrence);
+						occurrence = occurrence.AddMonths(monthlyRecurrenceInfo.OccureEvery);
 					}
 					break;
 				}
@@ -384,36 +384,36 @@ namespace ZalleTor.App.Base.Recurrence.Recurrencing
 			case RecurrenceEndType.NumberOccurrences:
 				for (int j = 0; j < this.RecurrenceInfo.NumberOccurences; j++)
 				{
-					dateTime = this.getCustomDate(dateTime);
-					if (dateTime < monthlyRecurrenceInfo.StartDate)
+					occurrence = this.getCustomDate(occurrence);
+					if (occurrence < monthlyRecurrenceInfo.StartDate)
 					{
-						dateTime = dateTime.AddMonths(1);
-						dateTime = this.getCustomDate(dateTime);
+						occurrence = occurrence.AddMonths(1);
+						occurrence = this.getCustomDate(occurrence);
 					}
-					list.Add(dateTime);
-					dateTime = dateTime.AddMonths(monthlyRecurrenceInfo.OccureEvery);
+					dates.Add(occurrence);
+					occurrence = occurrence.AddMonths(monthlyRecurrenceInfo.OccureEvery);
 				}
 				break;
 			case RecurrenceEndType.EndDate:
 				// The first date is always added, even when it lies after EndDate.
 				while (true)
 				{
-					dateTime = this.getCustomDate(dateTime);
-					if (dateTime < monthlyRecurrenceInfo.StartDate)
+					occurrence = this.getCustomDate(occurrence);
+					if (occurrence < monthlyRecurrenceInfo.StartDate)
 					{
-						dateTime = dateTime.AddMonths(1);
-						dateTime = this.getCustomDate(dateTime);
+						occurrence = occurrence.AddMonths(1);
+						occurrence = this.getCustomDate(occurrence);
 					}
-					list.Add(dateTime);
-					dateTime = dateTime.AddMonths(monthlyRecurrenceInfo.OccureEvery);
-					if (!(this.getCustomDate(dateTime) <= monthlyRecurrenceInfo.EndDate))
+					dates.Add(occurrence);
+					occurrence = occurrence.AddMonths(monthlyRecurrenceInfo.OccureEvery);
+					if (!(this.getCustomDate(occurrence) <= monthlyRecurrenceInfo.EndDate))
 					{
 						break;
 					}
 				}
 				break;
 			}
-			return list;
+			return dates;
 		}
 
 		/// <summary>
@@ -422,25 +422,24 @@ namespace ZalleTor.App.Base.Recurrence.Recurrencing
 		/// </summary>
 		private DateTime getNextCustomDayDate(DateTime date)
 		{
-			DateTime value = date;
-			DateTime startDate = this.RecurrenceInfo.StartDate;
+			DateTime occurrence = this.RecurrenceInfo.StartDate;
 			DateTime result;
 			do
 			{
-				startDate = this.getCustomDate(startDate);
-				if (startDate < this.RecurrenceInfo.StartDate)
+				occurrence = this.getCustomDate(occurrence);
+				if (occurrence < this.RecurrenceInfo.StartDate)
 				{
-					startDate = startDate.AddMonths(1);
-					startDate = this.getCustomDate(startDate);
+					occurrence = occurrence.AddMonths(1);
+					occurrence = this.getCustomDate(occurrence);
 				}
-				result = startDate;
-				if (result > value)
+				result = occurrence;
+				if (result > date)
 				{
 					break;
 				}
-				startDate = startDate.AddMonths(((MonthlyRecurrenceInfo)this.RecurrenceInfo).OccureEvery);
+				occurrence = occurrence.AddMonths(((MonthlyRecurrenceInfo)this.RecurrenceInfo).OccureEvery);
 			}
-			while (startDate <= value.AddMonths(((MonthlyRecurrenceInfo)this.RecurrenceInfo).OccureEvery + 1));
+			while (occurrence <= date.AddMonths(((MonthlyRecurrenceInfo)this.RecurrenceInfo).OccureEvery + 1));
 			return result;
 		}
 
@@ -453,45 +452,44 @@ namespace ZalleTor.App.Base.Recurrence.Recurrencing
 			MonthlyRecurrenceInfo monthlyRecurrenceInfo = (MonthlyRecurrenceInfo)this.RecurrenceInfo;
 			if (monthlyRecurrenceInfo.BackwardDays)
 			{
-				DateTime dateTime = new DateTime(startDatePure.Year, startDatePure.Month, 1, startDatePure.Hour, startDatePure.Minute, startDatePure.Second);
-				dateTime = dateTime.AddMonths(1);
-				dateTime = dateTime.AddDays((double)(monthlyRecurrenceInfo.OccureOnDay * -1));
+				DateTime backwardDate = new DateTime(startDatePure.Year, startDatePure.Month, 1, startDatePure.Hour, startDatePure.Minute, startDatePure.Second);
+				backwardDate = backwardDate.AddMonths(1);
+				backwardDate = backwardDate.AddDays(monthlyRecurrenceInfo.OccureOnDay * -1);
 				while (true)
 				{
-					result = dateTime;
+					result = backwardDate;
 					if (date <= result)
 					{
 						break;
 					}
 					startDatePure = startDatePure.AddMonths(monthlyRecurrenceInfo.OccureEvery);
-					dateTime = new DateTime(startDatePure.Year, startDatePure.Month, 1, startDatePure.Hour, startDatePure.Minute, startDatePure.Second);
-					dateTime = dateTime.AddMonths(1).AddDays((double)(monthlyRecurrenceInfo.OccureOnDay * -1));
+					backwardDate = new DateTime(startDatePure.Year, startDatePure.Month, 1, startDatePure.Hour, startDatePure.Minute, startDatePure.Second);
+					backwardDate = backwardDate.AddMonths(1).AddDays(monthlyRecurrenceInfo.OccureOnDay * -1);
 				}
 			}
 			else
 			{
-				DateTime d = date;
 				int occureOnDay = Math.Min(((MonthlyRecurrenceInfo)this.RecurrenceInfo).OccureOnDay, DateTime.DaysInMonth(startDatePure.Year, startDatePure.Month));
-				DateTime dateTime2 = new DateTime(startDatePure.Year, startDatePure.Month, occureOnDay, startDatePure.Hour, startDatePure.Minute, startDatePure.Second);
-				if (dateTime2 < startDatePure)
+				DateTime startMonthDate = new DateTime(startDatePure.Year, startDatePure.Month, occureOnDay, startDatePure.Hour, startDatePure.Minute, startDatePure.Second);
+				if (startMonthDate < startDatePure)
 				{
-					startDatePure = dateTime2.AddMonths(1);
+					startDatePure = startMonthDate.AddMonths(1);
 				}
 				else
 				{
-					startDatePure = dateTime2;
+					startDatePure = startMonthDate;
 				}
 				do
 				{
 					result = startDatePure;
-					if (result > d)
+					if (result > date)
 					{
 						break;
 					}
 					startDatePure = startDatePure.AddMonths(monthlyRecurrenceInfo.OccureEvery);
 					startDatePure = this.getCorrectedDate(startDatePure);
 				}
-				while (startDatePure <= d.AddMonths(monthlyRecurrenceInfo.OccureEvery + 1));
+				while (startDatePure <= date.AddMonths(monthlyRecurrenceInfo.OccureEvery + 1));
 			}
 			return result;
 		}
