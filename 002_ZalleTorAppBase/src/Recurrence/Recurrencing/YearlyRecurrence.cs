@@ -64,7 +64,7 @@ namespace ZalleTor.App.Base.Recurrence.Recurrencing
 			int day = 1;
 			int year = date.Year;
 
-			DateTime firstdayOfMonth = new DateTime(year, month, day, date.Hour, date.Minute, date.Second);
+			DateTime occurrence = new DateTime(year, month, day, date.Hour, date.Minute, date.Second);
 			int daysInMonth = DateTime.DaysInMonth(year, month);
 
 			MonthlyWeekDayType dayType = YearlyInfo.WeekDayType;
@@ -75,88 +75,88 @@ namespace ZalleTor.App.Base.Recurrence.Recurrencing
 				case MonthlyWeekDayType.Day:
 					if (weekdayPos == MonthWeekDayPosition.Last)
 					{
-						firstdayOfMonth = new DateTime(year, month, daysInMonth,firstdayOfMonth.Hour, firstdayOfMonth.Minute, firstdayOfMonth.Second);
+						occurrence = new DateTime(year, month, daysInMonth,occurrence.Hour, occurrence.Minute, occurrence.Second);
 					}
 					else
 					{
 						// Position is zero-based, so the first position gives day 1. Values past
 						// the month's length make the DateTime constructor throw.
-						firstdayOfMonth = new DateTime(year, month, (int)weekdayPos + 1, firstdayOfMonth.Hour, firstdayOfMonth.Minute, firstdayOfMonth.Second);
+						occurrence = new DateTime(year, month, (int)weekdayPos + 1, occurrence.Hour, occurrence.Minute, occurrence.Second);
 					}
 					break;
 				case MonthlyWeekDayType.Weekday:
-					int number = 0;
+					int weekdayCount = 0;
 					// For Last, the scan runs to the month's end and keeps the latest match. If
 					// nothing matches, the first of the month stays.
-					DateTime lastWorkDay = firstdayOfMonth;
+					DateTime lastWorkDay = occurrence;
 					do
 					{
-						if (firstdayOfMonth.DayOfWeek != DayOfWeek.Saturday && firstdayOfMonth.DayOfWeek != DayOfWeek.Sunday)
+						if (occurrence.DayOfWeek != DayOfWeek.Saturday && occurrence.DayOfWeek != DayOfWeek.Sunday)
 						{
 							if (weekdayPos != MonthWeekDayPosition.Last)
 							{
-								number++;
-								if (number == (int)weekdayPos + 1)
+								weekdayCount++;
+								if (weekdayCount == (int)weekdayPos + 1)
 									break;
 							}
 							else
-								lastWorkDay = firstdayOfMonth;
+								lastWorkDay = occurrence;
 						}
-						firstdayOfMonth = firstdayOfMonth.AddDays(1);
+						occurrence = occurrence.AddDays(1);
 						day++;
 					}
 					while (day <= daysInMonth);
 
 					if (weekdayPos == MonthWeekDayPosition.Last)
-						firstdayOfMonth = lastWorkDay;
+						occurrence = lastWorkDay;
 					break;
 				case MonthlyWeekDayType.WeekendDay:
-					int number1 = 0;
-					DateTime lastWeekendDay = firstdayOfMonth;
+					int weekendDayCount = 0;
+					DateTime lastWeekendDay = occurrence;
 					do
 					{
-						if (firstdayOfMonth.DayOfWeek == DayOfWeek.Saturday || firstdayOfMonth.DayOfWeek == DayOfWeek.Sunday)
+						if (occurrence.DayOfWeek == DayOfWeek.Saturday || occurrence.DayOfWeek == DayOfWeek.Sunday)
 						{
 							if (weekdayPos != MonthWeekDayPosition.Last)
 							{
-								number1++;
-								if (number1 == (int)weekdayPos + 1)
+								weekendDayCount++;
+								if (weekendDayCount == (int)weekdayPos + 1)
 									break;
 							}
 							else
-								lastWeekendDay = firstdayOfMonth;
+								lastWeekendDay = occurrence;
 						}
-						firstdayOfMonth = firstdayOfMonth.AddDays(1);
+						occurrence = occurrence.AddDays(1);
 						day++;
 					}
 					while (day <= daysInMonth);
 
 					if (weekdayPos == MonthWeekDayPosition.Last)
-						firstdayOfMonth = lastWeekendDay;
+						occurrence = lastWeekendDay;
 					break;
 				case MonthlyWeekDayType.Sunday:
-					firstdayOfMonth = this.getCustomWeekday(firstdayOfMonth, DayOfWeek.Sunday, daysInMonth, weekdayPos);
+					occurrence = this.getCustomWeekday(occurrence, DayOfWeek.Sunday, daysInMonth, weekdayPos);
 					break;
 				case MonthlyWeekDayType.Monday:
-					firstdayOfMonth = this.getCustomWeekday(firstdayOfMonth, DayOfWeek.Monday, daysInMonth, weekdayPos);
+					occurrence = this.getCustomWeekday(occurrence, DayOfWeek.Monday, daysInMonth, weekdayPos);
 					break;
 				case MonthlyWeekDayType.Tuesday:
-					firstdayOfMonth = this.getCustomWeekday(firstdayOfMonth, DayOfWeek.Tuesday, daysInMonth, weekdayPos);
+					occurrence = this.getCustomWeekday(occurrence, DayOfWeek.Tuesday, daysInMonth, weekdayPos);
 					break;
 				case MonthlyWeekDayType.Wednesday:
-					firstdayOfMonth = this.getCustomWeekday(firstdayOfMonth, DayOfWeek.Wednesday, daysInMonth, weekdayPos);
+					occurrence = this.getCustomWeekday(occurrence, DayOfWeek.Wednesday, daysInMonth, weekdayPos);
 					break;
 				case MonthlyWeekDayType.Thursday:
-					firstdayOfMonth = this.getCustomWeekday(firstdayOfMonth, DayOfWeek.Thursday, daysInMonth, weekdayPos);
+					occurrence = this.getCustomWeekday(occurrence, DayOfWeek.Thursday, daysInMonth, weekdayPos);
 					break;
 				case MonthlyWeekDayType.Friday:
-					firstdayOfMonth = this.getCustomWeekday(firstdayOfMonth, DayOfWeek.Friday, daysInMonth, weekdayPos);
+					occurrence = this.getCustomWeekday(occurrence, DayOfWeek.Friday, daysInMonth, weekdayPos);
 					break;
 				case MonthlyWeekDayType.Saturday:
-					firstdayOfMonth = this.getCustomWeekday(firstdayOfMonth, DayOfWeek.Saturday, daysInMonth, weekdayPos);
+					occurrence = this.getCustomWeekday(occurrence, DayOfWeek.Saturday, daysInMonth, weekdayPos);
 					break;
 			}
-			return firstdayOfMonth;
+			return occurrence;
 		}
 
 		/// <summary>
@@ -166,31 +166,31 @@ namespace ZalleTor.App.Base.Recurrence.Recurrencing
 		private DateTime getCustomWeekday(DateTime date, DayOfWeek weekday, int daysInMonth, MonthWeekDayPosition weekdayPos)
 		{
 			int day = 1;
-			int number = 0;
+			int matchCount = 0;
 			DateTime lastOccurrence = date;
-			DateTime firstdayOfMonth=date;
+			DateTime current=date;
 
 			do
 			{
-				if (firstdayOfMonth.DayOfWeek == weekday)
+				if (current.DayOfWeek == weekday)
 				{
 					if (weekdayPos != MonthWeekDayPosition.Last)
 					{
-						number++;
-						if (number == (int)weekdayPos + 1)
+						matchCount++;
+						if (matchCount == (int)weekdayPos + 1)
 							break;
 					}
 					else
-						lastOccurrence = firstdayOfMonth;
+						lastOccurrence = current;
 				}
-				firstdayOfMonth = firstdayOfMonth.AddDays(1);
+				current = current.AddDays(1);
 				day++;
 			}
 			while (day <= daysInMonth);
 
 			if (weekdayPos == MonthWeekDayPosition.Last)
-				firstdayOfMonth = lastOccurrence;
-			return firstdayOfMonth;
+				current = lastOccurrence;
+			return current;
 		}
 		/// <summary>
 		/// Moves a date forward to OccureOnDay, or to the month's last day if that is shorter. It
@@ -219,7 +219,7 @@ namespace ZalleTor.App.Base.Recurrence.Recurrencing
 
 		private List<DateTime> getCustomDayDates()
 		{
-			List<DateTime> list = new List<DateTime>();
+			List<DateTime> dates = new List<DateTime>();
 			DateTime occurrence = RecurrenceInfo.StartDate;
 
 			switch (RecurrenceInfo.EndType)
@@ -235,7 +235,7 @@ namespace ZalleTor.App.Base.Recurrence.Recurrencing
 							occurrence = occurrence.AddYears(1);
 							occurrence = this.getCustomDate(occurrence);
 						}
-						list.Add(occurrence);
+						dates.Add(occurrence);
 						occurrence = occurrence.AddYears(YearlyInfo.OccureEvery);
 					}
 					break;
@@ -248,7 +248,7 @@ namespace ZalleTor.App.Base.Recurrence.Recurrencing
 							occurrence = occurrence.AddYears(1);
 							occurrence = this.getCustomDate(occurrence);
 						}
-						list.Add(occurrence);
+						dates.Add(occurrence);
 						occurrence = occurrence.AddYears(YearlyInfo.OccureEvery);
 					}
 					break;
@@ -262,17 +262,17 @@ namespace ZalleTor.App.Base.Recurrence.Recurrencing
 							occurrence = occurrence.AddYears(1);
 							occurrence = this.getCustomDate(occurrence);
 						}
-						list.Add(occurrence);
+						dates.Add(occurrence);
 						occurrence = occurrence.AddYears(YearlyInfo.OccureEvery);
 					}
 					while (occurrence <= RecurrenceInfo.EndDate);
 					break;
 			}
-			return list;
+			return dates;
 		}
 		private List<DateTime> getSpecificDayDates()
 		{
-			List<DateTime> list = new List<DateTime>();
+			List<DateTime> dates = new List<DateTime>();
 			DateTime occurrence = RecurrenceInfo.StartDate;
 			int day = YearlyInfo.OccureOnDay;
 			int month = YearlyInfo.OccureOnMonth;
@@ -281,17 +281,17 @@ namespace ZalleTor.App.Base.Recurrence.Recurrencing
 			// year.
 			if (daysInMonth < day)
 				day = daysInMonth;
-			DateTime firstdayOfMonth = new DateTime(occurrence.Year, month, day, occurrence.Hour, occurrence.Minute, occurrence.Second);
+			DateTime dateThisYear = new DateTime(occurrence.Year, month, day, occurrence.Hour, occurrence.Minute, occurrence.Second);
 
 			// If this year's date has already passed StartDate, the first occurrence is a year
 			// later.
-			if (firstdayOfMonth < occurrence)
+			if (dateThisYear < occurrence)
 			{
-				occurrence = firstdayOfMonth.AddYears(1);
+				occurrence = dateThisYear.AddYears(1);
 			}
 			else
 			{
-				occurrence = firstdayOfMonth;
+				occurrence = dateThisYear;
 			}
 
 			switch (RecurrenceInfo.EndType)
@@ -299,7 +299,7 @@ namespace ZalleTor.App.Base.Recurrence.Recurrencing
 				case RecurrenceEndType.NoEndDate:
 					for (int i = 0; i < MaxOccurrencesForNoEnd; i++)
 					{
-						list.Add(occurrence);
+						dates.Add(occurrence);
 						occurrence = occurrence.AddYears(YearlyInfo.OccureEvery);
 						occurrence = this.getCorrectedDate(occurrence);
 					}
@@ -307,7 +307,7 @@ namespace ZalleTor.App.Base.Recurrence.Recurrencing
 				case RecurrenceEndType.NumberOccurrences:
 					for (int i = 0; i < RecurrenceInfo.NumberOccurences; i++)
 					{
-						list.Add(occurrence);
+						dates.Add(occurrence);
 						occurrence = occurrence.AddYears(YearlyInfo.OccureEvery);
 						occurrence = this.getCorrectedDate(occurrence);
 					}
@@ -315,20 +315,19 @@ namespace ZalleTor.App.Base.Recurrence.Recurrencing
 				case RecurrenceEndType.EndDate:
 					do
 					{
-						list.Add(occurrence);
+						dates.Add(occurrence);
 						occurrence = occurrence.AddYears(YearlyInfo.OccureEvery);
 						occurrence = this.getCorrectedDate(occurrence);
 					}
 					while (occurrence < RecurrenceInfo.EndDate);
 					break;
 			}
-			return list;
+			return dates;
 		}
 		private DateTime getNextCustomDayDate(DateTime date)
 		{
-			DateTime result = date;
 			DateTime occurrence = RecurrenceInfo.StartDate;
-			DateTime d;
+			DateTime next;
 
 			do
 			{
@@ -338,46 +337,45 @@ namespace ZalleTor.App.Base.Recurrence.Recurrencing
 					occurrence = occurrence.AddYears(1);
 					occurrence = this.getCustomDate(occurrence);
 				}
-				d = occurrence;
-				if (d > result)
+				next = occurrence;
+				if (next > date)
 					break;
 				occurrence = occurrence.AddYears(YearlyInfo.OccureEvery);
 			}
-			while (occurrence <= result.AddYears(YearlyInfo.OccureEvery + 1));
-			return d;
+			while (occurrence <= date.AddYears(YearlyInfo.OccureEvery + 1));
+			return next;
 		}
 		private DateTime getNextSpecificDate(DateTime date)
 		{
 			DateTime occurrence = RecurrenceInfo.StartDate;
-			DateTime result = date;
 
-			DateTime d;
+			DateTime next;
 			int day = YearlyInfo.OccureOnDay;
 			int month = YearlyInfo.OccureOnMonth;
 			int daysInMonth = DateTime.DaysInMonth(occurrence.Year, month);
 			if (daysInMonth < day)
 				day = daysInMonth;
-			DateTime firstdayOfMonth = new DateTime(occurrence.Year, month, day,occurrence.Hour,occurrence.Minute,occurrence.Second);
+			DateTime dateThisYear = new DateTime(occurrence.Year, month, day,occurrence.Hour,occurrence.Minute,occurrence.Second);
 
-			if (firstdayOfMonth < occurrence)
+			if (dateThisYear < occurrence)
 			{
-				occurrence = firstdayOfMonth.AddYears(1);
+				occurrence = dateThisYear.AddYears(1);
 			}
 			else
 			{
-				occurrence = firstdayOfMonth;
+				occurrence = dateThisYear;
 			}
 
 			do
 			{
-				d = occurrence;
-				if (d > result)
+				next = occurrence;
+				if (next > date)
 					break;
 				occurrence = occurrence.AddYears(YearlyInfo.OccureEvery);
 				occurrence = this.getCorrectedDate(occurrence);
 			}
-			while (occurrence <= result.AddYears(YearlyInfo.OccureEvery + 1));
-			return d;
+			while (occurrence <= date.AddYears(YearlyInfo.OccureEvery + 1));
+			return next;
 		}
 	}
 }
