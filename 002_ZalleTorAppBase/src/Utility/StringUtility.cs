@@ -71,15 +71,15 @@ namespace ZalleTor.App.Base.Utility
 			{
 				if (!string.IsNullOrEmpty(value))
 				{
-					int num = text.IndexOf(value);
-					int num2 = text.LastIndexOf(value);
+					int firstIndex = text.IndexOf(value);
+					int lastIndex = text.LastIndexOf(value);
 					int length = value.Length;
 					// Removes the value only when it occurs at both ends as separate occurrences.
 					// The end is removed first so the start index stays valid.
-					if (num == 0 && num2 == text.Length - length && num != num2 && num2 >= length)
+					if (firstIndex == 0 && lastIndex == text.Length - length && firstIndex != lastIndex && lastIndex >= length)
 					{
-						text = text.Remove(num2, length);
-						text = text.Remove(num, length);
+						text = text.Remove(lastIndex, length);
+						text = text.Remove(firstIndex, length);
 					}
 				}
 			}

@@ -18,19 +18,19 @@ namespace ZalleTor.App.Base.Recurrence.Recurrencing
 
             HourlyRecurrenceInfo info = (HourlyRecurrenceInfo)this.RecurrenceInfo;
 
-            System.DateTime retVal = info.StartDate;
-            System.DateTime i;
+            System.DateTime candidate = info.StartDate;
+            System.DateTime next;
             do
             {
-                i = retVal;
-                //jestliže je i (StartTime) vetší nebo rovno currentDate tak break;
-                if (i >= currentDate) break;
+                next = candidate;
+                //jestliže je next (StartTime) vetší nebo rovno currentDate tak break;
+                if (next >= currentDate) break;
 
-                retVal = retVal.AddHours(info.OccureEvery);
+                candidate = candidate.AddHours(info.OccureEvery);
 
-            } while (i <= currentDate);
+            } while (next <= currentDate);
 
-            return i;
+            return next;
         }
 
         internal override List<System.DateTime> GetDates()

@@ -14,15 +14,15 @@ namespace ZalleTor.App.Base.Recurrence.Recurrencing {
 			if (RecurrenceInfo == null)
 				return DateTime.MinValue;		// chybný stav
 			MinutelyRecurrenceInfo rec = (MinutelyRecurrenceInfo)this.RecurrenceInfo;
-			DateTime tmp = rec.StartDate;
+			DateTime candidate = rec.StartDate;
 
 			DateTime next;
 			do {
-				next = tmp;
+				next = candidate;
 				if (next >= currentDate)
 					break;
 
-				tmp = tmp.AddMinutes(rec.OccureEvery);
+				candidate = candidate.AddMinutes(rec.OccureEvery);
 			} while (next <= currentDate);
 
 			return next;
@@ -40,29 +40,29 @@ namespace ZalleTor.App.Base.Recurrence.Recurrencing {
 		private List<DateTime> getEveryDates() {
 			List<DateTime> dates = new List<DateTime>();
 
-			DateTime tmp = RecurrenceInfo.StartDate;
+			DateTime currentDate = RecurrenceInfo.StartDate;
 
 			switch (RecurrenceInfo.EndType) {
 				case RecurrenceEndType.NoEndDate:
 					// Without an end date, the list is capped at MaxOccurrencesForNoEnd entries.
 					for (int ii = 0; ii < MaxOccurrencesForNoEnd; ii++) {
-						dates.Add(tmp);
-						tmp = tmp.AddMinutes(((MinutelyRecurrenceInfo)RecurrenceInfo).OccureEvery);
+						dates.Add(currentDate);
+						currentDate = currentDate.AddMinutes(((MinutelyRecurrenceInfo)RecurrenceInfo).OccureEvery);
 					}
 					break;
 				case RecurrenceEndType.NumberOccurrences:
 					for (int ii = 0; ii < RecurrenceInfo.NumberOccurences; ii++) {
-						dates.Add(tmp);
-						tmp = tmp.AddMinutes(((MinutelyRecurrenceInfo)RecurrenceInfo).OccureEvery);
+						dates.Add(currentDate);
+						currentDate = currentDate.AddMinutes(((MinutelyRecurrenceInfo)RecurrenceInfo).OccureEvery);
 					}
 					break;
 				case RecurrenceEndType.EndDate:
 					// StartDate is always included, even when it is after EndDate. After that,
 					// steps are added up to and including EndDate.
 					do {
-						dates.Add(tmp);
-						tmp = tmp.AddMinutes(((MinutelyRecurrenceInfo)RecurrenceInfo).OccureEvery);
-					} while (tmp <= RecurrenceInfo.EndDate);
+						dates.Add(currentDate);
+						currentDate = currentDate.AddMinutes(((MinutelyRecurrenceInfo)RecurrenceInfo).OccureEvery);
+					} while (currentDate <= RecurrenceInfo.EndDate);
 					break;
 			}
 
