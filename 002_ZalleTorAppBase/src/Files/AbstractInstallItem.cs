@@ -52,9 +52,7 @@ namespace ZalleTor.App.Base.Files
             get 
             {  
                 // Vždy vracím vše až na archive (archive vracím jako false).
-                FileAttributes atts = this.attributes & ~FileAttributes.Archive;
-
-                return atts; 
+                return this.attributes & ~FileAttributes.Archive;
             }
             set { this.attributes = value; }
         }

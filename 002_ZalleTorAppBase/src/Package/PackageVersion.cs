@@ -339,12 +339,10 @@ namespace ZalleTor.App.Base.Package
                 return true;
             }
 
-            bool result = this.destinationPath == other.destinationPath &&
-                          this.installCommand == other.installCommand &&
-                          this.sourcePath == other.sourcePath &&
-                          this.silentInstall == other.silentInstall;
-
-            return !result;
+            return !(this.destinationPath == other.destinationPath &&
+                     this.installCommand == other.installCommand &&
+                     this.sourcePath == other.sourcePath &&
+                     this.silentInstall == other.silentInstall);
         }
 
         [XmlIgnore]
@@ -383,7 +381,7 @@ namespace ZalleTor.App.Base.Package
             // If no valid code is found, the set is {0}, so success means exit code 0.
             if (codes.Count == 0)
             {
-                codes.Add(0);
+                codes.Add(CommonConstants.PROCESS_RIGHT_EXITCODE);
             }
 
             return codes;

@@ -29,8 +29,7 @@ namespace ZalleTor.App.Base.Recurrence
 			get
 			{
 				// Copies to whole seconds: milliseconds are dropped and Kind becomes Unspecified.
-				DateTime s = new DateTime(startDate.Year,startDate.Month,startDate.Day,startDate.Hour,startDate.Minute,startDate.Second);
-				return s;
+				return new DateTime(startDate.Year,startDate.Month,startDate.Day,startDate.Hour,startDate.Minute,startDate.Second);
 			}
 		}
 
@@ -48,8 +47,7 @@ namespace ZalleTor.App.Base.Recurrence
 		{
 			get
 			{
-				DateTime s = new DateTime(endDate.Year,endDate.Month,endDate.Day,endDate.Hour,endDate.Minute,endDate.Second);
-				return s;
+				return new DateTime(endDate.Year,endDate.Month,endDate.Day,endDate.Hour,endDate.Minute,endDate.Second);
 			}
 		}
 
@@ -92,7 +90,7 @@ namespace ZalleTor.App.Base.Recurrence
 				if (this.firstDayOfWeek == DayOfWeek.Sunday)
 					return DayOfWeek.Saturday;
 				else
-					return (DayOfWeek)this.firstDayOfWeek - 1;
+					return this.firstDayOfWeek - 1;
 			}
 		}
 	}

@@ -65,12 +65,10 @@ namespace ZalleTor.App.Base.Registration
                 return false;
 
             // Nullable Guid.Equals treats two null DeviceIds as equal.
-            bool equals = this.id.Equals(other.id) &&
-                          this.deviceId.Equals(other.deviceId) &&
-                          this.changeCount.Equals(other.changeCount) &&
-                          object.Equals(this.computerInfo, other.computerInfo);
-
-            return equals;
+            return this.id.Equals(other.id) &&
+                   this.deviceId.Equals(other.deviceId) &&
+                   this.changeCount.Equals(other.changeCount) &&
+                   object.Equals(this.computerInfo, other.computerInfo);
         }
 
         public override int GetHashCode()

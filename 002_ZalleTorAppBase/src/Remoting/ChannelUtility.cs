@@ -98,8 +98,7 @@ public class ChannelUtility
                 throw new ArgumentException(connection);
         }
 
-        var result = new ChannelData(channel, props, rootPart, connection, secure, description);
-        return result;
+        return new ChannelData(channel, props, rootPart, connection, secure, description);
     }
 
     /// <summary>
@@ -117,8 +116,7 @@ public class ChannelUtility
         {
             throw new ArgumentException(serverUrl);
         }
-        string protocol = serverUrl.Substring(0, index);
-        return protocol;
+        return serverUrl.Substring(0, index);
     }
 
     private static Dictionary<string, string> analyzeProperties(string[] connectionParts)

@@ -68,12 +68,12 @@ public static class PathUtility
 
         if (string.IsNullOrEmpty(end))
         {
-            end = ((string)string.Empty);
+            end = string.Empty;
         }
 
         if (string.IsNullOrEmpty(start))
         {
-            start = ((string)string.Empty);
+            start = string.Empty;
         }
         else
         {

@@ -26,8 +26,7 @@ namespace ZalleTor.App.Base.Utility
 				xmlReader = XmlReader.Create(stream);
 				if (xmlSerializer.CanDeserialize(xmlReader))
 				{
-					T t = (T)xmlSerializer.Deserialize(xmlReader);
-					result = t;
+					result = (T)xmlSerializer.Deserialize(xmlReader);
 				}
 				else
 				{

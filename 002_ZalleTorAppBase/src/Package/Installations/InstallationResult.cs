@@ -113,7 +113,7 @@ namespace ZalleTor.App.Base.Package.Installations {
 			get {
 				return requiredExitcodes != null ?
 					RequiredExitcodes.Contains(exitCode) :
-					exitCode == 0;
+					exitCode == CommonConstants.PROCESS_RIGHT_EXITCODE;
 			}
 		}
 
