@@ -155,15 +155,15 @@ namespace ZalleTor.App.Base.Evidence
 			}
 			// Compares the raw fields, so an empty Guid and null are treated as different here
 			// even though the properties return null for both.
-			bool result = this.installRecordId == other.installRecordId && this.packageId == other.packageId && this.agentId == other.agentId && this.deviceId == other.deviceId && this.userId == other.userId && this.result == other.result && this.operationType == other.operationType && this.errorDescription == other.errorDescription;
-			if (result)
+			bool fieldsEqual = this.installRecordId == other.installRecordId && this.packageId == other.packageId && this.agentId == other.agentId && this.deviceId == other.deviceId && this.userId == other.userId && this.result == other.result && this.operationType == other.operationType && this.errorDescription == other.errorDescription;
+			if (fieldsEqual)
 			{
 				TimeSpan timeSpan = this.time - other.time;
 				// Times within 10 ms of each other count as equal, since stored times can lose
 				// precision.
 				return Math.Abs(timeSpan.TotalMilliseconds) < 10.0;
 			}
-			return result;
+			return fieldsEqual;
 		}
 
 		/// <summary>

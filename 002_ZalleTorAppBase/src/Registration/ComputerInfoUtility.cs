@@ -16,8 +16,8 @@ public static class ComputerInfoUtility
     public static ComputerInfo GetComputerInfo(IpVersionEnum ipVersion)
     {
         string computerName = GetComputerName();
-        List<string> networkInterfaces = getNetworkInterfaces();
-        ComputerInfo result = new ComputerInfo(computerName, networkInterfaces);
+        List<string> macAddresses = getMacAddresses();
+        ComputerInfo result = new ComputerInfo(computerName, macAddresses);
         // Addresses are resolved from the host name, so an empty name yields an empty address
         // string.
         result.IpAddress = getIpAddresses(computerName, ipVersion);
@@ -35,7 +35,7 @@ public static class ComputerInfoUtility
         return null;
     }
 
-    private static List<string> getNetworkInterfaces()
+    private static List<string> getMacAddresses()
     {
         List<string> result = new List<string>();
         NetworkInterface[] nics = NetworkInterface.GetAllNetworkInterfaces();

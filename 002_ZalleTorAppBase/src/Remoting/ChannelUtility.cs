@@ -28,7 +28,7 @@ public class ChannelUtility
         string rootPart = parts[0];
         string protocol = ParseProtocol(rootPart);
 
-        Dictionary<string, string> dict = analyzeProperties(parts);
+        Dictionary<string, string> options = analyzeProperties(parts);
 
         IDictionary props = new Hashtable();
         // The channel is named after channelName, so different connections need different names.
@@ -42,8 +42,8 @@ public class ChannelUtility
         {
             case "tcp":
                 // Only the exact lowercase value "true" turns security on.
-                secure = dict.ContainsKey("secure")
-                    ? (dict["secure"] == "true") : false;
+                secure = options.ContainsKey("secure")
+                    ? (options["secure"] == "true") : false;
                 props["secure"] = secure;
 
                 if (secure)
@@ -51,8 +51,8 @@ public class ChannelUtility
                     // A secure TCP channel impersonates and both encrypts and signs.
                     props["tokenImpersonationLevel"] = "Impersonation";
                     props["protectionLevel"] = "EncryptAndSign";
-                    dict.TryGetValue("username", out userName);
-                    dict.TryGetValue("password", out password);
+                    options.TryGetValue("username", out userName);
+                    options.TryGetValue("password", out password);
                     // Credentials are used only with a username; a missing password becomes an
                     // empty string.
                     if (!string.IsNullOrEmpty(userName))

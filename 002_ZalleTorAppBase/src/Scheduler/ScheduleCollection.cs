@@ -57,11 +57,11 @@ public class ScheduleCollection
     public ScheduleItem FindItem(System.DateTime time)
     {
         ScheduleItem result = null;
-        foreach (ScheduleItem tmp in schedules)
+        foreach (ScheduleItem schedule in schedules)
         {
-            if (tmp.IsActual(time))
+            if (schedule.IsActual(time))
             {
-                result = tmp;
+                result = schedule;
                 break;
             }
         }

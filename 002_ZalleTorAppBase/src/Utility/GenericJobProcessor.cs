@@ -227,7 +227,7 @@ namespace ZalleTor.App.Base.Utility
 					//pokud je cokoliv ve frontě práce - zkoumám se zpracovánim
 
 					//načtu úlohy
-					List<GenericJob<T>> rjobs = new List<GenericJob<T>>();
+					List<GenericJob<T>> dueJobs = new List<GenericJob<T>>();
 
 					try
 					{
@@ -238,7 +238,7 @@ namespace ZalleTor.App.Base.Utility
 							// Only jobs already due are copied. ProcessJob then runs outside the
 							// lock, so AddJob is not blocked during processing.
 							if (job.NextRunTime < DateTime.Now)
-								rjobs.Add(job);
+								dueJobs.Add(job);
 						}
 					}
 					finally
@@ -247,9 +247,9 @@ namespace ZalleTor.App.Base.Utility
 					}
 
 					//Že je co - mám úlohy ke zpracování - tak je zpracuji
-					if (rjobs.Count > 0)
+					if (dueJobs.Count > 0)
 					{
-						foreach (GenericJob<T> job in rjobs)
+						foreach (GenericJob<T> job in dueJobs)
 						{
 							bool result;
 							int waitMilis = 0;

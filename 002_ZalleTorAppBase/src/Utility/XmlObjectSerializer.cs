@@ -30,12 +30,12 @@ namespace ZalleTor.App.Base.Utility
 				}
 				else
 				{
-					string text = string.Format("Soubor \"{0}\" není možné deserializovat na objekt typu \"{1}\".", stream.Name, typeof(T).Name);
+					string message = string.Format("Soubor \"{0}\" není možné deserializovat na objekt typu \"{1}\".", stream.Name, typeof(T).Name);
 					if (Logger.Log.IsWarnEnabled)
 					{
-						Logger.Log.Warn(text);
+						Logger.Log.Warn(message);
 					}
-					throw new XmlException(text);
+					throw new XmlException(message);
 				}
 			}
 			finally

@@ -52,7 +52,7 @@ namespace ZalleTor.App.Base.Utility.Services
         //  SCMAN Handle :-)
 
         [DllImport("advapi32.dll", SetLastError = false)]
-        public static extern IntPtr OpenSCManager(String lpMachineName, String lpSCDB, Int32 scParameter);
+        public static extern IntPtr OpenSCManager(String lpMachineName, String lpSCDB, Int32 dwDesiredAccess);
 
         // Vytvoreni sluzby v SCManazer databazi
         [DllImport("Advapi32.dll", SetLastError = false)]
@@ -74,7 +74,7 @@ namespace ZalleTor.App.Base.Utility.Services
 
         // Otevreni specifikovane sluzby
         [DllImport("advapi32.dll", SetLastError = true)]
-        public static extern IntPtr OpenService(IntPtr SCHANDLE, String lpSvcName, Int32 dwNumServiceArgs);
+        public static extern IntPtr OpenService(IntPtr SCHANDLE, String lpSvcName, Int32 dwDesiredAccess);
 
         // Odstraneni sluzby - BOOL
         [DllImport("advapi32.dll", SetLastError = false)]

@@ -35,7 +35,7 @@ namespace ZalleTor.U7.Base.Utility.Services
 
         [DllImport("advapi32.dll")]
         public static extern IntPtr OpenSCManager(string lpMachineName,
-                                string lpSCDB, int scParameter);
+                                string lpSCDB, int dwDesiredAccess);
 
         [DllImport("Advapi32.dll")]
         public static extern IntPtr CreateService(
@@ -62,7 +62,7 @@ namespace ZalleTor.U7.Base.Utility.Services
 
         [DllImport("advapi32.dll", SetLastError = true)]
         public static extern IntPtr OpenService(IntPtr SCHANDLE,
-                                    string lpSvcName, int dwNumServiceArgs);
+                                    string lpSvcName, int dwDesiredAccess);
 
         [DllImport("advapi32.dll")]
         public static extern int DeleteService(IntPtr SVHANDLE);
