@@ -195,12 +195,12 @@ namespace ZalleTor.App.Client {
                 // Asks the service for its properties only while connected to it, since the call
                 // goes through the service.
                 if (AgentGuiRuntime.Instance.ConnectionState != ConnectionStateEnum.DisconnectedFromService) {
-                    var sp = ServiceProvider.GetServiceProperties();
+                    var serviceProperties = ServiceProvider.GetServiceProperties();
 
-                    isService = sp.StartedAsService;
+                    isService = serviceProperties.StartedAsService;
 
-                    if (!string.IsNullOrEmpty(sp.ServiceName)) {
-                        lastServiceName = sp.ServiceName;
+                    if (!string.IsNullOrEmpty(serviceProperties.ServiceName)) {
+                        lastServiceName = serviceProperties.ServiceName;
                     }
                     
                     barButtonItemCoreQueue.Enabled = true;

@@ -164,12 +164,12 @@ namespace ZalleTor.App.Client
 		private static bool isAlreadyRunning()
 		{
 			try {
-				bool result;
-				// The mutex is named per user and requested with initial ownership; result is
+				bool createdNew;
+				// The mutex is named per user and requested with initial ownership; createdNew is
 				// false if it already existed. Keeping it in the field holds it for the life of
 				// the process.
-				mutex = new Mutex(true, Environment.UserName + "AgentGui", out result);
-				return !result;
+				mutex = new Mutex(true, Environment.UserName + "AgentGui", out createdNew);
+				return !createdNew;
 			}
 			catch (Exception ex) {
 				Logger.Log.Error("Chyba hledání jiného procesu!", ex);
@@ -182,8 +182,8 @@ namespace ZalleTor.App.Client
 		{
 			try {
 				Process current = Process.GetCurrentProcess();
-				Process[] array = Array.FindAll(Process.GetProcesses(), p => isProgram(p, current.ProcessName));
-				foreach (Process process in array) {
+				Process[] guiProcesses = Array.FindAll(Process.GetProcesses(), p => isProgram(p, current.ProcessName));
+				foreach (Process process in guiProcesses) {
 					// The current process is skipped so that /kill does not end itself before the
 					// others.
 					if (process.Id != current.Id) {

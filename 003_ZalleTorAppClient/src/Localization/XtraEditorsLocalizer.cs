@@ -7,13 +7,13 @@ namespace ZalleTor.App.Client.Localization
     {
         public override string GetLocalizedString(StringId id)
         {
-            string s = LocalizationCache.Instance.GetText("DevExpress.XtraEditors", (int)id);
+            string text = LocalizationCache.Instance.GetText("DevExpress.XtraEditors", (int)id);
             // When the cache has no text, the enum name is shown, so a control never gets an empty
             // label.
-            if (String.IsNullOrEmpty(s))
-                s = id.ToString();
+            if (String.IsNullOrEmpty(text))
+                text = id.ToString();
 
-            return s;
+            return text;
         }
     }
 }

@@ -493,24 +493,24 @@ namespace ZalleTor.App.Client.Packages
 		/// </summary>
 		public static string PrepareDependencyQuestion(PackageDependenciesInfo dependencies, string action, string packageName)
 		{
-			List<string> s = new List<string>();
+			List<string> predecessorNames = new List<string>();
 
-			foreach (PackageSimpleInfo p in dependencies.Predecessors)
+			foreach (PackageSimpleInfo predecessor in dependencies.Predecessors)
 			{
-				if (!p.IsHidden)
+				if (!predecessor.IsHidden)
 				{
-					s.Add(p.Name);
+					predecessorNames.Add(predecessor.Name);
 				}
 			}
-			s.Sort();
+			predecessorNames.Sort();
 
 			StringBuilder message = new StringBuilder();
 			message.AppendFormat("Aplikaci \"{0}\" se nepodařilo {1}.\r\nNejsou splněny závislosti balíčku.\r\n", packageName, action);
 			message.Append("\r\nPro splnění závislostí balíčku je potřeba nainstalovat tyto balíčky:\r\n");
 
-			foreach (string s1 in s)
+			foreach (string predecessorName in predecessorNames)
 			{
-				message.Append("\t\"").Append(s1).Append("\"").Append("\r\n");
+				message.Append("\t\"").Append(predecessorName).Append("\"").Append("\r\n");
 			}
 
 			message.Append("\r\nChcete tyto balíčky nainstalovat?");

@@ -10,7 +10,7 @@ namespace ZalleTor.App.Client.Packages
     {
         public static Image GetImageForPackage(CoreAPI.Packages.UserPackage package)
         {
-            Image i = null;
+            Image image = null;
             if (!String.IsNullOrEmpty(package.IconPath))
             {
                 if (Logger.Log.IsDebugEnabled)
@@ -19,27 +19,27 @@ namespace ZalleTor.App.Client.Packages
                 try
                 {
                     byte[] data = File.ReadAllBytes(package.IconPath);
-                    // nejprve to bereme jako Iamge, abychom zjistili formát obrázku
-                    i = Image.FromStream(new MemoryStream(data));
+                    // nejprve to bereme jako Image, abychom zjistili formát obrázku
+                    image = Image.FromStream(new MemoryStream(data));
 
-                    if (i != null)
+                    if (image != null)
                     {
                         // Only icon files take the PNG round trip; other formats go straight to
                         // the size check.
-                        if (i.RawFormat.Guid == ImageFormat.Icon.Guid)
+                        if (image.RawFormat.Guid == ImageFormat.Icon.Guid)
                         {
                             // pro ikony zkusime druhy pristup, uloz do pameti a pak nacti z pameti jako PNG
                             // pri uložení PNG nahraje do paměti o správné velikosti, přičemž některé barvy pak chybí - jsou průhledné
                             MemoryStream ms = new MemoryStream(data);
-                            i.Save(ms, ImageFormat.Png);
+                            image.Save(ms, ImageFormat.Png);
                             ms.Seek(0, SeekOrigin.Begin);
-                            i = Image.FromStream(ms);
+                            image = Image.FromStream(ms);
                         }
 
                         // Only images larger than 16 pixels in either direction are shrunk;
                         // smaller ones are never enlarged.
-                        if (i.Width > 16 || i.Height > 16)
-                            i = resizeImage(i, new Size(16, 16));
+                        if (image.Width > 16 || image.Height > 16)
+                            image = resizeImage(image, new Size(16, 16));
                     }
                 }
                 catch (Exception x)
@@ -47,16 +47,16 @@ namespace ZalleTor.App.Client.Packages
                     // Logged as a warning and swallowed, so one unreadable icon does not stop the
                     // package list from loading.
                     Logger.Log.Warn("Chyba načítání ikonky pro balíček " + package.Name, x);
-                    i = null;
+                    image = null;
                 }
             }
 
             // Any failure above, and a missing icon path, end here, so the caller always receives
             // an image.
-            if (i == null)
-                i = Properties.Resources.Aplikace;
+            if (image == null)
+                image = Properties.Resources.Aplikace;
 
-            return i;
+            return image;
         }
 
         /// <summary>
@@ -88,7 +88,7 @@ namespace ZalleTor.App.Client.Packages
             Bitmap b = new Bitmap(destWidth, destHeight);
             b.MakeTransparent();
 
-            Graphics g = Graphics.FromImage((Image)b);
+            Graphics g = Graphics.FromImage(b);
             g.InterpolationMode = InterpolationMode.HighQualityBicubic;
 
             g.DrawImage(imgToResize, 0, 0, destWidth, destHeight);

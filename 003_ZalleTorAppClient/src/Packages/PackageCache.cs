@@ -284,7 +284,7 @@ namespace ZalleTor.App.Client.Packages {
 			locker.EnterWriteLock();
 			try {
 				// přechozí ID pro zjištění odebraných
-				HashSet<Guid> oldPackageIds = new HashSet<Guid>();
+				HashSet<Guid> receivedPackageIds = new HashSet<Guid>();
 				// aktualizace od nového, yjistím nové přidané balíčky
 				foreach (UserPackage newPackage in newPackages) {
 					UserPackage oldPackage;
@@ -309,15 +309,15 @@ namespace ZalleTor.App.Client.Packages {
 						}
 					}
 					// zapamatuji si agent ID nového prvku
-					oldPackageIds.Add(newPackage.PackageId);
+					receivedPackageIds.Add(newPackage.PackageId);
 				}
-				// najdu packageId, které již ve starém jsou, a takové co zůstaly v oldPackageIds fakticky 
+				// najdu packageId, které již ve starém jsou, a takové co zůstaly v receivedPackageIds fakticky 
 				// nepřišly ze serveru, jsou tedy tím, co se odebírá
 				HashSet<Guid> removedPackageIds = new HashSet<Guid>();
 				// Removals are collected first because a Dictionary cannot be modified while its
 				// keys are enumerated.
 				foreach (Guid oldPackageId in packages.Keys) {
-					if (!oldPackageIds.Contains(oldPackageId)) {
+					if (!receivedPackageIds.Contains(oldPackageId)) {
 						removedPackageIds.Add(oldPackageId);
 					}
 				}

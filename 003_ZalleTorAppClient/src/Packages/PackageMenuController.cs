@@ -35,8 +35,8 @@ namespace ZalleTor.App.Client.Packages
                 // Every link in the menu must have a MenuCommandEnum tag, so this must run only
                 // while no package items are present, because those carry a Guid tag and the cast
                 // would throw.
-                MenuCommandEnum mce = (MenuCommandEnum)item.Item.Tag;
-                if (!showAdvanced && advancedCommands.Contains(mce))
+                MenuCommandEnum command = (MenuCommandEnum)item.Item.Tag;
+                if (!showAdvanced && advancedCommands.Contains(command))
                 {
                     item.Item.Visibility = BarItemVisibility.Never;
                 }
@@ -130,25 +130,25 @@ namespace ZalleTor.App.Client.Packages
         {
             // Links are collected first and removed afterwards, because the collection cannot be
             // modified while it is being enumerated.
-            List<BarItemLink> binsToDispose = new List<BarItemLink>();
+            List<BarItemLink> linksToRemove = new List<BarItemLink>();
             foreach (BarItemLink link in popupMenu.ItemLinks)
             {
                 // The type of the tag is how fixed items and generated ones are told apart.
                 if (!(link.Item.Tag is MenuCommandEnum))
                 {
                     // poznáme to podle typu tagu - pokud je to MenuCommandEnum, pak je to jedna z pevných položek
-                    binsToDispose.Add(link);
+                    linksToRemove.Add(link);
                 }
             }
 
             popupMenu.Manager.BeginUpdate();
             {
                 DevExpress.XtraBars.BarItems barItems = popupMenu.Manager.Items;
-                foreach (BarItemLink binToRemove in binsToDispose)
+                foreach (BarItemLink linkToRemove in linksToRemove)
                 {
-                    removeSubItems(barItems, binToRemove.Item);
-                    barItems.Remove(binToRemove.Item);
-                    binToRemove.Dispose();
+                    removeSubItems(barItems, linkToRemove.Item);
+                    barItems.Remove(linkToRemove.Item);
+                    linkToRemove.Dispose();
                 }
                 popupMenu.Manager.EndUpdate();//обновить
             }

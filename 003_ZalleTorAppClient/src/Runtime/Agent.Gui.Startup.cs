@@ -168,7 +168,7 @@ namespace ZalleTor.App.Client.Runtime
 
                 // The WCF or Remoting choice must match the one made in initServiceConnection, so
                 // the channel that was opened is the one that is closed.
-                if (WCFController.Instance.WfcUsed)
+                if (WCFController.Instance.WcfUsed)
                 {
                     //# Uzavření WCF spojení
                     WCFController.Instance.Dispose();
@@ -306,8 +306,7 @@ namespace ZalleTor.App.Client.Runtime
                         // When the user started the connection, they may choose to keep running a
                         // mismatched client. The default answer is No, which closes the
                         // application.
-                        bool result = Dialogs.ShowWarningQuestionDefaultNo("Byla detekována nová verze jádra agenta!\r\nPro správnou činnosti je potřeba mít spuštěnou správnou verzi agenta.\r\nChcete klienta agenta přesto spustit?");
-                        if (!result)
+                        if (!Dialogs.ShowWarningQuestionDefaultNo("Byla detekována nová verze jádra agenta!\r\nPro správnou činnosti je potřeba mít spuštěnou správnou verzi agenta.\r\nChcete klienta agenta přesto spustit?"))
                         {
                             closeApplication = true;
                             exitApplication();
@@ -453,11 +452,11 @@ namespace ZalleTor.App.Client.Runtime
                 Logger.Log.Info("Inicializuji scheduler...");
                 // The scheduler carries the PingJob, which acts as the periodic health check of
                 // the service connection.
-                RuntimeScheduler scheduler = new RuntimeScheduler(1);
+                RuntimeScheduler scheduler = new RuntimeScheduler(Constants.SCHEDULER_PERIOD);
 
                 //# Test
-                PingJob testJob = new PingJob();
-                scheduler.Register(testJob);
+                PingJob pingJob = new PingJob();
+                scheduler.Register(pingJob);
 
                 scheduler.Start();
                 // The scheduler is published only after Start succeeds. A failed start leaves the
@@ -510,7 +509,7 @@ namespace ZalleTor.App.Client.Runtime
             {
                 Logger.Log.Info("Inicializuji spojení se službou.");
 
-                if (WCFController.Instance.WfcUsed)
+                if (WCFController.Instance.WcfUsed)
                 {
                     Logger.Log.Info("  Komunikace přes WCF");
                     WCFController.Instance.ConnectToService();

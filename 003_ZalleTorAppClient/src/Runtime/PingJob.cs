@@ -162,7 +162,7 @@ namespace ZalleTor.App.Client.Runtime
                         }
 
                         // Try print status of current installation.
-                        possibleShowCurrentReuqestProgress();
+                        possibleShowCurrentRequestProgress();
                     }
                 }
                 else
@@ -238,7 +238,7 @@ namespace ZalleTor.App.Client.Runtime
         /// <summary>
         /// Try print status of current installation.
         /// </summary>
-        private void possibleShowCurrentReuqestProgress()
+        private void possibleShowCurrentRequestProgress()
         {
             try
             {

@@ -22,32 +22,31 @@ namespace ZalleTor.App.Client.Service
 
         /// <summary>
         /// Null until first read. GuiRemotingUsed is then parsed once per instance. A missing or
-        /// unparsable value counts as remoting, which makes WfcUsed false.
+        /// unparsable value counts as remoting, which makes WcfUsed false.
         /// </summary>
-        private bool? wfcUsed;
+        private bool? wcfUsed;
 
-        public bool WfcUsed
+        public bool WcfUsed
         {
             get
             {
-                if (!wfcUsed.HasValue)
+                if (!wcfUsed.HasValue)
                 {
                     bool guiRemotingUsed;
-                    bool result = bool.TryParse(ConfigurationManager.AppSettings["GuiRemotingUsed"], out guiRemotingUsed);
-                    if (!result)
+                    if (!bool.TryParse(ConfigurationManager.AppSettings["GuiRemotingUsed"], out guiRemotingUsed))
                     {
                         // Pokud nelze převést (neexistussje nastavení, nebo neni na chybný formát), pak default = true.
                         guiRemotingUsed = true;
                     }
-                    wfcUsed = !guiRemotingUsed;
+                    wcfUsed = !guiRemotingUsed;
                 }
-                return wfcUsed.Value;
+                return wcfUsed.Value;
             }
         }
 
         public static bool WCFUsed
         {
-            get { return instance.WfcUsed; }
+            get { return instance.WcfUsed; }
         }
 
         /// <summary> Instance třídy WCFController</summary>
@@ -65,17 +64,17 @@ namespace ZalleTor.App.Client.Service
         { 
             get
             {
-                if (instance.serviceHost == null)
+                if (instance.channelFactory == null)
                 {
                     instance.ConnectToService();
                 }
 
                 try{
-                return instance.serviceHost.CreateChannel();
+                return instance.channelFactory.CreateChannel();
                 }catch(ObjectDisposedException)
                 {
                     instance.ConnectToService();
-                    return instance.serviceHost.CreateChannel();
+                    return instance.channelFactory.CreateChannel();
                 }
             }
         }
@@ -93,7 +92,7 @@ namespace ZalleTor.App.Client.Service
             }
             var binding=new NetNamedPipeBinding();
 
-            serviceHost = new ChannelFactory<IServiceFactory>(binding,url);
+            channelFactory = new ChannelFactory<IServiceFactory>(binding,url);
 
             if (Logger.Log.IsDebugEnabled)
             {
@@ -104,12 +103,12 @@ namespace ZalleTor.App.Client.Service
     #region IDisposable
     /// <summary>
     /// Close waits up to 5 seconds, then Abort forces anything not fully closed. Errors are logged,
-    /// not rethrown. serviceHost stays set, so the next ServiceFactory call goes through the
+    /// not rethrown. channelFactory stays set, so the next ServiceFactory call goes through the
     /// rebuild retry.
     /// </summary>
     public void Dispose()
     {
-        if (serviceHost != null)
+        if (channelFactory != null)
         {
             if (Logger.Log.IsDebugEnabled)
             {
@@ -117,14 +116,14 @@ namespace ZalleTor.App.Client.Service
             }
             try
             {
-                serviceHost.Close(new TimeSpan(0, 0, 5));
-                if (serviceHost.State != CommunicationState.Closed)
+                channelFactory.Close(new TimeSpan(0, 0, 5));
+                if (channelFactory.State != CommunicationState.Closed)
                 {
                     if (Logger.Log.IsDebugEnabled)
                     {
                         Logger.Log.Debug("...volám ABORT!");
                     }
-                    serviceHost.Abort();
+                    channelFactory.Abort();
                 }
                 if (Logger.Log.IsDebugEnabled)
                 {
@@ -145,7 +144,7 @@ namespace ZalleTor.App.Client.Service
     /// replace it.
     /// </summary>
     private static WCFController instance = new WCFController();
-    private System.ServiceModel.ChannelFactory<IServiceFactory> serviceHost;
+    private System.ServiceModel.ChannelFactory<IServiceFactory> channelFactory;
 
     }
 }

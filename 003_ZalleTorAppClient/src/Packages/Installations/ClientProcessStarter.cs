@@ -62,7 +62,7 @@ namespace ZalleTor.App.Client.Packages.Installations {
 		#endregion
 
 		///<summary>Perioda pro pickup procesu ke spuštění. Zatím nastavena fixně.</summary>
-		private readonly int PERIOD = 1000; // milisekund
+		private readonly int PERIOD = Constants.PROCESS_QUERY_PERIOD; // milisekund
 
 		///<summary>Konstruktor.</summary>
 		private ClientProcessStarter() {

@@ -39,7 +39,7 @@ namespace ZalleTor.App.Client.Runtime.Log {
                 Logger.Log.DebugFormat( "  item.Message = {0}", item.Message );
             }
 
-            ( locker as ReaderWriterLockSlim ).EnterWriteLock();
+            locker.EnterWriteLock();
             try {
                 // The list never exceeds MaxItems, so at the limit the oldest entry (index 0) is
                 // dropped before the new one is appended.
@@ -73,7 +73,7 @@ namespace ZalleTor.App.Client.Runtime.Log {
             // Callers get a copy taken under the read lock, so they can enumerate it while other
             // threads keep adding.
             List<CoreAPI.Log.GuiLogCacheItem> result = new List<CoreAPI.Log.GuiLogCacheItem>();
-            ( locker as ReaderWriterLockSlim ).EnterReadLock();
+            locker.EnterReadLock();
             try {
                 result.AddRange( items );
             } finally {
