@@ -298,7 +298,7 @@ namespace ZalleTor.App.Core.Clients
             try
             {
                 // A client whose last Ping or login is more than 300 seconds old is dropped.
-                TimeSpan clientAlivingTime = TimeSpan.FromSeconds(300);
+                TimeSpan clientAlivingTime = TimeSpan.FromSeconds(Constants.CLIENT_SESSION_TIMEOUT);
                 foreach (var activeClient in this.activeClients.Values)
                 {
                     if (DateTime.UtcNow - activeClient.LastActivity > clientAlivingTime)

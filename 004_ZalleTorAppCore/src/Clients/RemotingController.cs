@@ -137,7 +137,7 @@ namespace ZalleTor.App.Core.Clients
 
             try
             {
-                int remotingResetAttempts = 60;
+                int remotingResetAttempts = Constants.REMOTING_REGISTRATION_ATTEMPTS_COUNT;
                 for (int attempt = 1; attempt <= remotingResetAttempts; attempt++)
                 {
                     ServiceInfoUtility.RefreshThreadLastRun(THREAD_NAME);

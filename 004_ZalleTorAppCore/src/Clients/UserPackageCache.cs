@@ -219,8 +219,7 @@ namespace ZalleTor.App.Core.Clients
 
         internal HashSet<Guid> GetSystemPackageIdList()
         {
-            HashSet<Guid> systemPackageIds = getUserPackageIdList(UserInfo.System);
-            return systemPackageIds;
+            return getUserPackageIdList(UserInfo.System);
         }
 
         internal void RemoveUserPackageList(UserInfo user)

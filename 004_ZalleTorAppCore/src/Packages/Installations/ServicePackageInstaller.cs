@@ -1004,7 +1004,7 @@ namespace ZalleTor.App.Core.Packages.Installations
                     {
                         // The check script gets a fixed 180-second timeout, independent of the
                         // package's install timeout.
-                        AgentProcess agentProcess = new AgentProcess(Guid.NewGuid(), package.Id, 180, path, null, true);
+                        AgentProcess agentProcess = new AgentProcess(Guid.NewGuid(), package.Id, Constants.CHECKSCRIPT_TIMEOUT, path, null, true);
                         Int32? exitCode;
                         string errorDescription;
                         switch (package.AccountType)
@@ -1023,7 +1023,7 @@ namespace ZalleTor.App.Core.Packages.Installations
                         // installation continues.
                         if (exitCode.HasValue)
                         {
-                            if (exitCode.Value == 0)
+                            if (exitCode.Value == Constants.CHECKSCRIPT_EXITCODE_CONTINUE)
                             {
                                 if (Logger.Log.IsDebugEnabled)
                                 {
@@ -1031,7 +1031,7 @@ namespace ZalleTor.App.Core.Packages.Installations
                                 }
                                 return;
                             }
-                            else if (exitCode == 1)
+                            else if (exitCode == Constants.CHECKSCRIPT_EXITCODE_INSTALLED)
                             {
                                 if (Logger.Log.IsDebugEnabled)
                                 {
@@ -1436,7 +1436,7 @@ namespace ZalleTor.App.Core.Packages.Installations
             {
                 // -99999 is the value this code treats as "no exit code recorded", so it is
                 // reported to the server as an empty result.
-                if (installResult.ExitCode == -99999)
+                if (installResult.ExitCode == (int)InstallExitCodeEnum.EmptyResult)
                 {
                     installResult.SetError("Prázdný výsledek instalace.", InstallExitCodeEnum.EmptyResult);
                 }

@@ -263,8 +263,7 @@ namespace ZalleTor.App.Core.Packages.Query {
 
             // A copy is returned so the query's user list does not change when managedUsers is
             // modified later.
-            HashSet<UserInfo> toSynchro = new HashSet<UserInfo>(managedUsers);
-            return toSynchro;
+            return new HashSet<UserInfo>(managedUsers);
         }
 
         private PackageQuery prepareNewQuery(DateTime? lastServerTime) {

@@ -850,9 +850,7 @@ namespace ZalleTor.App.Core.Packages.Registry
 		/// </summary>
 		private string prepareFileName(UserInfo user)
 		{
-			string tmp = MD5Utility.GetTextHash(user.Name);
-			tmp += ".xml";
-			return tmp;
+			return MD5Utility.GetTextHash(user.Name) + ".xml";
 		}
 
 		private System.IO.FileStream prepareFileStream(string fileName)
@@ -860,8 +858,7 @@ namespace ZalleTor.App.Core.Packages.Registry
 			string filePath = this.storageDirPath + fileName;
 			// Opens for both reading and writing and creates the file if it does not exist.
 			// Callers must close the stream.
-			System.IO.FileStream fileStream = new System.IO.FileStream(filePath, System.IO.FileMode.OpenOrCreate, System.IO.FileAccess.ReadWrite);
-			return fileStream;
+			return new System.IO.FileStream(filePath, System.IO.FileMode.OpenOrCreate, System.IO.FileAccess.ReadWrite);
 		}
 	}
 }

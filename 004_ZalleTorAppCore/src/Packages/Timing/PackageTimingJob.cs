@@ -486,10 +486,7 @@ namespace ZalleTor.App.Core.Packages.Timing
         {
           Logger.Log.DebugFormat("Odebírám balíček ID = {0} z vlákna kontrolující časové špouštění balíčků", packageId);
         }
-        Boolean removed = false;
-        removed = timings.Remove(new PackageTimingInfoId(packageId, user));
-
-        return removed;
+        return timings.Remove(new PackageTimingInfoId(packageId, user));
       }
       finally
       {
