@@ -87,7 +87,7 @@ namespace ZalleTor.App.Core
                 return false;
             }
 
-            if (!initGuiConnetion())
+            if (!initGuiConnection())
             {
                 return false;
             }
@@ -112,12 +112,12 @@ namespace ZalleTor.App.Core
             {
                 try
                 {
-                    string cmdleline = string.Format("\"{0}\"", Updater.INSTALL_COMMAND);
-                    string cmdCheckLine = cmdleline + " /check";
+                    string cmdLine = string.Format("\"{0}\"", Updater.INSTALL_COMMAND);
+                    string cmdCheckLine = cmdLine + " /check";
 
                     if (Logger.Log.IsDebugEnabled)
                     {
-                        Logger.Log.DebugFormat("  příkaz: \"{0}\".", cmdleline);
+                        Logger.Log.DebugFormat("  příkaz: \"{0}\".", cmdLine);
                         Logger.Log.DebugFormat("  příkaz check: \"{0}\".", cmdCheckLine);
                     }
 
@@ -133,9 +133,9 @@ namespace ZalleTor.App.Core
                         // uzavřu sám sebe
                         if (Logger.Log.IsDebugEnabled)
                         {
-                            Logger.Log.DebugFormat("  příkaz: \"{0}\".", cmdleline);
+                            Logger.Log.DebugFormat("  příkaz: \"{0}\".", cmdLine);
                         }
-                        ProcessUtility.StartProcess(cmdleline, directory, false, false, true, false);
+                        ProcessUtility.StartProcess(cmdLine, directory, false, false, true, false);
                         Logger.Log.InfoFormat("Vypínám kvůli současně prováděné aktualizaci agenta...");
                         Environment.Exit(0);
                     }
@@ -626,7 +626,7 @@ namespace ZalleTor.App.Core
         /// <summary>
         /// Inicializuje spojení s GUI.
         /// </summary>
-        private Boolean initGuiConnetion()
+        private Boolean initGuiConnection()
         {
             Boolean result = true;
 
@@ -711,9 +711,9 @@ namespace ZalleTor.App.Core
                     {
                         File.Delete(file);
                     }
-                    catch (Exception exc1)
+                    catch (Exception deleteEx)
                     {
-                        Logger.Log.Error("Chyba při odmazávání souboru!", exc1);
+                        Logger.Log.Error("Chyba při odmazávání souboru!", deleteEx);
                     }
                 }
                 if (Logger.Log.IsDebugEnabled)

@@ -56,7 +56,7 @@ namespace ZalleTor.App.Core
         public const String REGISTRATIONID_FILE = "registration.xml";
 
         /// <summary>
-        /// Název aplikace pro remotink.
+        /// Název aplikace pro remoting.
         /// </summary>
         public const String REMOTING_APPLICATIONAME = "AgentService";
 

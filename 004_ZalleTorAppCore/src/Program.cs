@@ -94,7 +94,7 @@ namespace ZalleTor.App.Core
                 }
                 else if (parameterUninstallAll)
                 {
-                    doUinstallAll();
+                    doUninstallAll();
                 }
                 else
                 {
@@ -116,7 +116,7 @@ namespace ZalleTor.App.Core
             }
         }
 
-        private static void doUinstallAll()
+        private static void doUninstallAll()
         {
             Logger.Log.Info("Kompletní odinstalace agenta (služby i GUI] ...");
             Logger.Log.Info("  Odinstalace služby...");
@@ -213,9 +213,9 @@ namespace ZalleTor.App.Core
 
             AgentServiceCore agent = new AgentServiceCore();
             
-            bool agentStartedSucefull = agent.Start();
+            bool agentStarted = agent.Start();
 
-            if (agentStartedSucefull)
+            if (agentStarted)
             {
                 Console.WriteLine(@"Jádro agenta ukončíte stiskem klávesy enter...");
                 Console.ReadLine();                

@@ -71,20 +71,20 @@ namespace ZalleTor.App.Core.Clients
                 Logger.Log.Debug("   Incializace remotingu - Chyba nastavení ApplicationName:", ex);
             }
 
-            bool remoatingSuccessfull;
+            bool remotingSucceeded;
 
             try
             {
                 this.configureRemoting();
-                remoatingSuccessfull = true;
+                remotingSucceeded = true;
             }
             catch (Exception ex)
             {
                 Logger.Log.Error("Chyba při startu remotingu:", ex);
-                remoatingSuccessfull = false;
+                remotingSucceeded = false;
             }
 
-            if (!remoatingSuccessfull)
+            if (!remotingSucceeded)
             {
                 Logger.Log.Debug("   Incializace se nezdařila remotingu - startuji vlákno pro opakovaný start remotingu");
 

@@ -181,17 +181,17 @@ namespace ZalleTor.App.Core.Clients
         /// <summary>
         /// A null user is ignored. Entries for hidden packages never show in the tray.
         /// </summary>
-        private void log(UserInfo user, Guid pakageId, string message, ServiceEventEnum type, bool showInTray, bool isUpdate, bool restartRequired)
+        private void log(UserInfo user, Guid packageId, string message, ServiceEventEnum type, bool showInTray, bool isUpdate, bool restartRequired)
         {
             if (user != null)
             {
-                bool isHidden = Packages.PackageCache.IsHidden(pakageId);
+                bool isHidden = Packages.PackageCache.IsHidden(packageId);
                 if (isHidden)
                 {
                     showInTray = false;
                 }
 
-                ServiceLogCacheItem item = new ServiceLogCacheItem(pakageId, type, message, showInTray, isUpdate, restartRequired);
+                ServiceLogCacheItem item = new ServiceLogCacheItem(packageId, type, message, showInTray, isUpdate, restartRequired);
 
                 this.cacheLock.EnterWriteLock();
                 try
@@ -216,10 +216,10 @@ namespace ZalleTor.App.Core.Clients
                         // A System entry is copied to every user active at this moment. With no
                         // active users or no ClientCache it is dropped. All lists share the same
                         // item object.
-                        ClientCache activeClients = ClientCache.Instance;
-                        if (activeClients != null)
+                        ClientCache clientCache = ClientCache.Instance;
+                        if (clientCache != null)
                         {
-                            var users = activeClients.GetActiveUsers();
+                            var users = clientCache.GetActiveUsers();
                             foreach (var activeUser in users)
                             {
                                 List<ServiceLogCacheItem> logList;

@@ -21,7 +21,7 @@ namespace ZalleTor.App.Core.IAudit {
         /// Holds at most one pending result file path; while it is set, ProcessAudit ignores new
         /// devices until Run clears it.
         /// </summary>
-        private static string cache;
+        private static string pendingResultFile;
 
         internal static void ProcessAudit(string deviceName, string sourceDir) {
             bool run = false;
@@ -29,11 +29,11 @@ namespace ZalleTor.App.Core.IAudit {
                 cacheLock.EnterWriteLock();
                 // A path is stored only when none is pending, so a newer audit does not overwrite
                 // an unsent result.
-                if (string.IsNullOrEmpty(cache)) {
+                if (string.IsNullOrEmpty(pendingResultFile)) {
                     // jméno souboru je jméno buňky, na kterou je zapojené zařízení + .txt přípona
                     string fileName = deviceName + ".txt";
                     string fileFullName = Path.Combine(sourceDir, fileName);
-                    cache = fileFullName;
+                    pendingResultFile = fileFullName;
 
                     run = true;
                 }
@@ -72,8 +72,8 @@ namespace ZalleTor.App.Core.IAudit {
             cacheLock.EnterUpgradeableReadLock();
             try {
                 string fileToSend = null;
-                if (!string.IsNullOrEmpty(cache)) {
-                    fileToSend = cache;
+                if (!string.IsNullOrEmpty(pendingResultFile)) {
+                    fileToSend = pendingResultFile;
                     bool success = false;
 
                     if (File.Exists(fileToSend)) {
@@ -103,7 +103,7 @@ namespace ZalleTor.App.Core.IAudit {
                         // Connection errors keep both, so the next scheduled run retries.
                         try {
                             cacheLock.EnterWriteLock();
-                            cache = null;
+                            pendingResultFile = null;
                             File.Delete(fileToSend);
                         } finally {
                             cacheLock.ExitWriteLock();

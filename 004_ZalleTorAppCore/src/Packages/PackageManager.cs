@@ -466,10 +466,10 @@ namespace ZalleTor.App.Core.Packages {
 				// Estimates the system boot time. Environment.TickCount is milliseconds since
 				// start and wraps after about 24.9 days of uptime, which makes the estimate
 				// unreliable from then on.
-				DateTime serviceStartTime = DateTime.Now.AddMilliseconds(-Environment.TickCount);
+				DateTime systemBootTime = DateTime.Now.AddMilliseconds(-Environment.TickCount);
 				// If the package was installed after the last boot, the machine has not restarted
 				// since that install.
-				return installationTime.Value > serviceStartTime;
+				return installationTime.Value > systemBootTime;
 			}
 			return false;
 		}
@@ -498,44 +498,44 @@ namespace ZalleTor.App.Core.Packages {
 			try {
 				List<Guid> parentPath = new List<Guid>();
 				List<List<Guid>> paths = new List<List<Guid>>();
-				findPackageDependecies(packageState, user, ref packagesToInstall, parentPath, ref paths);
+				findPackageDependencies(packageState, user, ref packagesToInstall, parentPath, ref paths);
 				if (packagesToInstall.Count > 0) {
 					hasDependencies = true;
 					if (Logger.Log.IsDebugEnabled) {
 						Logger.Log.Debug("Zahajuji třídění balíčků dle závislostí.");
 					}
-					// Sorting longest path first makes paths[0] the longest, so mostPathCount
+					// Sorting longest path first makes paths[0] the longest, so longestPathLength
 					// covers every depth index. Paths always start with the requested package, so
 					// a non-empty packagesToInstall means at least one path exists.
-					paths.Sort(compareListsByLenght);
-					int mostPathCount = paths[0].Count;
-					int[] pathsUsage = new int[mostPathCount];
+					paths.Sort(compareListsByLength);
+					int longestPathLength = paths[0].Count;
+					int[] pathsUsage = new int[longestPathLength];
 					// Gets the usage of the each package in dependency paths.
 					foreach (List<Guid> singlePath in paths) {
 						for (int i = 0; i < singlePath.Count; i++) {
 							pathsUsage[i]++;
 						}
 					}
-					HashSet<Guid> dependencyNames = new HashSet<Guid>();
+					HashSet<Guid> dependencyIds = new HashSet<Guid>();
 					// Create correct installation order of dependent packages.
-					for (int i = mostPathCount - 1; i >= 0; i--) {
+					for (int i = longestPathLength - 1; i >= 0; i--) {
 						// After the descending sort, pathsUsage[i] paths have an element at depth
 						// i, and they are the first pathsUsage[i] entries. Example: path lengths
 						// 3, 2, 2 give usage {3, 3, 1}, so depth 2 reads only paths[0].
-						for (int processPath = 0; processPath < pathsUsage[i]; processPath++) {
-							Guid name = paths[processPath][i];
-							if (!dependencyNames.Contains(name)) {
-								dependencyNames.Add(name);
+						for (int pathIndex = 0; pathIndex < pathsUsage[i]; pathIndex++) {
+							Guid dependencyId = paths[pathIndex][i];
+							if (!dependencyIds.Contains(dependencyId)) {
+								dependencyIds.Add(dependencyId);
 							}
 						}
 					}
-					Guid packageName = packageState.PackageId;
+					Guid requestedPackageId = packageState.PackageId;
 					// Every path begins with the requested package itself, so it is taken out and
 					// only predecessors remain.
-					dependencyNames.Remove(packageName);
-					dependenciesInfo = new PackageDependenciesInfo(packageName);
-					foreach (Guid name in dependencyNames) {
-						dependenciesInfo.Predecessors.Add(packagesToInstall[name]);
+					dependencyIds.Remove(requestedPackageId);
+					dependenciesInfo = new PackageDependenciesInfo(requestedPackageId);
+					foreach (Guid dependencyId in dependencyIds) {
+						dependenciesInfo.Predecessors.Add(packagesToInstall[dependencyId]);
 					}
 					if (Logger.Log.IsDebugEnabled) {
 						Logger.Log.Debug("Ukončuji třídění balíčků dle závislostí.");
@@ -585,7 +585,7 @@ namespace ZalleTor.App.Core.Packages {
 		/// <param name="packagesToInstall">The packages to install.</param>
 		/// <param name="parentPath">The parent path.</param>
 		/// <param name="paths">The paths.</param>
-		private static void findPackageDependecies(ActualPackageState packageState, UserInfo user, ref Dictionary<Guid, PackageSimpleInfo> packagesToInstall, List<Guid> parentPath, ref List<List<Guid>> paths)
+		private static void findPackageDependencies(ActualPackageState packageState, UserInfo user, ref Dictionary<Guid, PackageSimpleInfo> packagesToInstall, List<Guid> parentPath, ref List<List<Guid>> paths)
 		{
 			// The current chain already holds this package, which means a cycle. Throwing here
 			// stops otherwise endless recursion.
@@ -595,10 +595,10 @@ namespace ZalleTor.App.Core.Packages {
 			// Add current non-backtracking path for unsatisfied dependent package.
 			List<Guid> path = new List<Guid>(parentPath);
 			path.Add(packageState.PackageId);
-			Dictionary<Dependency, ActualPackageState> unsatisfiedDependecies;
-			if (!Registrykeeper.Instance.MeetsRequiresDependencies(packageState.Package, user, out unsatisfiedDependecies)) {
+			Dictionary<Dependency, ActualPackageState> unsatisfiedDependencies;
+			if (!Registrykeeper.Instance.MeetsRequiresDependencies(packageState.Package, user, out unsatisfiedDependencies)) {
 				// The package requires other packages, so it is necessary to meet with their conditions;
-				foreach (KeyValuePair<Dependency, ActualPackageState> requestedPackage in unsatisfiedDependecies) {
+				foreach (KeyValuePair<Dependency, ActualPackageState> requestedPackage in unsatisfiedDependencies) {
 					Dependency dependency = requestedPackage.Key;
 					ActualPackageState requestedPackageState = requestedPackage.Value;
 					// A dependency must exist, be installable and be available to this user. A
@@ -613,7 +613,7 @@ namespace ZalleTor.App.Core.Packages {
 					if (!packagesToInstall.ContainsKey(dependency.PackageId)) {
 						packagesToInstall[requestedPackageState.PackageId] = new PackageSimpleInfo(dependency.PackageId, requestedPackageState.Package.Name, requestedPackageState.Package.IsHidden);
 					}
-					findPackageDependecies(requestedPackageState, user, ref packagesToInstall, path, ref paths);
+					findPackageDependencies(requestedPackageState, user, ref packagesToInstall, path, ref paths);
 				}
 			}
 			else {
@@ -628,7 +628,7 @@ namespace ZalleTor.App.Core.Packages {
 		/// <param name="x">The x.</param>
 		/// <param name="y">The y.</param>
 		/// <returns>A 32-bit signed integer that indicates the relative order of the values being compared: Less than zero (<paramref name="x"/> &lt; <paramref name="y"/>), Zero (<paramref name="x"/>=<paramref name="y"/>), Greater than zero (<paramref name="x"/> &gt; <paramref name="y"/>).</returns>
-		private static int compareListsByLenght(List<Guid> x, List<Guid> y)
+		private static int compareListsByLength(List<Guid> x, List<Guid> y)
 		{
 			// Arguments are reversed, so the sort is descending by length.
 			return y.Count.CompareTo(x.Count);

@@ -735,7 +735,7 @@ namespace ZalleTor.App.Core.Registration
 		{
 			var document = new System.Xml.XmlDocument();
 
-			var dec = document.CreateXmlDeclaration("1.0", "UTF-8", null);
+			var declaration = document.CreateXmlDeclaration("1.0", "UTF-8", null);
 			var rootNode = document.CreateNode(System.Xml.XmlNodeType.Element, REGISTRATION_ELEMENT, null);
 			var regIdNode = document.CreateElement(REGISTRATIONID_ELEMENT);
 			var regDateNode = document.CreateElement(REGISTRATIONDATE_ELEMENT);
@@ -747,7 +747,7 @@ namespace ZalleTor.App.Core.Registration
 			rootNode.AppendChild(document.CreateComment("Datum a čas uložení registrace agenta"));
 			rootNode.AppendChild(regDateNode);
 
-			document.AppendChild(dec);
+			document.AppendChild(declaration);
 			document.AppendChild(rootNode);
 
 			return document;

@@ -339,10 +339,10 @@ namespace ZalleTor.App.Core.Runtime
                 // true and is cached.
                 if (!isRemotingUsed.HasValue)
                 {
-                    Boolean settingRmEnabled;
-                    if (Boolean.TryParse(ConfigurationManager.AppSettings["ServiceRemotingUsed"], out settingRmEnabled))
+                    Boolean remotingUsed;
+                    if (Boolean.TryParse(ConfigurationManager.AppSettings["ServiceRemotingUsed"], out remotingUsed))
                     {
-                        isRemotingUsed = settingRmEnabled;
+                        isRemotingUsed = remotingUsed;
                     }
                     else
                     {
@@ -383,16 +383,16 @@ namespace ZalleTor.App.Core.Runtime
 
         protected virtual void initDefaultStoragePath()
         {
-            String retVal = Configuration.Storage.DefaultPath;
+            String storagePath = Configuration.Storage.DefaultPath;
 
             // Trailing separators are stripped so paths can be joined by adding one separator;
             // null or empty becomes String.Empty.
-            if (!String.IsNullOrEmpty(retVal))
+            if (!String.IsNullOrEmpty(storagePath))
             {
                 // raw adresář
-                retVal = PathUtility.FixRawPath(retVal);
+                storagePath = PathUtility.FixRawPath(storagePath);
                 // A relative path lies in the service's data directory, like its registry.
-                retVal = Path.Combine(serviceDataStoragePath, PathUtility.ReplaceEnvironmentPathVariables(retVal));
+                storagePath = Path.Combine(serviceDataStoragePath, PathUtility.ReplaceEnvironmentPathVariables(storagePath));
 
                 // \test\ se změní na \test
                 // \t\ -> \t
@@ -400,17 +400,17 @@ namespace ZalleTor.App.Core.Runtime
                 // \test -> no change
                 // \test\ -> \test
                 // \test\\ -> \test
-                while (retVal.EndsWith(PathUtility.DIRECTORY_SEPARATOR))
+                while (storagePath.EndsWith(PathUtility.DIRECTORY_SEPARATOR))
                 {
-                    retVal = retVal.Remove(retVal.Length - 1);
+                    storagePath = storagePath.Remove(storagePath.Length - 1);
                 }
             }
             else
             {
-                retVal = String.Empty;
+                storagePath = String.Empty;
             }
 
-            defaultStoragePath = retVal;
+            defaultStoragePath = storagePath;
 
             if (Logger.Log.IsDebugEnabled)
                 Logger.Log.DebugFormat("    DefaultPath: \"{0}\"", defaultStoragePath);

@@ -72,7 +72,7 @@ namespace ZalleTor.App.Core.Update
           // query.
           Thread.Sleep(FIRST_REQUEST_DELAY);
 
-          return this.aksForResponse(queryId, out response, provider);
+          return this.askForResponse(queryId, out response, provider);
         }
         else
         {
@@ -141,7 +141,7 @@ namespace ZalleTor.App.Core.Update
     /// <param name="queryId">Identifikátor dotazu</param>
     /// <param name="response">Odpověď</param>
     /// <returns>False pokud se odpověd nestihla přijmout do vypršení časového limitu</returns>
-    private Boolean aksForResponse(Guid queryId, out ActualPackageState response, UpdateProvider provider)
+    private Boolean askForResponse(Guid queryId, out ActualPackageState response, UpdateProvider provider)
     {
       Boolean retrieved = false;
       response = null;

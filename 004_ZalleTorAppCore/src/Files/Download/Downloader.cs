@@ -432,7 +432,7 @@ namespace ZalleTor.App.Core.Files.Download
 								if (blockSize > 0)
 								{
 								    speed = this.speedMeter.Add(blockSize, dateEnd - dateStart);
-									this.nextDownloadTime = getNextDowloadTime();
+									this.nextDownloadTime = getNextDownloadTime();
 								}
 							}
 							else
@@ -539,7 +539,7 @@ namespace ZalleTor.App.Core.Files.Download
         /// Vygeneruje nový okamžik pro další stahování.
         /// </summary>
         /// <returns>Okamžik.</returns>
-        private static DateTime getNextDowloadTime()
+        private static DateTime getNextDownloadTime()
         {
             // Adds no delay, so after a successful block the next one may start at once.
             return DateTime.UtcNow.AddSeconds(0);

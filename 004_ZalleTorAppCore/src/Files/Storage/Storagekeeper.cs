@@ -168,14 +168,14 @@ namespace ZalleTor.App.Core.Files.Storage
 
                     return true;
                 }
-                string msg2 = string.Format("Požadavek na data balíčku \"{0}\" nebyl úspěšně dokončen. Nepodařilo se zpracovat všechny soubory.", request.PackageId);
+                string failureMessage = string.Format("Požadavek na data balíčku \"{0}\" nebyl úspěšně dokončen. Nepodařilo se zpracovat všechny soubory.", request.PackageId);
 
                 if (Logger.Log.IsWarnEnabled)
                 {
-                    Logger.Log.Warn(msg2);
+                    Logger.Log.Warn(failureMessage);
                 }
                 
-                throw new StorageException(msg2, StorageExceptionTypeEnum.FilesNotFit);
+                throw new StorageException(failureMessage, StorageExceptionTypeEnum.FilesNotFit);
 			}
             catch (Exception ex)
             {
@@ -352,9 +352,9 @@ namespace ZalleTor.App.Core.Files.Storage
             if (request.InstallDirectories.Count > 0 && !request.IsUpdate)
             {
                 Dictionary<string, DateTime> directories = new Dictionary<string, DateTime>();
-                foreach (DirectoryInstallItem dii in request.InstallDirectories)
+                foreach (DirectoryInstallItem directoryItem in request.InstallDirectories)
                 {
-                    directories[PathUtility.Combine(request.SourcePath, dii.RelativePath)] = dii.LastWriteTime;
+                    directories[PathUtility.Combine(request.SourcePath, directoryItem.RelativePath)] = directoryItem.LastWriteTime;
                 }
 
                 if (!FilesProvider.GetInstance().CheckDirectories(directories))
@@ -367,8 +367,8 @@ namespace ZalleTor.App.Core.Files.Storage
         private void downloadFiles(StorageRequest request, List<FileInstallItem> filesToDownload)
         {
 			string destinationPath = request.IsAlternativeDownloadPath ? request.AlternativeDownloadPath : request.DestinationPath;
-			DownloadRequest dRequest = new DownloadRequest(request.PackageId, filesToDownload, request.SourcePath, destinationPath, request.User, request.IsUpdate);
-            Downloader.Instance.DownloadData(dRequest);
+			DownloadRequest downloadRequest = new DownloadRequest(request.PackageId, filesToDownload, request.SourcePath, destinationPath, request.User, request.IsUpdate);
+            Downloader.Instance.DownloadData(downloadRequest);
         }
 
 		private void checkAlternativeDirectories(List<FileInstallItem> filesToDownload, StorageRequest request)

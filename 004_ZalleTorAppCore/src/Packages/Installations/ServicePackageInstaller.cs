@@ -168,7 +168,7 @@ namespace ZalleTor.App.Core.Packages.Installations
             InstallationRequest request = new InstallationRequest(packageId, user, submitter, operationType, false, false, refreshPackageState, false, isIAudit);
             // A request equal to one already waiting is dropped, so repeated submissions do not
             // queue the same work twice.
-            this.enqueRequest(request);
+            this.enqueueRequest(request);
         }
 
         /// <summary>
@@ -181,7 +181,7 @@ namespace ZalleTor.App.Core.Packages.Installations
         {
             bool isIAudit = (IAUDIT_PACKAGE_ID == packageId);
             InstallationRequest request = new InstallationRequest(packageId, user, submitter, operationType, true, deleteData, false, false, isIAudit);
-            this.enqueRequest(request);
+            this.enqueueRequest(request);
         }
 
         /// <summary>
@@ -249,7 +249,7 @@ namespace ZalleTor.App.Core.Packages.Installations
                         InstallationRequest request = null;
                         // The request is only peeked here. It stays at the head while it runs, so
                         // GetCurrentState lists it and a duplicate submitted meanwhile is rejected
-                        // by enqueRequest.
+                        // by enqueueRequest.
                         this.queueLocker.EnterWriteLock();
                         try
                         {
@@ -345,7 +345,7 @@ namespace ZalleTor.App.Core.Packages.Installations
         /// Vloží požadavek na instalaci do fronty.
         /// </summary>
         /// <param name="request"> Požadavek na instalaci. </param>
-        private void enqueRequest(InstallationRequest request)
+        private void enqueueRequest(InstallationRequest request)
         {
             // The upgradeable lock keeps the duplicate check and the enqueue atomic against other
             // writers while still allowing concurrent readers during the scan.
@@ -556,7 +556,7 @@ namespace ZalleTor.App.Core.Packages.Installations
 
             if (needInstallation)
             {
-                this.processInstalation(request, actualPackageState.Package, installResult);
+                this.processInstallation(request, actualPackageState.Package, installResult);
             }
             else
             {
@@ -1212,7 +1212,7 @@ namespace ZalleTor.App.Core.Packages.Installations
         /// <param name="request">Požadavek na instalaci.</param>
         /// <param name="package">Balíček, který je instalován / odinstalován.</param>
         /// <param name="installResult">Data výsledku instalace.</param>
-        private bool processInstalation(InstallationRequest request, Base.Package.Package package, InstallationResult installResult)
+        private bool processInstallation(InstallationRequest request, Base.Package.Package package, InstallationResult installResult)
         {
             if (Logger.Log.IsInfoEnabled)
             {
@@ -1463,13 +1463,13 @@ namespace ZalleTor.App.Core.Packages.Installations
         private void sendIAuditResult(ActualPackageState packageState)
         {
             string destinationPath = packageState.Package.ActualVersion.DestinationPath;
-            string componerName = Base.Registration.ComputerInfoUtility.GetComputerName();
+            string computerName = Base.Registration.ComputerInfoUtility.GetComputerName();
 
             // All path variables are resolved here, unlike the installer command, where only the
             // default one is replaced.
             destinationPath = PathUtility.ReplaceAllPathVariables(destinationPath, ServiceRuntime.Instance.DefaultStoragePath);
 
-            IAuditJob.ProcessAudit(componerName, destinationPath);
+            IAuditJob.ProcessAudit(computerName, destinationPath);
         }
 
         #endregion Odeslání výsledku instalace na server

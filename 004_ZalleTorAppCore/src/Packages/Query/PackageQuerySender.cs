@@ -80,7 +80,7 @@ namespace ZalleTor.App.Core.Packages.Query
                             Thread.Sleep(FIRST_REQUEST_DELAY);
 
                             // Cekani na odpoved
-                            success = aksForResponse(queryId, attemptsCount, out response);
+                            success = askForResponse(queryId, attemptsCount, out response);
                         }
                         else
                             response = null;
@@ -162,7 +162,7 @@ namespace ZalleTor.App.Core.Packages.Query
                     Thread.Sleep(FIRST_REQUEST_DELAY);
 
                     // Cekani na odpoved
-                    success = aksForResponse(queryId, out response);
+                    success = askForResponse(queryId, out response);
                 }
             }
             catch (UnknownSecurityTokenException e)
@@ -284,7 +284,7 @@ namespace ZalleTor.App.Core.Packages.Query
         /// <param name="attemptsCount">Kolikrát se opakuje při komunikacích chybě.</param>
         /// <param name="response">Odpověď s aktuálním stavem balíčku.</param>
         /// <returns><c>true</c> pokud se povedlo provedení požadavku, <c>false</c> jinak.</returns>
-        private static bool aksForResponse(Guid queryId, int attemptsCount, out ActualPackageState response)
+        private static bool askForResponse(Guid queryId, int attemptsCount, out ActualPackageState response)
         {
             // Stays false when attempts run out or the query expires.
             bool success = false;
@@ -479,7 +479,7 @@ namespace ZalleTor.App.Core.Packages.Query
         /// <param name="queryId">Id požadavku na aktuální balíčky.</param>
         /// <param name="response">Odpověď s aktuálním stavem balíčků.</param>
         /// <returns><c>true</c> pokud se povedlo provedení požadavku, <c>false</c> jinak.</returns>
-        private static bool aksForResponse(Guid queryId, out PackageResponse response)
+        private static bool askForResponse(Guid queryId, out PackageResponse response)
         {
             // Stays false when attempts run out or the query expires.
             bool success = false;

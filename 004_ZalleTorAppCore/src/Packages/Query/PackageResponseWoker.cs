@@ -968,7 +968,7 @@ namespace ZalleTor.App.Core.Packages.Query
                     // Paths are sorted longest first, so depthOccurenceList[d] counts the paths
                     // long enough to have a position d, and those paths are exactly
                     // paths[0..count-1].
-                    paths.Sort(compareListsByLenght);
+                    paths.Sort(compareListsByLength);
 
                     int longestPathLen = paths[0].Count;
                     // depthOccurenceList[i] is the number of paths longer than i. For path lengths
@@ -991,12 +991,12 @@ namespace ZalleTor.App.Core.Packages.Query
                     {
                         for (int pathIndex = 0; pathIndex < depthOccurenceList[depthIndex]; pathIndex++)
                         {
-                            Guid packagId = paths[pathIndex][depthIndex];
+                            Guid packageId = paths[pathIndex][depthIndex];
                             // A package shared by several paths is kept at its first, deepest
                             // position.
-                            if (!packageList.Contains(packagId))
+                            if (!packageList.Contains(packageId))
                             {
-                                packageList.Add(packagId);
+                                packageList.Add(packageId);
                             }
                         }
                     }
@@ -1110,7 +1110,7 @@ namespace ZalleTor.App.Core.Packages.Query
             return result;
         }
 
-        private int compareListsByLenght(List<Guid> x, List<Guid> y)
+        private int compareListsByLength(List<Guid> x, List<Guid> y)
         {
             // The arguments are reversed, so longer lists sort first.
             return y.Count.CompareTo(x.Count);

@@ -71,8 +71,8 @@ namespace ZalleTor.App.Core.Packages.Query {
         }
 
         public void Start() {
-            ThreadStart rh = new ThreadStart(run);
-            workingThread = new Thread(rh);
+            ThreadStart entryPoint = new ThreadStart(run);
+            workingThread = new Thread(entryPoint);
             workingThread.Start();
         }
 
@@ -181,7 +181,7 @@ namespace ZalleTor.App.Core.Packages.Query {
                 // The times are compared in UTC, matching how they are set here and in
                 // proceedServerQuery.
                 bool periodicFullQuery = nextFullQueryTime < now;
-                bool perdiodicDifferentialQuery = nextDifferentialQueryTime < now;
+                bool periodicDifferentialQuery = nextDifferentialQueryTime < now;
 
                 // má se vytvořit dotaz z požadavků uživatelů => nese informaci o době od poslední periodické synchronizace.
                 if (this.requestQueue.Count > 0) {
@@ -198,16 +198,16 @@ namespace ZalleTor.App.Core.Packages.Query {
                     this.requestQueue.Clear();
 
                     // má se provést periodická synchronizace (plná nebo rozdílová)
-                } else if (perdiodicDifferentialQuery || periodicFullQuery) {
+                } else if (periodicDifferentialQuery || periodicFullQuery) {
                     // A full query takes precedence whenever both are due; it also resets the
                     // differential timer below.
                     isDifferencialQuery = !periodicFullQuery;
                     isPeriodicalQuery = true;
                     showInTray = false;
 
-                    HashSet<UserInfo> activeUsesList = getUsersForPeriodicalQuery(isDifferencialQuery);
-                    if (activeUsesList.Count > 0) {
-                        this.actualQuery = prepareNewQuery(activeUsesList, isDifferencialQuery ? this.lastServerTime : null);
+                    HashSet<UserInfo> periodicQueryUsers = getUsersForPeriodicalQuery(isDifferencialQuery);
+                    if (periodicQueryUsers.Count > 0) {
+                        this.actualQuery = prepareNewQuery(periodicQueryUsers, isDifferencialQuery ? this.lastServerTime : null);
                     } else {
                         // With no managed active users the query covers only the system packages.
                         this.actualQuery = prepareNewQuery(isDifferencialQuery ? this.lastServerTime : null);
@@ -241,24 +241,24 @@ namespace ZalleTor.App.Core.Packages.Query {
         /// <summary>
         /// Vrací seznam uživatelů, vhodný pro periodickou synchronizaci.
         /// </summary>
-        /// <param name="isDifferetial">True, pokud se jedná o rozdílovou synchronizaci.</param>
+        /// <param name="isDifferential">True, pokud se jedná o rozdílovou synchronizaci.</param>
         /// <returns>Seznam uživatelů, vhodný pro periodickou synchronizaci.</returns>
-        private HashSet<UserInfo> getUsersForPeriodicalQuery(bool isDifferetial) {
-            HashSet<UserInfo> activeUsesList = ClientCache.Instance.GetActiveUsers();
+        private HashSet<UserInfo> getUsersForPeriodicalQuery(bool isDifferential) {
+            HashSet<UserInfo> activeUsers = ClientCache.Instance.GetActiveUsers();
 
             // Copied into a list because removing from managedUsers while enumerating it would
             // throw.
-            List<UserInfo> toRemove = new List<UserInfo>(managedUsers);
-            foreach (UserInfo ui in toRemove) {
-                if (!activeUsesList.Contains(ui)) {
-                    managedUsers.Remove(ui);
+            List<UserInfo> managedUsersCopy = new List<UserInfo>(managedUsers);
+            foreach (UserInfo managedUser in managedUsersCopy) {
+                if (!activeUsers.Contains(managedUser)) {
+                    managedUsers.Remove(managedUser);
                 }
             }
 
             // Differential queries only drop users who logged off. New active users are added only
             // by a full query or by their own request.
-            if (!isDifferetial) {
-                updateManagedUsers(activeUsesList);
+            if (!isDifferential) {
+                updateManagedUsers(activeUsers);
             }
 
             // A copy is returned so the query's user list does not change when managedUsers is
@@ -427,9 +427,9 @@ namespace ZalleTor.App.Core.Packages.Query {
                 // This is the order of the responseWorkerType constructor arguments: the response,
                 // then the differential flag.
                 object[] paramList = new object[2] { response, isDifferencialQuery };
-                PackageResponseWoker prw = Activator.CreateInstance(this.responseWorkerType, paramList) as PackageResponseWoker;
-                if (prw != null) {
-                    prw.DoProceed();
+                PackageResponseWoker responseWorker = Activator.CreateInstance(this.responseWorkerType, paramList) as PackageResponseWoker;
+                if (responseWorker != null) {
+                    responseWorker.DoProceed();
                 } else {
                     // Reached when the created type is not a PackageResponseWoker; the thrown
                     // exception fails the query in the worker loop.

@@ -32,7 +32,7 @@ namespace ZalleTor.App.Core.Packages.Registry
 
         public void ReadXml(System.Xml.XmlReader reader)
         {
-            XmlSerializer responseItemSerializer = new XmlSerializer(typeof(RegistryItem));
+            XmlSerializer itemSerializer = new XmlSerializer(typeof(RegistryItem));
 
             bool isEmptyElement = reader.IsEmptyElement;
 
@@ -45,7 +45,7 @@ namespace ZalleTor.App.Core.Packages.Registry
 
                 while (reader.NodeType != System.Xml.XmlNodeType.EndElement)
                 {
-                    RegistryItem item = (RegistryItem)responseItemSerializer.Deserialize(reader);
+                    RegistryItem item = (RegistryItem)itemSerializer.Deserialize(reader);
                     // Add throws on a repeated PackageId, so a file with duplicate items fails to
                     // load.
                     this.Add(item.PackageId, item);

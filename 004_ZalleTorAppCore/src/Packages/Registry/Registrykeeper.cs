@@ -166,41 +166,41 @@ namespace ZalleTor.App.Core.Packages.Registry
 				this.rwLocker.EnterReadLock();
 				try
 				{
-					foreach (Dependency requirePag in package.PackageDependencies)
+					foreach (Dependency dependency in package.PackageDependencies)
 					{
 						// Only Requires dependencies are checked; all other dependency
 						// types are ignored here.
-						if (requirePag.Type == DependencyTypeEnum.Requires)
+						if (dependency.Type == DependencyTypeEnum.Requires)
 						{
 							// The PackageCache lookup runs while the read lock is held, so it must
 							// never call back into this keeper for a write lock.
-							if (PackageCache.Instance.TryGetById(requirePag.PackageId, out requiredActualPackageState))
+							if (PackageCache.Instance.TryGetById(dependency.PackageId, out requiredActualPackageState))
 							{
 								// A package installed for the system satisfies the dependency for
 								// every user, so the system list is checked first and the user's
 								// own list after it.
-								packageInstalled = this.isPackageInstalled(requirePag.PackageId, UserInfo.System);
+								packageInstalled = this.isPackageInstalled(dependency.PackageId, UserInfo.System);
 								if (!packageInstalled && user != UserInfo.System)
 								{
-									packageInstalled = this.isPackageInstalled(requirePag.PackageId, user);
+									packageInstalled = this.isPackageInstalled(dependency.PackageId, user);
 								}
 
 								if (!packageInstalled)
 								{
 									if (Logger.Log.IsDebugEnabled)
 									{
-										Logger.Log.DebugFormat("  Požadovaný balíček ID: \"{0}\" není nainstalovaný", requirePag.PackageId);
+										Logger.Log.DebugFormat("  Požadovaný balíček ID: \"{0}\" není nainstalovaný", dependency.PackageId);
 									}
-									unmetDependencies.Add(requirePag, requiredActualPackageState);
+									unmetDependencies.Add(dependency, requiredActualPackageState);
 								}
 							}
 							else
 							{
 								if (Logger.Log.IsDebugEnabled)
 								{
-									Logger.Log.DebugFormat("  Chybí definice požadovaného balíčku ID: \"{0}\"", requirePag.PackageId);
+									Logger.Log.DebugFormat("  Chybí definice požadovaného balíčku ID: \"{0}\"", dependency.PackageId);
 								}
-								unmetDependencies.Add(requirePag, null);
+								unmetDependencies.Add(dependency, null);
 							}
 						}
 					}
@@ -256,8 +256,8 @@ namespace ZalleTor.App.Core.Packages.Registry
 		/// </summary>
 		/// <param name="actualPackageState">Stav aktuální verze balíčku.</param>
 		/// <param name="user">Uživatel jehož registr nainstalovaných aplikací se má aktualizovat.</param>
-		/// <param name="condition">Stav na který je balíček nastavován.</param>
-		internal void SetPackageState(ActualPackageState actualPackageState, UserInfo user, RegistryItemStateEnum condition)
+		/// <param name="state">Stav na který je balíček nastavován.</param>
+		internal void SetPackageState(ActualPackageState actualPackageState, UserInfo user, RegistryItemStateEnum state)
 		{
 			if (actualPackageState != null && user != null)
 			{
@@ -276,12 +276,12 @@ namespace ZalleTor.App.Core.Packages.Registry
 					{
 						registryItem = new RegistryItem();
 					}
-					registryItem.ItemState = condition;
+					registryItem.ItemState = state;
 					// The entry object is changed before it is stored or saved. For an existing
 					// entry this change is visible in memory even if saving later fails.
 					registryItem.PackageState = actualPackageState;
 
-					switch (condition)
+					switch (state)
 					{
 						case RegistryItemStateEnum.Installed:
 						case RegistryItemStateEnum.InstallationFailed:
@@ -308,7 +308,7 @@ namespace ZalleTor.App.Core.Packages.Registry
 						default:
 							// Any other state throws, including one that would mean "uninstalled".
 							// Use RemovePackage to drop an entry.
-							throw new NotImplementedException(string.Format("Neznámý stav balíčku: \"{0}\".", condition));
+							throw new NotImplementedException(string.Format("Neznámý stav balíčku: \"{0}\".", state));
 					}
 				}
 				finally
@@ -396,11 +396,11 @@ namespace ZalleTor.App.Core.Packages.Registry
 			this.rwLocker.EnterReadLock();
 			try
 			{
-				foreach (var items in this.registry)
+				foreach (var userEntry in this.registry)
 				{
 					// Each user's keys are copied into a new list, so the result does not change
 					// with later edits. Entries in any state are listed, not only installed ones.
-					retval.Add(items.Key, new List<Guid>(items.Value.Keys));
+					retval.Add(userEntry.Key, new List<Guid>(userEntry.Value.Keys));
 				}
 			}
 			finally
@@ -524,11 +524,11 @@ namespace ZalleTor.App.Core.Packages.Registry
 			{
 				RegistryItem item;
 
-				foreach (var items in this.registry)
+				foreach (var userEntry in this.registry)
 				{
-					if (items.Value.TryGetValue(packageId, out item) && item != null && item.IsInstalled)
+					if (userEntry.Value.TryGetValue(packageId, out item) && item != null && item.IsInstalled)
 					{
-						retval.Add(items.Key);
+						retval.Add(userEntry.Key);
 					}
 				}
 			}
@@ -635,11 +635,11 @@ namespace ZalleTor.App.Core.Packages.Registry
 									// InvalidOperationException, so indexFile is not null here.
 									Logger.Log.WarnFormat("Soubor pro ukládání indexu seznamů nainstalovaných aplikací \"{0}\" není možné deserializovat, připravuji prázdný index.", indexFile.Name);
 								}
-								// The index stream is closed before clearRegisty, which deletes
+								// The index stream is closed before clearRegistry, which deletes
 								// every file in the folder, index.xml included.
 								indexFile.Close();
 								indexFile = null;
-								this.clearRegisty();
+								this.clearRegistry();
 								index = new RegistryIndex();
 								this.saveRegistryIndex();
 							}
@@ -699,11 +699,11 @@ namespace ZalleTor.App.Core.Packages.Registry
 										}
 										System.IO.File.Delete(this.storageDirPath + itemFileName);
 									}
-									catch (Exception exc2)
+									catch (Exception deleteEx)
 									{
 										if (Logger.Log.IsDebugEnabled)
 										{
-											Logger.Log.Debug(string.Format("Chyba při odstraňování souboru \"{0}\":", itemFileName), exc2);
+											Logger.Log.Debug(string.Format("Chyba při odstraňování souboru \"{0}\":", itemFileName), deleteEx);
 										}
 									}
 								}
@@ -740,7 +740,7 @@ namespace ZalleTor.App.Core.Packages.Registry
 		/// Deletes every entry in the storage folder, including subfolders, and goes on past items
 		/// that fail. Errors are only logged.
 		/// </summary>
-		private void clearRegisty()
+		private void clearRegistry()
 		{
 			if (Logger.Log.IsDebugEnabled)
 			{

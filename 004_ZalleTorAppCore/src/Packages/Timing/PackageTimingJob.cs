@@ -158,21 +158,21 @@ namespace ZalleTor.App.Core.Packages.Timing
         timingsLock.ExitReadLock();
       }
 
-      Boolean add;
+      Boolean changed;
       // An existing entry for the same package and user goes through the update path, which only
       // rebuilds it when the schedules differ.
       if (timingInfo != null)
       {
-        add = this.onUpdatePackage(package, timingInfo, user);
+        changed = this.onUpdatePackage(package, timingInfo, user);
       }
       else
       {
         // When the package is not in the cache, onAddPackage gets null and returns false, so
         // nothing is added.
-        add = this.onAddPackage(package, user);
+        changed = this.onAddPackage(package, user);
       }
 
-      if (add)
+      if (changed)
       {
         // Wakes the loop so the sleep is recomputed against the changed schedule set.
         this.refreshRun();
