@@ -38,7 +38,7 @@ namespace ZalleTor.Support.Actualizer
 			{
 				Logger.Log.Error("Nezachycená výjimka!", ex);
 				// 2000 is the catch-all exit code for unexpected exceptions.
-				System.Environment.ExitCode = 2000;
+				System.Environment.ExitCode = (int)ExitCodes.GeneralException;
 			}
 
 		}

@@ -233,8 +233,7 @@ namespace ZalleTor.Support.Actualizer
 						var dep = ServiceDependenciesList.Analyze(si.Name);
 						if (dep != null)
 						{
-							int cntService = dep.ListToStop.Count;
-							if (cntService > 0)
+							if (dep.ListToStop.Count > 0)
 							{
 								report(string.Format("Nalezené závislosti: {0}", dep.ToString()));
 								dependencies.Add(si, dep);
@@ -291,8 +290,7 @@ namespace ZalleTor.Support.Actualizer
 					{
 						continue;
 					}
-					List<string> lstSvr = dep.ListToStart;
-					foreach (string item in lstSvr)
+					foreach (string item in dep.ListToStart)
 					{
 
 						if (!hsStarted.Contains(item))

@@ -30,8 +30,7 @@ namespace ZalleTor.Support.Actualizer.Services
                     System.Diagnostics.Process proc = System.Diagnostics.Process.Start(psi);
                     // Waits with no limit; only a non-zero exit code counts as failure.
                     proc.WaitForExit();
-                    int iExitCode = proc.ExitCode;
-                    if (iExitCode != 0) // chyba
+                    if (proc.ExitCode != 0) // chyba
                     {
                         throw new Exception("Chyba zastavení služby externí aplikací!");
                     }
@@ -89,8 +88,7 @@ namespace ZalleTor.Support.Actualizer.Services
                     psi.WindowStyle = System.Diagnostics.ProcessWindowStyle.Hidden;
                     System.Diagnostics.Process proc = System.Diagnostics.Process.Start(psi);
                     proc.WaitForExit();
-                    int iExitCode = proc.ExitCode;
-                    if (iExitCode != 0) // chyba
+                    if (proc.ExitCode != 0) // chyba
                     {
                         throw new Exception("Chyba startu služby externí aplikací!");
                     }

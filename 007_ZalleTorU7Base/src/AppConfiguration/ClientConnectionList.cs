@@ -20,8 +20,7 @@ namespace ZalleTor.U7.Base.AppConfiguration
             XmlNodeList connectionsList = xmlNode.SelectNodes("connection");
             foreach (XmlElement xmlElement in connectionsList)
             {
-                ClientConnection cc = new ClientConnection(xmlElement);
-                connections.Add(cc);
+                connections.Add(new ClientConnection(xmlElement));
             }
         }
 

@@ -84,21 +84,21 @@ namespace ZalleTor.U7.Base.Configurer
             xml = xml.Trim();
             if (!string.IsNullOrEmpty(xml))
             {
-                XmlDocument res = new XmlDocument();
+                XmlDocument savedDocument = new XmlDocument();
 
-                // nacitani tak, jak je dokument dal MemoryStreamWriter
-                res.LoadXml(xml);
+                // nacitani tak, jak je dokument dal XmlTextWriter
+                savedDocument.LoadXml(xml);
 
                 // odstranit prvni radek, pokud tam jde...
-                if (res.FirstChild is XmlDeclaration)
+                if (savedDocument.FirstChild is XmlDeclaration)
                 {
                     // XmlData keeps only the markup after the declaration, with no "<?xml ...?>"
                     // line.
-                    xmlData = res.ChildNodes[1].OuterXml;
+                    xmlData = savedDocument.ChildNodes[1].OuterXml;
                 }
                 else
                 {
-                    xmlData = res.InnerXml;
+                    xmlData = savedDocument.InnerXml;
                 }
             }
             else

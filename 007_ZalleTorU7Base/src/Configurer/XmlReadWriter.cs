@@ -64,10 +64,10 @@ namespace ZalleTor.U7.Base.Configurer
         /// </summary>
         public static void XmlWrite(XmlElement element, List<ConfigData> configDatas, string filePath)
         {
-            StringWriter text = new StringWriter();
-            XmlWrite(new XmlTextWriter(text), configDatas);
+            StringWriter xmlText = new StringWriter();
+            XmlWrite(new XmlTextWriter(xmlText), configDatas);
             XmlDocument written = new XmlDocument();
-            written.LoadXml(text.ToString());
+            written.LoadXml(xmlText.ToString());
             element.InnerXml = written.DocumentElement.OuterXml;
             element.OwnerDocument.Save(filePath);
         }

@@ -65,9 +65,6 @@ namespace ZalleTor.U7.Base.FormLogin
 
         public static string GetLocalizedString(FormLoginLocalizerEnum id)
         {
-            // Returned when no configured text matches the current language.
-            string result = "???";
-
             // The first entry with a matching language wins; a null text in that entry is returned
             // as null.
             foreach (FormLoginText formLoginText in formLoginTextList)
@@ -92,7 +89,8 @@ namespace ZalleTor.U7.Base.FormLogin
                     }
                 }
             }
-            return result;
+            // Returned when no configured text matches the current language.
+            return "???";
         }
 
         public static List<string> GetLanguages()

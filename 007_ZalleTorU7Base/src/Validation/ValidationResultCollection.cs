@@ -75,8 +75,7 @@ namespace ZalleTor.U7.Base.Validation
                     locker.EnterReadLock();
                     // Returns a snapshot; the result objects in it are shared, and their message
                     // lists are not protected by the lock.
-                    List<ValidationResult> result = new List<ValidationResult>(innerErrors.Values);
-                    return result;
+                    return new List<ValidationResult>(innerErrors.Values);
                 }
                 finally
                 {
@@ -91,8 +90,7 @@ namespace ZalleTor.U7.Base.Validation
                 try
                 {
                     locker.EnterReadLock();
-                    Dictionary<object, ValidationResult> result = new Dictionary<object, ValidationResult>(innerErrors);
-                    return result;
+                    return new Dictionary<object, ValidationResult>(innerErrors);
                 }
                 finally
                 {

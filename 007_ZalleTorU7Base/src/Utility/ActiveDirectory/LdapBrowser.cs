@@ -13,13 +13,13 @@ namespace ZalleTor.U7.Base.Utility.ActiveDirectory
         public ADItem GetRoot()
         {
             // A DirectoryEntry with no path binds to the default domain root.
-            DirectoryEntry e = new DirectoryEntry();
+            DirectoryEntry rootEntry = new DirectoryEntry();
 
-            ADItem i = new ADItem();
-            i.Name = e.Name;
-            i.DistinquishedName = (string)e.Properties["distinguishedName"].Value;
+            ADItem item = new ADItem();
+            item.Name = rootEntry.Name;
+            item.DistinquishedName = (string)rootEntry.Properties["distinguishedName"].Value;
 
-            return i;
+            return item;
         }
 
         public List<ADItem> ChildItems(ADItem parent)
@@ -27,12 +27,12 @@ namespace ZalleTor.U7.Base.Utility.ActiveDirectory
             List<ADItem> list = new List<ADItem>();
             DirectoryEntry entry = new DirectoryEntry("LDAP://" + parent.DistinquishedName);
 
-            foreach (DirectoryEntry e in entry.Children)
+            foreach (DirectoryEntry childEntry in entry.Children)
             {
-                ADItem i = new ADItem();
-                i.Name = e.Name;
-                i.DistinquishedName = (string)e.Properties["distinguishedName"].Value;
-                list.Add(i);
+                ADItem item = new ADItem();
+                item.Name = childEntry.Name;
+                item.DistinquishedName = (string)childEntry.Properties["distinguishedName"].Value;
+                list.Add(item);
             }
 
             return list;
@@ -46,28 +46,28 @@ namespace ZalleTor.U7.Base.Utility.ActiveDirectory
         public static List<ADItem> CreatePathFromItem(string distinguishedName)
         {
             List<ADItem> list = new List<ADItem>();
-            ADItem i = new ADItem(distinguishedName);
+            ADItem item = new ADItem(distinguishedName);
 
-            while (i != null)
+            while (item != null)
             {
-                list.Add(i);
+                list.Add(item);
 
                 // The first remainder starting with "DC" is the root, so all DC parts stay
                 // together as one item.
-                if (i.DistinquishedName.StartsWith("DC")) // toto je root
+                if (item.DistinquishedName.StartsWith("DC")) // toto je root
                 {
                     break;
                 }
 
-                int index = i.DistinquishedName.IndexOf(",");
+                int index = item.DistinquishedName.IndexOf(",");
                 if (index >= 0)
                 {
-                    string previousItem = i.DistinquishedName.Substring(index + 1);
-                    i = new ADItem(previousItem);
+                    string parentDistinguishedName = item.DistinquishedName.Substring(index + 1);
+                    item = new ADItem(parentDistinguishedName);
                 }
                 else
                 {
-                    i = null;
+                    item = null;
                 }
             }
 

@@ -19,8 +19,7 @@ namespace ZalleTor.U7.Base.Utility.Csv
         public CsvData GetCsvData()
         {
             // read
-            CsvData csvData = CsvManager.Read(text, true);
-            return csvData;
+            return CsvManager.Read(text, true);
         }
 
         #endregion
@@ -43,9 +42,7 @@ namespace ZalleTor.U7.Base.Utility.Csv
 
             // A multi-character separator; fields containing ';' or a space are written quoted, so
             // the text reads back with the separator ';'.
-            string csvContent = CsvManager.Write(csvData, formatOptions, "; ");
-
-            return csvContent;
+            return CsvManager.Write(csvData, formatOptions, "; ");
         }
 
         #endregion

@@ -13,7 +13,7 @@ namespace ZalleTor.U7.Base.Utility.Csv
     {
         // variables
 
-        private static readonly char[] sepcialChars = new char[] { ',', '"', '\r', '\n' };
+        private static readonly char[] specialChars = new char[] { ',', '"', '\r', '\n' };
 
         private Dictionary<int, CsvFieldFormatOption> formatOptions = new Dictionary<int, CsvFieldFormatOption>();
         /// <summary>
@@ -70,12 +70,12 @@ namespace ZalleTor.U7.Base.Utility.Csv
             // platform line break.
             if (csvData.HasHeader)
             {
-                sb.AppendLine(WriterRecord(csvData.Header, true));
+                sb.AppendLine(WriteRecord(csvData.Header, true));
             }
 
             foreach (CsvRecord record in csvData.Records)
             {
-                sb.AppendLine(WriterRecord(record, false));
+                sb.AppendLine(WriteRecord(record, false));
             }
 
             return sb.ToString();
@@ -85,7 +85,7 @@ namespace ZalleTor.U7.Base.Utility.Csv
         /// Padding goes before the text when right aligned, and after the separator when left
         /// aligned, so trailing spaces follow the separator, not the text.
         /// </summary>
-        private string WriterRecord(CsvRecord record, bool ignoreAlwaysQuoted)
+        private string WriteRecord(CsvRecord record, bool ignoreAlwaysQuoted)
         {
             StringBuilder sb = new StringBuilder();
 
@@ -147,10 +147,9 @@ namespace ZalleTor.U7.Base.Utility.Csv
 
         private string WriteField(string field)
         {
-            string trimmed = field;
             // Leading or trailing spaces or tabs, a comma, quote, CR or LF, or a character of the
             // separator force quoting.
-            if (trimmed.Trim(' ', '\t').Length < field.Length || field.IndexOfAny(sepcialChars) > -1
+            if (field.Trim(' ', '\t').Length < field.Length || field.IndexOfAny(specialChars) > -1
                 || (!string.IsNullOrEmpty(Separator) && field.IndexOfAny(Separator.ToCharArray()) > -1))
             {
                 return "\"" + EscapeString(field) + "\"";

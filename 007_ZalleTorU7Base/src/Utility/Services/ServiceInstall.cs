@@ -127,8 +127,7 @@ namespace ZalleTor.U7.Base.Utility.Services
                                 // the service stays installed.
                                 if (startService)
                                 {
-                                    int i = ServiceInstall.StartService(sv_handle, 0, null);
-                                    if (i == 0)
+                                    if (ServiceInstall.StartService(sv_handle, 0, null) == 0)
                                     {
                                         return false;
                                     }
@@ -184,8 +183,7 @@ namespace ZalleTor.U7.Base.Utility.Services
                         {
                             try
                             {
-                                int i = ServiceInstall.DeleteService(svc_handle);
-                                if (i != 0)
+                                if (ServiceInstall.DeleteService(svc_handle) != 0)
                                 {
                                     return true;
                                 }

@@ -35,8 +35,8 @@ namespace ZalleTor.U7.Base.Utility.Csv.Parsers
             if (Input.HasInput(Position))
             {
                 char actual = Input.GetInputSymbol(Position);
-                bool test = isComplement ? (terminalSet.IndexOf(actual) == -1) : (terminalSet.IndexOf(actual) > -1);
-                if (test)
+                bool matches = isComplement ? (terminalSet.IndexOf(actual) == -1) : (terminalSet.IndexOf(actual) > -1);
+                if (matches)
                 {
                     Position++;
                     success = true;
