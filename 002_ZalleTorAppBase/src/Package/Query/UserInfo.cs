@@ -43,8 +43,8 @@ namespace ZalleTor.App.Base.Package.Query
 		}
 
 		/// <summary>
-		/// Used only for the System singleton, which has an empty name and so can never equal a
-		/// constructed user.
+		/// Used for the System singleton and its clones, which have an empty name and so can never
+		/// equal a constructed user.
 		/// </summary>
 		private UserInfo()
 		{
