@@ -57,9 +57,9 @@ namespace ZalleTor.App.Base.Utility
 			{
 				try
 				{
+					locker.EnterReadLock();
 					try
 					{
-						locker.EnterReadLock();
 						return jobQueue.Count == 0;
 					}
 					finally
@@ -232,6 +232,14 @@ namespace ZalleTor.App.Base.Utility
 					try
 					{
 						locker.EnterReadLock();
+					}
+					catch (ThreadInterruptedException)
+					{
+						// Stop interrupts the worker while it waits: the next pass sees OrderToStop.
+						continue;
+					}
+					try
+					{
 						//proveď kopii úloh které mohou být provedeny
 						foreach (GenericJob<T> job in jobQueue)
 						{
