@@ -40,6 +40,7 @@ namespace ZalleTor.Tests.AppBase
         [InlineData(ReinstallModeEnum.AllwaysReinstall, "command", true)]
         [InlineData(ReinstallModeEnum.IgnoreFileChange, "file", false)]
         [InlineData(ReinstallModeEnum.IgnoreFileChange, "version", true)]
+        [InlineData(ReinstallModeEnum.IgnoreFileChange, "installed without version", true)]
         [InlineData(ReinstallModeEnum.IgnoreVersionChange, "version", false)]
         [InlineData(ReinstallModeEnum.IgnoreVersionChange, "account", true)]
         [InlineData(ReinstallModeEnum.IgnoreAllChanges, "account", false)]
@@ -52,6 +53,7 @@ namespace ZalleTor.Tests.AppBase
                 case "command": server.Package.ActualVersion.InstallCommand = "setup.exe /s"; break;
                 case "version": server.Package.ActualVersion.Version++; break;
                 case "account": server.Package.AccountType = AccountTypeEnum.User; break;
+                case "installed without version": installed.Package.ActualVersion = null; break;
             }
             Assert.Equal(expected, installed.IsReinstallNeeded(server));
         }

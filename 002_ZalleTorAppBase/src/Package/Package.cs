@@ -293,10 +293,10 @@ namespace ZalleTor.App.Base.Package
             switch (reinstallMode)
             {
                 // IgnoreFileChange is handled the same as AllwaysReinstall: the account type or a
-                // version change decides. actualVersion must not be null here.
+                // version change decides; a package without a version is reinstalled.
                 case ReinstallModeEnum.AllwaysReinstall:
                 case ReinstallModeEnum.IgnoreFileChange:
-                    return (accountType != other.accountType || actualVersion.IsReinstallNeeded(other.actualVersion));
+                    return (accountType != other.accountType || actualVersion == null || actualVersion.IsReinstallNeeded(other.actualVersion));
                 case ReinstallModeEnum.IgnoreVersionChange:
                     return accountType != other.accountType;
                 case ReinstallModeEnum.IgnoreAllChanges:
