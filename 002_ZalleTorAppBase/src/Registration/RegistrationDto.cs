@@ -68,7 +68,8 @@ namespace ZalleTor.App.Base.Registration
             return this.id.Equals(other.id) &&
                    this.deviceId.Equals(other.deviceId) &&
                    this.changeCount.Equals(other.changeCount) &&
-                   object.Equals(this.computerInfo, other.computerInfo);
+                   (object.Equals(this.computerInfo, other.computerInfo) ||
+                    this.computerInfo != null && this.computerInfo.Equals(other.computerInfo));
         }
 
         public override int GetHashCode()
